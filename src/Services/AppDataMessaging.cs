@@ -1,0 +1,59 @@
+using System;
+
+using Xamarin.Forms;
+using EvleVia.Models;
+using NotImplementedException = System.NotImplementedException;
+using EvleVia.Helpers;
+
+namespace EvleVia.Services
+{
+    [System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE1006:Stili di denominazione", Justification = "<In attesa>")]
+    public class AppDataMessaging
+    {
+        public void SendAppTrackerListUpdated()
+        {
+            MessagingCenter.Send(this, EvleVia.Helpers.AppDefines.AppBackgroundDataUpdated);
+
+        }
+        public void SendAppOnResume()
+        {
+            MessagingCenter.Send(this, EvleVia.Helpers.AppDefines.AppOnResumeFired);
+
+        }
+        public void SendAppOnSleep()
+        {
+            MessagingCenter.Send(this, EvleVia.Helpers.AppDefines.AppOnSleepFired);
+
+        }
+        public void SendTrackerUpdated(EvoDeviceModel tracker)
+        {
+            MessagingCenter.Send(this, EvleVia.Helpers.AppDefines.AppTrackerUpdated, tracker);
+        }
+        public void SendTrackerRemoved(EvoDeviceModel tracker)
+        {
+            MessagingCenter.Send(this, EvleVia.Helpers.AppDefines.AppTrackerRemoved, tracker);
+        }
+        public void SendTrackerSelectedChanged(EvoDeviceModel tracker)
+        {
+            MessagingCenter.Send(this, EvleVia.Helpers.AppDefines.AppTrackerSelectedChanged, tracker);
+        }
+
+        public void SendTrackerImageUpdated(EvoDeviceModel tracker)
+        {
+            MessagingCenter.Send(this, EvleVia.Helpers.AppDefines.AppTrackerImageUpdated, tracker);
+        }
+
+        public void SendAppConnectivityChanged(bool isActuallyConnected)
+        {
+            MessagingCenter.Send(this, EvleVia.Helpers.AppDefines.AppConnectivityChanged, isActuallyConnected);
+
+        }
+
+        public void SendAppPushNotificationTapped(string jsonStringPushContent)
+        {
+            MessagingCenter.Send(this, EvleVia.Helpers.AppDefines.AppPushNotificationTapped, jsonStringPushContent);
+
+        }
+
+    }
+}

@@ -1,0 +1,173 @@
+using System;
+using System.Threading.Tasks;
+using EvleVia.Helpers;
+using EvleVia.Services;
+using EvleVia.Views;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+
+namespace EvleVia.ViewModels
+{
+    /// <summary>
+    /// Startup screen. It waits for internet access, then tries an automatic login and shows either
+    /// the app shell or the login page.
+    /// </summary>
+    public class MainLoadingViewModel : BaseViewModel
+    {
+        #region VM Properties
+        /// <summary>
+        /// Never read.
+        /// </summary>
+        bool shouldDelayDueToPopop = false;
+
+        bool nowOffline;
+        public bool NowOffline
+        {
+            get => nowOffline;
+            set => SetProperty(ref nowOffline, value);
+        }
+        #endregion
+
+        public MainLoadingViewModel()
+        {
+            try
+            {
+                NowOffline = Connectivity.NetworkAccess != NetworkAccess.Internet;
+            }
+            catch (Exception crashEx)
+            {
+                AppCenterHelpers.TrackError(crashEx);
+            }
+        }
+
+        public void OnAppearingVM()
+        {
+            // The payload of the connectivity message is ignored; the current network state is
+            // read again instead.
+            MessagingCenter.Subscribe<AppDataMessaging, bool>(this, AppDefines.AppConnectivityChanged, (sender, isActuallyConnected) =>
+                          {
+                              ConnectivityCheck();
+                          });
+            MessagingCenter.Subscribe<AppDataMessaging>(this, AppDefines.AppOnResumeFired, (sender) =>
+                          {
+                              NowOffline = Connectivity.NetworkAccess != NetworkAccess.Internet;
+                              if (!NowOffline)
+                              {
+                                  try
+                                  {
+                                      AppStartupInit();
+                                  }
+                                  catch (Exception) { /* Just Ignore */ }
+                              }
+                          });
+            // Not awaited, so exceptions thrown inside the task are not caught by the callers' try
+            // blocks.
+            AppStartupInit();
+        }
+
+        /// <summary>
+        /// Unsubscribes both handlers so this page does not go on reacting after it is hidden.
+        /// </summary>
+        public void OnDisappearingVM()
+        {
+            MessagingCenter.Unsubscribe<AppDataMessaging, bool>(this, AppDefines.AppConnectivityChanged);
+            MessagingCenter.Unsubscribe<AppDataMessaging>(this, AppDefines.AppOnResumeFired);
+
+            return;
+        }
+
+        #region Logic
+
+        /// <summary>
+        /// Builds a LoginViewModel only to reuse its login. Automatic login runs only when email,
+        /// password and token are all stored; otherwise the session is cleared and the login page
+        /// is shown.
+        /// </summary>
+        private static async Task AppStartupInit()
+        {
+            LoginViewModel loginViewModel = new()
+            {
+                UserEmail = await SecureStorage.GetAsync(StorageConstants.EmailKey),
+                Pass = await SecureStorage.GetAsync(StorageConstants.PasswordKey)
+            };
+            var token = await SecureStorage.GetAsync(StorageConstants.WebToken);
+
+            bool loggedIn = false;
+            if (!string.IsNullOrWhiteSpace(loginViewModel.UserEmail) && !string.IsNullOrWhiteSpace(loginViewModel.Pass) && !string.IsNullOrWhiteSpace(token))
+            {
+                loggedIn = await loginViewModel.LoginAsync();
+            }
+
+            if (loggedIn)
+            {
+                await Device.InvokeOnMainThreadAsync(() =>
+                {
+                    try
+                    {
+                        PageService pageService = new();
+                        // The shell is set again here after LoginAsync has already set it on
+                        // success.
+                        pageService.AppChangeMainPage(new AppShell());
+                    }
+                    catch (Exception cEx)
+                    {
+                        AppCenterHelpers.TrackError(cEx);
+                    }
+                });
+            }
+            else
+            {
+                await Device.InvokeOnMainThreadAsync(() =>
+                {
+                    try
+                    {
+                        // Push registration is kept while logging out, so a later login can
+                        // refresh it.
+                        App.RestCreateService().LogoutApp(shouldUnregisterPush: false);
+                    }
+                    catch (Exception cEx)
+                    {
+                        AppCenterHelpers.TrackError(cEx);
+                    }
+
+                    try
+                    {
+                        PageService pageService = new();
+                        pageService.AppChangeMainPage(new NavigationPage(new LoginPage()));
+                    }
+                    catch (Exception cEx)
+                    {
+                        AppCenterHelpers.TrackError(cEx);
+                    }
+                });
+            }
+        }
+
+        /// <summary>
+        /// Called on every connectivity change. Each time the device is online, another startup
+        /// login is started.
+        /// </summary>
+        void ConnectivityCheck()
+        {
+            NowOffline = Connectivity.NetworkAccess != NetworkAccess.Internet;
+            if (!NowOffline)
+            {
+                try
+                {
+                    AppLoading = true;
+                    AppStartupInit();
+                }
+                catch (Exception crashEx)
+                {
+                    AppCenterHelpers.TrackError(crashEx);
+                }
+            }
+            else
+            {
+                AppLoading = false;
+            }
+            return;
+        }
+        #endregion
+    }
+}

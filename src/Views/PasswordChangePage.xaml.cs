@@ -1,0 +1,18 @@
+using Xamarin.Forms;
+using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using EvleVia.ViewModels;
+using XF.Material.Forms;
+using Xamarin.CommunityToolkit.Helpers;
+using Xamarin.CommunityToolkit.Extensions;
+
+namespace EvleVia.Views
+{	
+	public partial class PasswordChangePage : ContentPage
+	{	
+		public PasswordChangePage ()
+		{
+			// Builds the XAML, which also creates the PasswordChangeViewModel binding context.
+			InitializeComponent ();
+		}
+    }
+}

@@ -1,0 +1,47 @@
+using System.Threading.Tasks;
+using Rg.Plugins.Popup.Pages;
+using EvleVia.Models;
+using EvleVia.ViewModels.Selftest;
+using Xamarin.Forms.Xaml;
+
+namespace EvleVia.Views.Selftest
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class SelftestResultsPage : PopupPage
+    {
+        private TaskCompletionSource<bool> _taskCompletionSource;
+        /// <summary>
+        /// Only the device constructor creates the source, so read this only on pages built with a
+        /// device.
+        /// </summary>
+        public Task<bool> PopupClosedTask => _taskCompletionSource.Task;
+        
+        
+        public SelftestResultsPage()
+        {
+            InitializeComponent();
+        }
+
+        public SelftestResultsPage(EvoDeviceModel evo) 
+        {
+            InitializeComponent();
+            if(viewModel != null)
+                viewModel.Tracker = evo;
+            _taskCompletionSource = new TaskCompletionSource<bool>();
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            // TrySetResult lets later appearances pass without throwing; the task completes on the
+            // first appearance.
+            _taskCompletionSource?.TrySetResult(true);
+            viewModel?.OnAppearingVm();
+        }
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            viewModel?.OnDisappearingVm();
+        }
+    }
+}
