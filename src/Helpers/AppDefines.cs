@@ -9,17 +9,27 @@ namespace EvleVia.Helpers
     /// </summary>
     public static class AppDefines
     {
+        /// <summary>
+        /// The environment variable's value when set, else the default: points the app at another
+        /// server.
+        /// </summary>
+        static string Setting(string variable, string defaultValue)
+        {
+            var value = System.Environment.GetEnvironmentVariable(variable);
+            return string.IsNullOrWhiteSpace(value) ? defaultValue : value;
+        }
+
         //Debug
         public static readonly string AndroidDebugTag = "EvleVia";
 
         //Backend Endpoint
-        public static readonly string BackendEvoUrl = "https://backend.example/api";
+        public static readonly string BackendEvoUrl = Setting("EVLEVIA_BACKEND_URL", "https://backend.example/api");
 
         //Sharing Locations
         public static readonly string SharingLocationFrontendUrl = "https://share.example/mapshare";
 
         //Direct methods for fota service (using pnp ep iothub)
-        public static readonly string FotaFwUpdateJsonUrl = "https://firmware.example/fwUpdate-versions.json";
+        public static readonly string FotaFwUpdateJsonUrl = Setting("EVLEVIA_FOTA_URL", "https://firmware.example/fwUpdate-versions.json");
         public static readonly int FotaMethodsTimeout = 200;
         public static readonly string IothubServiceConnStr = "HostName=iothub.example;SharedAccessKeyName=MobileAppFotaService;SharedAccessKey=<shared-access-key>";
 
@@ -27,7 +37,7 @@ namespace EvleVia.Helpers
         public static readonly int DirectMethodsTimeout = 200;
 
         //For fota update maintein sa access
-        public static readonly string EvoAzureStorageConnectionString = "DefaultEndpointsProtocol=https;AccountName=<account-name>;AccountKey=<account-key>;EndpointSuffix=core.windows.net";
+        public static readonly string EvoAzureStorageConnectionString = Setting("EVLEVIA_STORAGE_CONNECTION", "DefaultEndpointsProtocol=https;AccountName=<account-name>;AccountKey=<account-key>;EndpointSuffix=core.windows.net");
 
         //Police emergency number
         public static readonly string PoliceCallNumber = "112";
@@ -39,7 +49,7 @@ namespace EvleVia.Helpers
         public static readonly int AlarmCallsLeftDefaultValue = 5;
 
         //CicloRegistro request url
-        public static readonly string CicloRegistroUrlRequest = "https://cicloregistro-api-v1-prod.azurewebsites.net/api/norribex";
+        public static readonly string CicloRegistroUrlRequest = Setting("EVLEVIA_CICLOREGISTRO_URL", "https://cicloregistro-api-v1-prod.azurewebsites.net/api/norribex");
         public static readonly string CicloRegistroToken = "<cicloregistro-token>";
 
         //CicloRegistro landing page

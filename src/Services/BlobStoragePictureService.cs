@@ -32,7 +32,7 @@ namespace EvleVia.Services
                     // List blobs in the container
                     var filename = $"{uid}_{userid}";
 
-                    var blobs = container.GetBlobs(prefix: filename);
+                    var blobs = container.GetBlobs(BlobTraits.None, BlobStates.None, filename, default);
                     if (blobs != null)
                     {
                         var imgName = blobs.FirstOrDefault(b => b.Name == filename);
@@ -120,7 +120,7 @@ namespace EvleVia.Services
                 if (container.Exists())
                 {
                     // List blobs in the container
-                    var blobs = container.GetBlobs(prefix: $"{uid}_{userid}").ToList();
+                    var blobs = container.GetBlobs(BlobTraits.None, BlobStates.None, $"{uid}_{userid}", default).ToList();
                     if (blobs != null && blobs.Count > 0)
                     {
                         //eseguo query per prendere il blob con l'ultima data di modifica diversa da null

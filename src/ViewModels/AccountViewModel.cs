@@ -11,6 +11,7 @@ using EvleVia.Helpers;
 using EvleVia.Models;
 using EvleVia.Resources;
 using EvleVia.Services;
+using Xamarin.CommunityToolkit.Helpers;
 
 namespace EvleVia.ViewModels
 {

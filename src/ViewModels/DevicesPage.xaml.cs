@@ -385,7 +385,7 @@ namespace EvleVia.ViewModels
             AppLoading = true;
             try
             {
-                await PageServiceVm.PushModalAsync(new Views.DeviceInfoPage(trk));
+                //TMP await PageServiceVm.PushModalAsync(new Views.DeviceInfoPage(trk));
             }
             catch (Exception)
             {

@@ -220,7 +220,7 @@ namespace EvleVia.ViewModels
                                     // stop the login.
                                     if (!string.IsNullOrWhiteSpace(tokenStored))
                                     {
-                                        if (await PushNotificationsRegistrationService.PushRegisterUpdate(forceUpdateDeviceToken: true))
+                                        if (await PushNotificationsRegistrationService.PushRegisterUpdate(forceRefresh: true))
                                         {
                                             tokenStored = SecureStorage.GetAsync(StorageConstants.PushTokenKey).Result;
                                         }
@@ -270,7 +270,7 @@ namespace EvleVia.ViewModels
 
                         // When the common alert handled the error, the generic alert below is
                         // skipped.
-                        if (await ServerCommonErrorsAlerts.DisplayCommonErrorAlert(error: loginError, title: TranslationResources.LoginError))
+                        if (await ServerCommonErrorsAlerts.DisplayCommonErrorAlert(errorString: loginError, title: TranslationResources.LoginError))
                         {
                             AppLoading = false;
                             return false;
@@ -286,7 +286,7 @@ namespace EvleVia.ViewModels
                 }
                 else
                 {
-                    await ServerCommonErrorsAlerts.DisplayCommonErrorAlert(error: "ERR-AUTH", title: TranslationResources.LoginError);
+                    await ServerCommonErrorsAlerts.DisplayCommonErrorAlert(errorString: "ERR-AUTH", title: TranslationResources.LoginError);
                 }
                 #endregion
             }

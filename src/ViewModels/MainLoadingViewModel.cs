@@ -61,8 +61,9 @@ namespace EvleVia.ViewModels
                               }
                           });
             // Not awaited, so exceptions thrown inside the task are not caught by the callers' try
-            // blocks.
-            AppStartupInit();
+            // blocks. Offline, the page waits for the connectivity change instead.
+            if (!NowOffline)
+                AppStartupInit();
         }
 
         /// <summary>
@@ -123,7 +124,7 @@ namespace EvleVia.ViewModels
                     {
                         // Push registration is kept while logging out, so a later login can
                         // refresh it.
-                        App.RestCreateService().LogoutApp(shouldUnregisterPush: false);
+                        App.RestCreateService().LogoutApp(UnregisterPushToken: false);
                     }
                     catch (Exception cEx)
                     {

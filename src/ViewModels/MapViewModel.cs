@@ -8,6 +8,7 @@ using System.Windows.Input;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.GoogleMaps;
+using Map = Xamarin.Forms.GoogleMaps.Map;
 
 using EvleVia.Helpers;
 using EvleVia.Models;

@@ -6,7 +6,6 @@ using Xamarin.Forms.Xaml;
 
 namespace EvleVia.Views
 {
-    [XamlFilePath("Views/LoginPage.xaml")]
     public partial class LoginPage : ContentPage
     {
         public LoginPage()

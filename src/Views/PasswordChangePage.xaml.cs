@@ -3,7 +3,6 @@ using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 using EvleVia.ViewModels;
 using XF.Material.Forms;
 using Xamarin.CommunityToolkit.Helpers;
-using Xamarin.CommunityToolkit.Extensions;
 
 namespace EvleVia.Views
 {	

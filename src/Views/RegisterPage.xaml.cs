@@ -11,8 +11,9 @@ namespace EvleVia.Views
 
         public RegisterPage()
         {
+            // Loads the XAML layout; named elements stay null until this runs.
             InitializeComponent();
-
+            BindingContext = viewModel = new RegisterViewModel();
         }
         protected override void OnAppearing()
         {
