@@ -1,6 +1,7 @@
 # Shared by test.sh and start.sh: Azurite on 127.0.0.1:10000, stopped with the script.
 PIDS=()
-trap 'kill "${PIDS[@]}" 2>/dev/null || true' EXIT
+# Azurite closes its server on TERM but keeps running, so the services are killed outright.
+trap 'kill -9 "${PIDS[@]}" 2>/dev/null || true' EXIT
 
 wait_port() {
     for _ in $(seq 100); do

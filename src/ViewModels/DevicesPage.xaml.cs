@@ -385,7 +385,7 @@ namespace EvleVia.ViewModels
             AppLoading = true;
             try
             {
-                //TMP await PageServiceVm.PushModalAsync(new Views.DeviceInfoPage(trk));
+                await PageServiceVm.PushModalAsync(new Views.DeviceInfoPage(trk));
             }
             catch (Exception)
             {

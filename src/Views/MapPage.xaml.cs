@@ -1,16 +1,31 @@
 using System;
 using System.Linq;
+using FFImageLoading.Forms;
+using FFImageLoading.Svg.Forms;
+using Microsoft.AppCenter.Analytics;
+using Microsoft.AppCenter.Crashes;
+using Plugin.Media;
+using Plugin.Media.Abstractions;
+using Rg.Plugins.Popup.Extensions;
+using Xamarin;
+using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Xamarin.Forms.GoogleMaps;
+using EvleVia;
 using EvleVia.Helpers;
 
 using EvleVia.ViewModels;
 using EvleVia.Models;
 using EvleVia.Services;
+using EvleVia.Views;
 
 namespace EvleVia.Views
 {
+    /// <summary>
+    /// Map Viex
+    /// </summary>
+    /// <seealso cref="Xamarin.Forms.ContentPage" />
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class MapPage : ContentPage
     {
@@ -116,7 +131,7 @@ namespace EvleVia.Views
                 catch (Exception) { }
                                 
                 // Setup view components
-                if (viewModel == null || viewModel.Trk == null || trackerSelected.UID != viewModel.Trk.UID || viewModel.receivedForegroundUpdate)
+                if (viewModel == null || viewModel.Trk == null || trackerSelected == null || trackerSelected.UID != viewModel.Trk.UID || viewModel.receivedForegroundUpdate)
                 {
                     // A new view model is built when none exists, it has no tracker, the selected
                     // tracker changed, or a foreground update was received.
