@@ -1,5 +1,6 @@
-# Shared by test.sh and start.sh: Azurite on 127.0.0.1:10000, stopped with the script.
+# Shared by test.sh and start.sh: Azurite on 127.0.0.1:$AZURITE_PORT (10000), stopped with the script.
 PIDS=()
+AZURITE_PORT=${AZURITE_PORT:-10000}
 # Azurite closes its server on TERM but keeps running, so the services are killed outright.
 trap 'kill -9 "${PIDS[@]}" 2>/dev/null || true' EXIT
 
@@ -13,9 +14,9 @@ wait_port() {
 }
 
 start_azurite() {
-    node_modules/.bin/azurite-blob --blobHost 127.0.0.1 --blobPort 10000 --inMemoryPersistence --skipApiVersionCheck --silent &
+    node_modules/.bin/azurite-blob --blobHost 127.0.0.1 --blobPort "$AZURITE_PORT" --inMemoryPersistence --skipApiVersionCheck --silent &
     PIDS+=($!)
-    wait_port 10000
+    wait_port "$AZURITE_PORT"
     # Azurite's well-known development account.
-    export EVLEVIA_STORAGE_CONNECTION="DefaultEndpointsProtocol=http;AccountName=devstoreaccount1;AccountKey=Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==;BlobEndpoint=http://127.0.0.1:10000/devstoreaccount1;"
+    export EVLEVIA_STORAGE_CONNECTION="DefaultEndpointsProtocol=http;AccountName=devstoreaccount1;AccountKey=Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==;BlobEndpoint=http://127.0.0.1:$AZURITE_PORT/devstoreaccount1;"
 }

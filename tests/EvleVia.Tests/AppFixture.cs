@@ -3,9 +3,11 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Backend;
+using EvleVia.Helpers;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using PhonePlatform;
+using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xunit;
 
@@ -14,24 +16,37 @@ using Xunit;
 namespace EvleVia.Tests
 {
     /// <summary>
-    /// One server stand-in on a free loopback port and one phone for the whole run; the app's
-    /// settings point at that server before anything reads them.
+    /// One phone for the whole run, and a server stand-in on a loopback port that the app's
+    /// settings point at before anything reads them. Each test gets a new server, as seeded.
     /// </summary>
     public sealed class AppFixture : IDisposable
     {
-        public WebApplication Server { get; }
-        public BackendStore Store { get; }
+        readonly string url;
+
+        public WebApplication Server { get; private set; }
+        public BackendStore Store { get; private set; }
 
         public AppFixture()
         {
-            Server = BackendApp.Build(new[] { "--urls", "http://127.0.0.1:0" });
-            Server.StartAsync().GetAwaiter().GetResult();
-            Store = Server.Services.GetRequiredService<BackendStore>();
-            string url = Server.Urls.First();
+            StartServer("http://127.0.0.1:0");
+            url = Server.Urls.First();
             Environment.SetEnvironmentVariable("EVLEVIA_BACKEND_URL", url + "/api");
             Environment.SetEnvironmentVariable("EVLEVIA_FOTA_URL", url + "/fota/fwUpdate-versions.json");
             Environment.SetEnvironmentVariable("EVLEVIA_CICLOREGISTRO_URL", url + "/cicloregistro");
             Phone.Init();
+        }
+
+        void StartServer(string address)
+        {
+            Server = BackendApp.Build(new[] { "--urls", address });
+            Server.StartAsync().GetAwaiter().GetResult();
+            Store = Server.Services.GetRequiredService<BackendStore>();
+        }
+
+        public void RestartServer()
+        {
+            Server.StopAsync().GetAwaiter().GetResult();
+            StartServer(url);
         }
 
         public void Dispose() => Server.StopAsync().GetAwaiter().GetResult();
@@ -51,6 +66,7 @@ namespace EvleVia.Tests
         protected AppTest(AppFixture fixture)
         {
             Fixture = fixture;
+            fixture.RestartServer();
             Environment.SetEnvironmentVariable("EVLEVIA_APPDATA", Directory.CreateTempSubdirectory("evlevia").FullName);
             Environment.SetEnvironmentVariable("EVLEVIA_OFFLINE", null);
             Phone.Dialogs.Clear();
@@ -64,6 +80,20 @@ namespace EvleVia.Tests
         protected AppFixture Fixture { get; }
 
         protected static App StartApp() => (App)Phone.Start(() => new App());
+
+        /// <summary>
+        /// Starts the app with a stored session (email, password and a token), so it logs in by
+        /// itself; returns the shell once it shows.
+        /// </summary>
+        protected static AppShell StartSignedIn(string email = "demo@evlevia.example", string password = "demo1234")
+        {
+            SecureStorage.SetAsync(StorageConstants.EmailKey, email).Wait();
+            SecureStorage.SetAsync(StorageConstants.PasswordKey, password).Wait();
+            SecureStorage.SetAsync(StorageConstants.WebToken, "stored-token").Wait();
+            StartApp();
+            Assert.True(Phone.WaitFor(() => Application.Current.MainPage is AppShell, 15000), "the shell did not show");
+            return Phone.Run(() => (AppShell)Application.Current.MainPage);
+        }
 
         /// <summary>Waits until a page of this type is the one shown, and returns it.</summary>
         protected static T WaitForPage<T>(int timeoutMs = 15000) where T : Page
