@@ -4,9 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 . ./services.sh
-npm ci --no-audit --no-fund --loglevel=error
-dotnet build EvleVia.sln
-start_azurite
+prepare
 dotnet stubs/Backend/bin/Debug/net10.0/Backend.dll --urls http://127.0.0.1:5080 &
 PIDS+=($!)
 wait_port 5080

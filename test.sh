@@ -4,7 +4,5 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 . ./services.sh
-npm ci --no-audit --no-fund --loglevel=error
-dotnet build EvleVia.sln
-start_azurite
+prepare
 dotnet test tests/EvleVia.Tests --no-build
