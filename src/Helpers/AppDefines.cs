@@ -50,7 +50,7 @@ namespace EvleVia.Helpers
 
         //CicloRegistro request url
         public static readonly string CicloRegistroUrlRequest = Setting("EVLEVIA_CICLOREGISTRO_URL", "https://cicloregistro-api-v1-prod.azurewebsites.net/api/norribex");
-        public static readonly string CicloRegistroToken = "<cicloregistro-token>";
+        public static readonly string CicloRegistroToken = "cicloregistro-token";
 
         //CicloRegistro landing page
         public static readonly string CicloRegistroLandingPage = "https://cicloregistro.it/norribex";

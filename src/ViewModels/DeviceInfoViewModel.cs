@@ -94,6 +94,7 @@ namespace EvleVia.ViewModels
         public ICommand SelftestReportTapCommand { get; }
         public ICommand SelftestStartTapCommand { get; }
         public ICommand UnpairTrackerCommand { get; }
+        public ICommand CicloRegistroTapCommand { get; }
 
         /// <summary>
         /// Without a tracker: nothing is selected and the actions do nothing.
@@ -130,6 +131,12 @@ namespace EvleVia.ViewModels
             });
 
             UnpairTrackerCommand = new Command(async () => await UnpairAsync());
+
+            CicloRegistroTapCommand = new Command(async () =>
+            {
+                if (Tracker != null)
+                    await PageServiceVm.PushModalAsync(new Views.CicloRegistro.CicloRegistroPage(Tracker));
+            });
         }
 
         public DeviceInfoViewModel(EvoDeviceModel trk) : this()
