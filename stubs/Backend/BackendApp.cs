@@ -166,11 +166,8 @@ namespace Backend
                 if (user == null)
                     return Text("ERR-NOTFOUND", 404);
                 mail.Confirmed = true;
-                if (mail.Kind == "password")
-                    user.Password = mail.NewPassword;
-                else
-                    user.Active = true;
-                return Text(mail.Kind == "password" ? "Password changed" : "Account activated");
+                user.Active = true;
+                return Text("Account activated");
             });
             api.MapPost("/utenti/passwordrecovery", async (HttpContext c) =>
             {
@@ -181,7 +178,7 @@ namespace Backend
                 var password = (string)req["newpassword"];
                 if ((password?.Length ?? 0) < 6)
                     return Text("GENERIC ERROR", 400);
-                s.SendMail(user, "password", BaseUrl(c), password);
+                user.Password = password;
                 return Text("OK");
             });
             api.MapPost("/utenti/changepassword", async (HttpContext c) =>

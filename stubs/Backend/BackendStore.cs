@@ -126,10 +126,10 @@ namespace Backend
             return sms;
         }
 
-        public Mail SendMail(User user, string kind, string baseUrl, string newPassword = null)
+        public Mail SendMail(User user, string kind, string baseUrl)
         {
             var code = Guid.NewGuid().ToString("N");
-            var mail = new Mail { UserId = user.UserId, To = user.Email, Kind = kind, Code = code, NewPassword = newPassword, Link = $"{baseUrl}/api/utenti/confirm/{code}" };
+            var mail = new Mail { UserId = user.UserId, To = user.Email, Kind = kind, Code = code, Link = $"{baseUrl}/api/utenti/confirm/{code}" };
             Mails.Add(mail);
             Console.WriteLine($"[mail] {mail.To} {kind}: {mail.Link}");
             return mail;

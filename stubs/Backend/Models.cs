@@ -175,7 +175,7 @@ namespace Backend
         public bool Used { get; set; }
     }
 
-    /// <summary>An e-mail sent with a confirmation link: Kind "activate" or "password" (NewPassword then applies on confirm).</summary>
+    /// <summary>An e-mail sent with a confirmation link: Kind "activate" (the account is activated on confirm).</summary>
     public class Mail
     {
         public int UserId { get; set; }
@@ -183,7 +183,6 @@ namespace Backend
         public string Kind { get; set; }
         public string Code { get; set; }
         public string Link { get; set; }
-        public string NewPassword { get; set; }
         public bool Confirmed { get; set; }
     }
 
