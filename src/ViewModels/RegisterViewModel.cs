@@ -244,7 +244,7 @@ namespace EvleVia.ViewModels
                 {
                     User = UserRegistrationInfo,
                     Password = Pass,
-                    Language = AppLanguageService.GetCurrentLanguage()
+                    Language = AppLanguageSelected == AppLanguageList[1] ? "it" : "en"
                 };
 
                 var response = await App.RestCreateService().Register(model);
