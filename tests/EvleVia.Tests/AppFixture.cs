@@ -70,6 +70,7 @@ namespace EvleVia.Tests
             Environment.SetEnvironmentVariable("EVLEVIA_APPDATA", Directory.CreateTempSubdirectory("evlevia").FullName);
             Environment.SetEnvironmentVariable("EVLEVIA_OFFLINE", null);
             Phone.Dialogs.Clear();
+            AppLanguageService.SetupLanguage("en");
             App.UserId = -1;
             App.WebApiToken = string.Empty;
             App.UserInfo = null;

@@ -1,0 +1,241 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using EvleVia.Helpers;
+using EvleVia.Resources;
+using EvleVia.ViewModels;
+using EvleVia.Views;
+using PhonePlatform;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using XF.Material.Forms.UI;
+using Xunit;
+
+namespace EvleVia.Tests
+{
+    public class SignInTests : AppTest
+    {
+        public SignInTests(AppFixture fixture) : base(fixture)
+        {
+        }
+
+        static string Stored(string key) => SecureStorage.GetAsync(key).Result;
+
+        static string Text(string key) => TranslationResources.ResourceManager.GetString(key, TranslationResources.Culture);
+
+        /// <summary>The elements of this type on the page, in tree order.</summary>
+        static List<T> All<T>(Element element) where T : Element
+        {
+            var found = new List<T>();
+            foreach (var child in ((IElementController)element).LogicalChildren)
+            {
+                if (child is T t)
+                    found.Add(t);
+                found.AddRange(All<T>(child));
+            }
+            return found;
+        }
+
+        static LoginPage Login(string email, string password)
+        {
+            StartApp();
+            var page = WaitForPage<LoginPage>();
+            var viewModel = (LoginViewModel)page.BindingContext;
+            Phone.Run(() =>
+            {
+                viewModel.UserEmail = email;
+                viewModel.Pass = password;
+                viewModel.LoginCommand.Execute(null);
+            });
+            return page;
+        }
+
+        /// <summary>Waits for the first dialog and returns its message.</summary>
+        static string NextAlert()
+        {
+            Assert.True(Phone.WaitFor(() => Phone.Dialogs.Count > 0), "no alert shown");
+            return Phone.Dialogs[0].Message;
+        }
+
+        [Fact]
+        public void LoginStoresTheSessionAppliesTheLanguageAndShowsTheVehicles()
+        {
+            Login("other@evlevia.example", "other1234");
+
+            WaitForPage<DevicesPage>();
+            Assert.IsType<AppShell>(Phone.Run(() => Application.Current.MainPage));
+            Assert.Equal("//main/vehicles", Phone.Run(() => Shell.Current.CurrentState.Location.OriginalString));
+            Assert.Equal("other@evlevia.example", App.UserInfo.WebapiEmail);
+            Assert.Equal("it", TranslationResources.Culture.Name);
+            Assert.Equal(1002, Fixture.Store.Tokens[Stored(StorageConstants.WebToken)]);
+            Assert.Equal("1002", Stored(StorageConstants.UserId));
+            Assert.Equal("other@evlevia.example", Stored(StorageConstants.EmailKey));
+            Assert.Equal("other1234", Stored(StorageConstants.PasswordKey));
+        }
+
+        [Theory]
+        [InlineData("", "demo1234", nameof(TranslationResources.FillBothEmailPass))]
+        [InlineData("demo@evlevia", "demo1234", nameof(TranslationResources.CheckEmailFormat))]
+        [InlineData("nobody@evlevia.example", "demo1234", nameof(TranslationResources.ServerErr_UserNotFound))]
+        [InlineData("demo@evlevia.example", "demo4321", nameof(TranslationResources.ServerErr_WrongPassword))]
+        public void LoginMistakesShowTheirAlertAndKeepTheLoginPage(string email, string password, string message)
+        {
+            var page = Login(email, password);
+
+            Assert.Equal(Text(message), NextAlert());
+            Assert.Equal(Text(nameof(TranslationResources.LoginError)), Phone.Dialogs[0].Title);
+            Assert.Same(page, Phone.VisiblePage);
+            Assert.Null(Stored(StorageConstants.WebToken));
+            Assert.Empty(Fixture.Store.Tokens);
+        }
+
+        static RegisterPage OpenRegistration()
+        {
+            StartApp();
+            var login = WaitForPage<LoginPage>();
+            Phone.Run(() => ((LoginViewModel)login.BindingContext).RegisterCommand.Execute(null));
+            return WaitForPage<RegisterPage>();
+        }
+
+        [Fact]
+        public void RegistrationCreatesTheAccountStoresTheCredentialsAndGoesBack()
+        {
+            var page = OpenRegistration();
+            DeviceRequests.Clear();
+            Phone.Run(() =>
+            {
+                var fields = All<MaterialTextField>(page);
+                string[] values = { "Anna", "Verdi", "anna@evlevia.example", "secret1", "secret1" };
+                for (int i = 0; i < values.Length; i++)
+                    fields[i].Text = values[i];
+                All<Picker>(page).Single().SelectedIndex = 1;
+                foreach (var toggle in All<Switch>(page))
+                    toggle.IsToggled = true;
+                // Every tap on the page but the back label: show/hide twice, the three links.
+                foreach (var tap in All<Label>(page).SelectMany(l => l.GestureRecognizers.OfType<TapGestureRecognizer>()).Where(t => t.Command != null))
+                    tap.Command.Execute(null);
+                Assert.Equal(MaterialTextFieldInputType.Text, fields[3].InputType);
+                Assert.Equal(MaterialTextFieldInputType.Text, fields[4].InputType);
+                All<Button>(page).Single().Command.Execute(null);
+            });
+
+            var login = WaitForPage<LoginPage>();
+            Assert.Equal(Text(nameof(TranslationResources.RegistrationEmailAlertText)), NextAlert());
+            var user = Fixture.Store.FindUser("anna@evlevia.example");
+            Assert.Equal(("Anna", "Verdi", "secret1", "it"), (user.Name, user.Surname, user.Password, user.Language));
+            Assert.Equal(new[] { "license", "privacy", "support" }, DeviceRequests.Log.Select(r => r.Split('/').Last()));
+
+            // The activation link of the e-mail is opened; the stored credentials then sign in.
+            new HttpClient().GetAsync(Fixture.Store.Mails.Single().Link).Result.EnsureSuccessStatusCode();
+            Phone.Run(() => ((LoginViewModel)login.BindingContext).LoginCommand.Execute(null));
+            Assert.True(Phone.WaitFor(() => App.UserInfo?.WebapiEmail == "anna@evlevia.example", 15000));
+        }
+
+        [Theory]
+        [InlineData("Anna", "anna@evlevia.example", "secret1", "secret2", true, nameof(TranslationResources.PassMismatch))]
+        [InlineData("Anna", "anna@evlevia.example", "abc", "abc", true, nameof(TranslationResources.PassLengthError))]
+        [InlineData("", "anna@evlevia.example", "secret1", "secret1", true, nameof(TranslationResources.FillBothNameSurname))]
+        [InlineData("Anna", "anna@evlevia", "secret1", "secret1", true, nameof(TranslationResources.CheckEmailFormat))]
+        [InlineData("Anna", "anna@evlevia.example", "secret1", "secret1", false, nameof(TranslationResources.AcceptanceErrorText))]
+        [InlineData("Anna", "Demo@evlevia.example", "secret1", "secret1", true, nameof(TranslationResources.ServerErr_ERROR))]
+        public void RegistrationMistakesShowTheirAlertAndCreateNoAccount(string name, string email, string password, string confirm, bool accepted, string message)
+        {
+            var page = OpenRegistration();
+            var viewModel = (RegisterViewModel)page.BindingContext;
+            int users = Fixture.Store.Users.Count;
+            Phone.Run(() =>
+            {
+                viewModel.UserRegistrationInfo.Name = name;
+                viewModel.UserRegistrationInfo.Surname = "Verdi";
+                viewModel.UserRegistrationInfo.WebapiEmail = email;
+                viewModel.Pass = password;
+                viewModel.PassConfirm = confirm;
+                viewModel.EndUserLicenseFlag = viewModel.PrivacyAccepted = accepted;
+                viewModel.RegisterCommand.Execute(null);
+            });
+
+            Assert.Equal(Text(message), NextAlert());
+            Assert.Same(page, Phone.VisiblePage);
+            Assert.Equal(users, Fixture.Store.Users.Count);
+            Assert.Equal("demo1234", Fixture.Store.FindUser("demo@evlevia.example").Password);
+            Assert.Null(Stored(StorageConstants.EmailKey));
+        }
+
+        static PasswordRecoveryPage Recover(string email, string password)
+        {
+            StartApp();
+            var login = WaitForPage<LoginPage>();
+            Phone.Run(() => ((LoginViewModel)login.BindingContext).PasswordRecoveryCommand.Execute(null));
+            var page = WaitForPage<PasswordRecoveryPage>();
+            Phone.Run(() =>
+            {
+                var fields = All<MaterialTextField>(page);
+                fields[0].Text = email;
+                fields[1].Text = password;
+                All<Button>(page).Single().Command.Execute(null);
+            });
+            return page;
+        }
+
+        [Fact]
+        public void PasswordRecoverySetsTheNewPasswordOfAKnownEmail()
+        {
+            Recover("demo@evlevia.example", "renewed1");
+
+            Assert.Equal(Text(nameof(TranslationResources.ChangePasswordAlertText)), NextAlert());
+            WaitForPage<LoginPage>();
+            Assert.Equal("renewed1", Fixture.Store.FindUser("demo@evlevia.example").Password);
+        }
+
+        [Theory]
+        [InlineData("nobody@evlevia.example", "renewed1", nameof(TranslationResources.ServerError))]
+        [InlineData("demo@evlevia.example", "short", nameof(TranslationResources.PassLengthError))]
+        [InlineData("demo@evlevia", "renewed1", nameof(TranslationResources.CheckEmailFormat))]
+        public void PasswordRecoveryMistakesShowTheirAlertAndChangeNothing(string email, string password, string message)
+        {
+            var page = Recover(email, password);
+
+            Assert.StartsWith(Text(message), NextAlert());
+            Assert.Same(page, Phone.VisiblePage);
+            Assert.Equal("demo1234", Fixture.Store.FindUser("demo@evlevia.example").Password);
+        }
+
+        [Theory]
+        [InlineData("demo1234", "stale-token", true)]
+        [InlineData("demo4321", "stale-token", false)]
+        [InlineData("demo1234", null, false)]
+        public void AtStartStoredCredentialsAndATokenLogInByThemselves(string password, string token, bool signedIn)
+        {
+            SecureStorage.SetAsync(StorageConstants.EmailKey, "demo@evlevia.example").Wait();
+            SecureStorage.SetAsync(StorageConstants.PasswordKey, password).Wait();
+            if (token != null)
+                SecureStorage.SetAsync(StorageConstants.WebToken, token).Wait();
+            StartApp();
+
+            if (signedIn)
+            {
+                Assert.True(Phone.WaitFor(() => Application.Current.MainPage is AppShell, 15000));
+                Assert.Equal(1001, Fixture.Store.Tokens[Stored(StorageConstants.WebToken)]);
+                Assert.Equal("demo@evlevia.example", App.UserInfo.WebapiEmail);
+            }
+            else
+            {
+                var login = WaitForPage<LoginPage>();
+                Assert.Contains("demo@evlevia.example", Phone.ScreenText(login));
+                Assert.Null(Stored(StorageConstants.WebToken));
+                Assert.Equal(token == null ? 0 : 1, Phone.Dialogs.Count);
+            }
+        }
+
+        [Fact]
+        public void LoginRegistersThePhonesPushToken()
+        {
+            Phone.SetPushToken("fcm-phone-1");
+            StartSignedIn();
+
+            var phone = Assert.Single(Fixture.Store.Smartphones);
+            Assert.Equal(("fcm-phone-1", "fcm", 1001), (phone.Token, phone.Os, phone.UserId));
+            Assert.Equal("fcm-phone-1", Stored(StorageConstants.LastSentPushTokenKey));
+        }
+    }
+}
