@@ -45,7 +45,7 @@ namespace EvleVia.Views
 
             // Array position i is the index used in the binding path, so each field's order must
             // match the order of the view model's TypeIcons list.
-            DeviceTypeIcon[] typeIcons = { devType0, devType1, devType2, devType3, devType4, devType5 };
+            DeviceTypeIcon[] typeIcons = { devType0, devType1, devType2, devType3, devType4, devType5, devType6, devType7 };
             for (int i = 0; i < typeIcons.Length; i++)
             {
                 // A null field is skipped, leaving its list entry unbound.
@@ -99,8 +99,6 @@ namespace EvleVia.Views
         {
             // Returning true consumes the back press, so the page is closed only by
             // ClosePageAsync, run on the main thread.
-            base.OnBackButtonPressed();
-
             Device.BeginInvokeOnMainThread(async () =>
             {
                 await viewModel?.ClosePageAsync();
