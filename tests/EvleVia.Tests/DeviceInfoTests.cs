@@ -1,0 +1,260 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Azure.Storage.Blobs;
+using EvleVia.Controls;
+using EvleVia.Helpers;
+using EvleVia.Models;
+using EvleVia.Resources;
+using EvleVia.ViewModels;
+using EvleVia.Views;
+using EvleVia.Views.Selftest;
+using PhonePlatform;
+using Rg.Plugins.Popup.Services;
+using SkiaSharp;
+using Xamarin.Forms;
+using XF.Material.Forms.UI;
+using Xunit;
+
+namespace EvleVia.Tests
+{
+    public class DeviceInfoTests : AppTest
+    {
+        public DeviceInfoTests(AppFixture fixture) : base(fixture)
+        {
+        }
+
+        static IEnumerable<T> Find<T>(Element element) where T : Element =>
+            ((IElementController)element).LogicalChildren.SelectMany(c => Find<T>(c).Prepend(c)).OfType<T>();
+
+        bool started;
+
+        /// <summary>The card of the tracker on the vehicle list, once the list shows it.</summary>
+        DeviceCardControl Card(string uid)
+        {
+            if (!started)
+                started = StartSignedIn() != null;
+            Phone.Run(() => Shell.Current.GoToAsync("//main/vehicles"));
+            var list = WaitForPage<DevicesPage>();
+            DeviceCardControl card = null;
+            Assert.True(Phone.WaitFor(() => Phone.ScreenText(list) != null && (card = Find<DeviceCardControl>(list).FirstOrDefault(c => (c.CommandDeviceInfoParameter as EvoDeviceModel)?.UID == uid)) != null), uid);
+            return card;
+        }
+
+        /// <summary>Taps the info icon on the tracker's card.</summary>
+        (DeviceInfoPage, DeviceInfoViewModel) OpenInfo(string uid)
+        {
+            var card = Card(uid);
+            Phone.Run(() => card.InfoIconTapCommand.Execute(card.CommandDeviceInfoParameter));
+            var page = WaitForPage<DeviceInfoPage>();
+            return (page, Phone.Run(() => (DeviceInfoViewModel)page.BindingContext));
+        }
+
+        static void Tap(View view) => Phone.Run(() => ((TapGestureRecognizer)view.GestureRecognizers[0]).SendTapped(view));
+
+        static void Click(Page page, string text) => Phone.Run(() => Find<Button>(page).First(b => b.Text == text).SendClicked());
+
+        static void Back(Page page)
+        {
+            Phone.Run(() => page.SendBackButtonPressed());
+            Assert.True(Phone.WaitFor(() => Phone.VisiblePage != page), "the page stayed");
+        }
+
+        Backend.Tracker Tracker(string uid) => Fixture.Store.Trackers.First(t => t.Uid == uid);
+
+        [Fact]
+        public void EditedNamePlateAndTypeAreSentOnBackAndListed()
+        {
+            var (page, vm) = OpenInfo("NX3000101");
+            Phone.Run(() =>
+            {
+                var fields = Find<MaterialTextField>(page).ToList();
+                fields[0].Text = "Commuter";
+                fields[1].Text = "AB-123";
+            });
+            Tap(Phone.Run(() => Find<DeviceTypeIcon>(page).Single(i => i.ImageSrcName == "scooter")));
+            Assert.Equal(new[] { "scooter" }, Phone.Run(() => Find<DeviceTypeIcon>(page).Where(i => i.IsSelected).Select(i => i.ImageSrcName).ToArray()));
+
+            Back(page);
+            var list = WaitForPage<DevicesPage>();
+            Assert.True(Phone.WaitFor(() => Phone.ScreenText(list).Contains("Commuter")), Phone.ScreenText(list));
+            var device = Tracker("NX3000101").Device;
+            Assert.Equal(("Commuter", "AB-123", 6), (device.FriendlyName, device.SerialNumber, device.ModelType));
+        }
+
+        [Fact]
+        public void ARefusedUpdateSaysSoAndPutsTheSavedValuesBack()
+        {
+            var (page, vm) = OpenInfo("NX3000101");
+            Tracker("NX3000101").Device.IdUtente = 1002;
+            Phone.Run(() => Find<MaterialTextField>(page).First().Text = "Commuter");
+            Back(page);
+
+            WaitForPage<DevicesPage>();
+            Assert.Equal(TranslationResources.ServerError, Phone.Dialogs.Single().Message);
+            Assert.Equal("Urban", vm.Tracker.FriendlyName);
+            Assert.Equal("Urban", Tracker("NX3000101").Device.FriendlyName);
+        }
+
+        [Fact]
+        public void APickedPhotoIsCroppedStoredUploadedAndShownOnCardAndMap()
+        {
+            var connection = Environment.GetEnvironmentVariable("EVLEVIA_STORAGE_CONNECTION");
+            Assert.False(string.IsNullOrEmpty(connection), "blob storage needs Azurite (./test.sh)");
+            var blob = new BlobContainerClient(connection, "evo-mobile-app-pics").GetBlobClient("NX3000106_1001");
+            var stored = Path.Combine(AppDefines.TrackerPhotoDefaultFolder, "NX3000106");
+            var photo = Path.Combine(Directory.CreateTempSubdirectory("photo").FullName, "bike.png");
+            using (var bitmap = new SKBitmap(400, 200))
+            using (var png = bitmap.Encode(SKEncodedImageFormat.Png, 100))
+            using (var file = File.Create(photo))
+                png.SaveTo(file);
+            Environment.SetEnvironmentVariable("EVLEVIA_MEDIA_FILE", photo);
+            try
+            {
+                var (page, vm) = OpenInfo("NX3000106");
+                var picture = Phone.Run(() => Find<Image>(page).First());
+
+                // Cancelling the choice of source leaves everything as it was.
+                Tap(picture);
+                Assert.True(Phone.WaitFor(() => Phone.Dialogs.Count == 1));
+                Assert.Equal(new[] { TranslationResources.Cancel, null, TranslationResources.PhotoTake, TranslationResources.PhotoPick }, Phone.Dialogs[0].Buttons);
+                Assert.False(File.Exists(stored) || blob.Exists().Value);
+
+                Phone.Answer(TranslationResources.PhotoPick);
+                Tap(picture);
+                Assert.True(Phone.WaitFor(() => vm.Tracker.PhotoPath == stored && !vm.AppLoading));
+                using (var saved = SKBitmap.Decode(stored))
+                    Assert.Equal((250, 250), (saved.Width, saved.Height));
+                using (var uploaded = SKBitmap.Decode(blob.DownloadContent().Value.Content.ToArray()))
+                    Assert.Equal(250, uploaded.Width);
+                Assert.Equal(stored, Phone.Run(() => ((FileImageSource)picture.Source).File));
+
+                Back(page);
+                var card = Card("NX3000106");
+                Assert.Equal(stored, Phone.Run(() => card.ImageSource));
+                Phone.Run(() => card.PictureTapCommand.Execute(card.CommandDeviceInfoParameter));
+                var map = WaitForPage<MapBottomSheetPage>();
+                Assert.True(Phone.WaitFor(() => ((MapViewModel)map.BindingContext).Trk?.UID == "NX3000106"));
+                Assert.Equal(stored, Phone.Run(() => ((MapViewModel)map.BindingContext).Trk.PhotoPath));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("EVLEVIA_MEDIA_FILE", null);
+                File.Delete(stored);
+                blob.DeleteIfExists();
+            }
+        }
+
+        [Fact]
+        public void TheUidShowsShortenedUntilTapped()
+        {
+            var (page, vm) = OpenInfo("NX3000101");
+            var uid = Phone.Run(() => Find<Label>(page).Single(l => l.Text == "...101"));
+            Tap(uid);
+            Assert.Equal("NX3000101", Phone.Run(() => uid.Text));
+            Tap(uid);
+            Assert.Equal("...101", Phone.Run(() => uid.Text));
+        }
+
+        [Fact]
+        public void TheTestPushReachesEveryPhoneOfTheAccountInItsLanguage()
+        {
+            Phone.SetPushToken("fcm-test");
+            var (page, vm) = OpenInfo("NX3000101");
+            Fixture.Store.Smartphones.Add(new Backend.Smartphone { UserId = 1001, Token = "fcm-it", AppLanguage = "it" });
+            Assert.True(Phone.WaitFor(() => vm.PushCanBeSent));
+
+            Click(page, "Test notification");
+            Assert.True(Phone.WaitFor(() => Phone.Dialogs.Count == 1));
+            Assert.Equal(TranslationResources.RequestSent, Phone.Dialogs[0].Message);
+            Assert.Equal(new[] { "fcm-test: Test notification from Urban", "fcm-it: Notifica di test da Urban" },
+                Fixture.Store.Pushes.Select(p => $"{p.Token}: {p.Text}"));
+        }
+
+        [Fact]
+        public void WithoutAPushTokenNoTestPushCanBeSent()
+        {
+            var (page, vm) = OpenInfo("NX3000101");
+            Assert.False(Phone.WaitFor(() => vm.PushNotificationTestCommand.CanExecute(null), 1000));
+            Assert.DoesNotContain("Test notification", Phone.ScreenText(page));
+        }
+
+        [Fact]
+        public void ATappedTestPushSelectsItsTrackerAndTheNextTabShowsItsMap()
+        {
+            Card("NX3000102");
+            Phone.TapPush("EvleVia", "Test notification from Trail");
+            Assert.Equal("NX3000102", App.TrackerSelectedUid);
+            Phone.Run(() => Shell.Current.GoToAsync("//main/account"));
+            var map = WaitForPage<MapBottomSheetPage>();
+            Assert.True(Phone.WaitFor(() => ((MapViewModel)map.BindingContext).Trk?.UID == "NX3000102"));
+            Assert.Null(App.PushTappedLastContent);
+        }
+
+        [Fact]
+        public void FirmwareAndSelftestLinksOpenTheirPagesForTheTracker()
+        {
+            var (page, vm) = OpenInfo("NX3000101");
+            var links = new (Action, Type)[]
+            {
+                (() => Tap(Phone.Run(() => Find<Label>(page).Single(l => l.Text == "3.8.2"))), typeof(FirmwareUpdatePage)),
+                (() => Click(page, "Self-test report"), typeof(SelftestResultsPage)),
+                (() => Click(page, "Start self-test"), typeof(SelftestExecutionPage)),
+            };
+            foreach (var (tap, type) in links)
+            {
+                tap();
+                Assert.True(Phone.WaitFor(() => Phone.VisiblePage?.GetType() == type), type.Name);
+                Phone.Run(() => PopupNavigation.Instance.PopAsync());
+                WaitForPage<DeviceInfoPage>();
+            }
+
+            // Without a pending update the firmware version opens nothing.
+            Back(page);
+            (page, vm) = OpenInfo("NX3000102");
+            Tap(Phone.Run(() => Find<Label>(page).Single(l => l.Text == "3.4.1")));
+            Assert.False(Phone.WaitFor(() => Phone.VisiblePage is not DeviceInfoPage, 1000));
+        }
+
+        [Fact]
+        public void UnpairingAsksFirstThenRemovesTheTrackerAndCloses()
+        {
+            var (page, vm) = OpenInfo("NX3000101");
+            Phone.Answer(false);
+            Click(page, "Unpair");
+            Assert.True(Phone.WaitFor(() => Phone.Dialogs.Count == 1));
+            Assert.Equal(TranslationResources.UnpairConfirm, Phone.Dialogs[0].Message);
+            Assert.Same(page, Phone.VisiblePage);
+            Assert.Equal(1001, Tracker("NX3000101").Device.IdUtente);
+
+            Phone.Answer(true);
+            Click(page, "Unpair");
+            var list = WaitForPage<DevicesPage>();
+            Assert.Equal(0, Tracker("NX3000101").Device.IdUtente);
+            Assert.DoesNotContain(App.TrackersList, t => t.UID == "NX3000101");
+            Assert.True(Phone.WaitFor(() => Phone.ScreenText(list).Contains("Trail") && !Phone.ScreenText(list).Contains("Urban")));
+        }
+
+        [Fact]
+        public void BatteryAndLastSeenLabelsFollowTheTrackerData()
+        {
+            Tracker("NX3000101").Device.DateLastMessage = null;
+            var lastCargo = Tracker("NX3000103").Device.DateLastMessage.Value.ToLocalTime().ToString("dd/MM/yyyy HH:mm.ss");
+            var expected = new[]
+            {
+                ("NX3000101", "Battery OK (86%)", "OkColor", TranslationResources.PairingNoDataMessage),
+                ("NX3000103", "Battery low (14%)", "ErrorColor", lastCargo),
+            };
+            foreach (var (uid, battery, color, lastSeen) in expected)
+            {
+                var (page, vm) = OpenInfo(uid);
+                var screen = Phone.ScreenText(page);
+                Assert.Contains(battery, screen);
+                Assert.Contains(lastSeen, screen);
+                Assert.Equal(ResourcesHelpers.GetResourceValue(color), Phone.Run(() => Find<Label>(page).Single(l => l.Text == battery).TextColor));
+                Back(page);
+            }
+        }
+    }
+}
