@@ -24,22 +24,29 @@ namespace Rg.Plugins.Popup.Services
 
         /// <summary>
         /// Shows the popup above every page. It gets the application as its parent, so resource
-        /// lookups and page dialogs from it work.
+        /// lookups and page dialogs from it work. As on a phone, the push ends once the popup is
+        /// on screen: the platform sends it Appearing after this main-thread turn.
         /// </summary>
         public Task PushAsync(PopupPage page, bool animate = true)
         {
             if (page == null)
                 throw new ArgumentNullException(nameof(page));
-            return Device.InvokeOnMainThreadAsync(() =>
+            var shown = new TaskCompletionSource<bool>();
+            Device.BeginInvokeOnMainThread(() =>
             {
                 lock (_stack)
                 {
                     if (_stack.Contains(page))
-                        throw new InvalidOperationException("The popup page is already shown.");
+                    {
+                        shown.SetException(new InvalidOperationException("The popup page is already shown."));
+                        return;
+                    }
                     _stack.Add(page);
                 }
                 page.Parent = Application.Current;
+                Device.BeginInvokeOnMainThread(() => shown.SetResult(true));
             });
+            return shown.Task;
         }
 
         /// <summary>Closes the top popup; with no popup open there is nothing to close.</summary>
