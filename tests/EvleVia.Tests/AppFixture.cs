@@ -7,6 +7,7 @@ using EvleVia.Helpers;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using PhonePlatform;
+using Rg.Plugins.Popup.Services;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xunit;
@@ -70,6 +71,11 @@ namespace EvleVia.Tests
             Environment.SetEnvironmentVariable("EVLEVIA_APPDATA", Directory.CreateTempSubdirectory("evlevia").FullName);
             Environment.SetEnvironmentVariable("EVLEVIA_OFFLINE", null);
             Phone.Dialogs.Clear();
+            Phone.Run(async () =>
+            {
+                while (PopupNavigation.Instance.PopupStack.Count > 0)
+                    await PopupNavigation.Instance.PopAsync();
+            });
             AppLanguageService.SetupLanguage("en");
             App.UserId = -1;
             App.WebApiToken = string.Empty;
@@ -84,15 +90,18 @@ namespace EvleVia.Tests
 
         /// <summary>
         /// Starts the app with a stored session (email, password and a token), so it logs in by
-        /// itself; returns the shell once it shows.
+        /// itself; returns the shell once it shows. The login sets a shell, then the loading page
+        /// sets a second one: the second is the one that stays.
         /// </summary>
         protected static AppShell StartSignedIn(string email = "demo@evlevia.example", string password = "demo1234")
         {
             SecureStorage.SetAsync(StorageConstants.EmailKey, email).Wait();
             SecureStorage.SetAsync(StorageConstants.PasswordKey, password).Wait();
             SecureStorage.SetAsync(StorageConstants.WebToken, "stored-token").Wait();
-            StartApp();
-            Assert.True(Phone.WaitFor(() => Application.Current.MainPage is AppShell, 15000), "the shell did not show");
+            var app = StartApp();
+            int shells = 0;
+            Phone.Run(() => app.PropertyChanged += (s, e) => shells += e.PropertyName == nameof(App.MainPage) && app.MainPage is AppShell ? 1 : 0);
+            Assert.True(Phone.WaitFor(() => shells == 2, 15000), "the shell did not show");
             return Phone.Run(() => (AppShell)Application.Current.MainPage);
         }
 
