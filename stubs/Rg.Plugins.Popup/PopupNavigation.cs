@@ -24,13 +24,14 @@ namespace Rg.Plugins.Popup.Services
 
         /// <summary>
         /// Shows the popup above every page. It gets the application as its parent, so resource
-        /// lookups and page dialogs from it work.
+        /// lookups and page dialogs from it work. Completes once the popup has appeared (the
+        /// platform shows it after the current main-thread turn), as the plug-in's push does.
         /// </summary>
-        public Task PushAsync(PopupPage page, bool animate = true)
+        public async Task PushAsync(PopupPage page, bool animate = true)
         {
             if (page == null)
                 throw new ArgumentNullException(nameof(page));
-            return Device.InvokeOnMainThreadAsync(() =>
+            await Device.InvokeOnMainThreadAsync(() =>
             {
                 lock (_stack)
                 {
@@ -40,6 +41,9 @@ namespace Rg.Plugins.Popup.Services
                 }
                 page.Parent = Application.Current;
             });
+            var shown = new TaskCompletionSource<bool>();
+            Device.BeginInvokeOnMainThread(() => shown.SetResult(true));
+            await shown.Task;
         }
 
         /// <summary>Closes the top popup; with no popup open there is nothing to close.</summary>
