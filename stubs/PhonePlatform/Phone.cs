@@ -53,6 +53,7 @@ namespace PhonePlatform
             {
                 var app = create();
                 app.DescendantAdded += (s, e) => Enable(e.Element);
+                app.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(Application.MainPage)) DropModals(app); };
                 app.SendStart();
                 s_app = app;
                 CheckScreen();

@@ -51,6 +51,17 @@ namespace PhonePlatform
             }
         }
 
+        /// <summary>
+        /// A new main page starts a new navigation model, as a platform head's SetPage does: the
+        /// modal pages shown over the old main page are gone.
+        /// </summary>
+        static void DropModals(Application app)
+        {
+            var navigation = app.MainPage?.Navigation;
+            for (var i = navigation?.ModalStack.Count ?? 0; i > 0; i--)
+                navigation.PopModalAsync(false);
+        }
+
         /// <summary>Brings the screen in line with the app's pages; true when something changed.</summary>
         static bool Update()
         {
