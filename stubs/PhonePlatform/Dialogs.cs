@@ -48,7 +48,9 @@ namespace PhonePlatform
 
         /// <summary>
         /// Queues the answer for the next dialog: bool for an alert (true = accept), the button
-        /// text for an action sheet, the typed text for a prompt (null cancels).
+        /// text for an action sheet, the typed text for a prompt (null cancels); or a
+        /// <c>Func&lt;object&gt;</c> that gives the answer when the dialog shows (what a person reads
+        /// then, such as a code sent by SMS).
         /// </summary>
         public static void Answer(object answer) => s_answers.Enqueue(answer);
 
@@ -71,7 +73,7 @@ namespace PhonePlatform
             Post(() =>
             {
                 var record = new DialogRecord { Kind = kind, Title = title, Message = message, Buttons = buttons };
-                record.Answer = s_answers.TryDequeue(out var answer) ? convert(answer) : dismissed;
+                record.Answer = s_answers.TryDequeue(out var answer) ? convert(answer is Func<object> read ? read() : answer) : dismissed;
                 lock (Dialogs)
                     Dialogs.Add(record);
                 Console.WriteLine(record);
