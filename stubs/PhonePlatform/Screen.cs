@@ -1,7 +1,9 @@
 // Stand-in for a phone's page renderers: tracks the page on screen, sends it Appearing and
-// Disappearing, lays it out at the screen size and prints the text a person would read on it.
+// Disappearing, lays it out at the screen size, keeps a carousel's current item on its position
+// and prints the text a person would read on it.
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -145,8 +147,45 @@ namespace PhonePlatform
         {
             if (element is VisualElement visual && !visual.IsPlatformEnabled)
                 visual.IsPlatformEnabled = true;
+            if (element is CarouselView carousel && !s_watched.TryGetValue(carousel, out _))
+                Follow(carousel);
             foreach (var child in ((IElementController)element).LogicalChildren.ToList())
                 Enable(child);
+        }
+
+        /// <summary>
+        /// Keeps a CarouselView's CurrentItem on the item at its Position, on the main thread, as its
+        /// renderer does when it scrolls there or its items change.
+        /// </summary>
+        static void Follow(CarouselView carousel)
+        {
+            s_watched.Add(carousel, null);
+            INotifyCollectionChanged items = null;
+            void Update()
+            {
+                var list = carousel.ItemsSource?.Cast<object>().ToList();
+                var item = carousel.Position >= 0 && carousel.Position < list?.Count ? list[carousel.Position] : null;
+                if (item != carousel.CurrentItem)
+                    carousel.SetValueFromRenderer(CarouselView.CurrentItemProperty, item);
+            }
+            void Changed(object sender, NotifyCollectionChangedEventArgs e) => Post(Update);
+            void Watch()
+            {
+                if (items != null)
+                    items.CollectionChanged -= Changed;
+                items = carousel.ItemsSource as INotifyCollectionChanged;
+                if (items != null)
+                    items.CollectionChanged += Changed;
+            }
+            carousel.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == ItemsView.ItemsSourceProperty.PropertyName)
+                    Watch();
+                if (e.PropertyName == ItemsView.ItemsSourceProperty.PropertyName || e.PropertyName == CarouselView.PositionProperty.PropertyName)
+                    Post(Update);
+            };
+            Watch();
+            Post(Update);
         }
 
         /// <summary>Prints the visible page; with <paramref name="ifChanged"/>, only when its text changed (data arrived, a field was filled).</summary>
