@@ -101,7 +101,6 @@ namespace EvleVia.Services
                 apiModel.statusCode = status.statusCode;
                 apiModel.result = status.result;
                 apiModel.error = status.error;
-                apiModel.responseContent = status.responseContent;
             }
             return model;
         }
