@@ -7,6 +7,7 @@ using EvleVia.Helpers;
 using EvleVia.Services;
 using EvleVia.ViewModels;
 using EvleVia.Views.Popups;
+using EvleVia.Views.Selftest;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 
@@ -28,6 +29,9 @@ namespace EvleVia
             try
             {
                 InitializeComponent();              
+
+                // The self-test report that App.PushContentParse routes a tapped "Autotest" push to.
+                Routing.RegisterRoute("autotest", typeof(SelftestResultsPage));
 
                 // Not awaited: the constructor returns while the polling loop keeps running on
                 // later dispatcher turns.

@@ -1,12 +1,15 @@
+using System.Linq;
 using System.Threading.Tasks;
 using Rg.Plugins.Popup.Pages;
 using EvleVia.Models;
 using EvleVia.ViewModels.Selftest;
+using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace EvleVia.Views.Selftest
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]
+    [QueryProperty(nameof(Uid), "uid")]
     public partial class SelftestResultsPage : PopupPage
     {
         private TaskCompletionSource<bool> _taskCompletionSource;
@@ -28,6 +31,19 @@ namespace EvleVia.Views.Selftest
             if(viewModel != null)
                 viewModel.Tracker = evo;
             _taskCompletionSource = new TaskCompletionSource<bool>();
+        }
+
+        /// <summary>
+        /// The tracker of the autotest route (//main/vehicles/autotest?uid=...), from the loaded list.
+        /// </summary>
+        public string Uid
+        {
+            get => viewModel?.Tracker?.UID;
+            set
+            {
+                if (viewModel != null)
+                    viewModel.Tracker = App.TrackersList?.FirstOrDefault(t => t.UID == value);
+            }
         }
 
         protected override void OnAppearing()
