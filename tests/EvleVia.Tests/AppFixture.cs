@@ -7,6 +7,7 @@ using EvleVia.Helpers;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using PhonePlatform;
+using Rg.Plugins.Popup.Services;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xunit;
@@ -70,6 +71,8 @@ namespace EvleVia.Tests
             Environment.SetEnvironmentVariable("EVLEVIA_APPDATA", Directory.CreateTempSubdirectory("evlevia").FullName);
             Environment.SetEnvironmentVariable("EVLEVIA_OFFLINE", null);
             Phone.Dialogs.Clear();
+            foreach (var popup in PopupNavigation.Instance.PopupStack)
+                PopupNavigation.Instance.RemovePageAsync(popup).Wait();
             App.UserId = -1;
             App.WebApiToken = string.Empty;
             App.UserInfo = null;
