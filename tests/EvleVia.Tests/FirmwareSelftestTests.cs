@@ -130,7 +130,7 @@ namespace EvleVia.Tests
         [Fact]
         public void SelftestReportRefreshesFromInProgressToTheResults()
         {
-            Fixture.Store.SelfTestSeconds = 3;
+            Fixture.Store.SelfTestSeconds = 4;
             var info = OpenInfo("NX3000101");
             Fixture.Store.StartSelfTest(Fixture.Store.Find("NX3000101"), 300);
             var page = Tap<SelftestResultsPage>(info, i => i.SelftestReportTapCommand);
