@@ -100,7 +100,8 @@ namespace EvleVia.Services
                 var status = new BaseApiResponseModel(response);
                 apiModel.statusCode = status.statusCode;
                 apiModel.result = status.result;
-                apiModel.error = status.error;
+                // On an error status the server's error text (ERR-AUTH, PENDING, ...) is the error.
+                apiModel.error = response.IsSuccessStatusCode || string.IsNullOrWhiteSpace(body) ? status.error : body.Trim();
             }
             return model;
         }
