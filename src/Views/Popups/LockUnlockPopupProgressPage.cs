@@ -24,11 +24,11 @@ namespace EvleVia.Views.Popups
             {
                 VerticalOptions = LayoutOptions.Center,
                 Padding = 20,
-                BackgroundColor = (Color)Application.Current.Resources["PageBackgroundColor"],
+                BackgroundColor = (Color)ResourcesHelpers.GetResourceValue("PageBackgroundColor"),
                 Children =
                 {
                     new Label { Text = title, HorizontalTextAlignment = TextAlignment.Center },
-                    new ActivityIndicator { IsRunning = true, Color = (Color)Application.Current.Resources["PrimaryColor"] }
+                    new ActivityIndicator { IsRunning = true, Color = (Color)ResourcesHelpers.GetResourceValue("PrimaryColor") }
                 }
             };
         }
