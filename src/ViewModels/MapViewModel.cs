@@ -146,7 +146,7 @@ namespace EvleVia.ViewModels
         bool lockIsEnabled;
         public bool LockIsEnabled { get => lockIsEnabled; set => SetProperty(ref lockIsEnabled, value); }
         bool lockLoading;
-        public bool LockLoading { get => lockLoading; set => SetProperty(ref lockLoading, value); }
+        public bool LockLoading { get => lockLoading; set { SetProperty(ref lockLoading, value); (LockImageTapCommand as Command)?.ChangeCanExecute(); } }
         string lockUnlockImgSrc = string.Empty;
         public string LockUnlockImgSrc { get => lockUnlockImgSrc; set => SetProperty(ref lockUnlockImgSrc, value); }
 
