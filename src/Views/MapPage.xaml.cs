@@ -7,6 +7,7 @@ using Microsoft.AppCenter.Crashes;
 using Plugin.Media;
 using Plugin.Media.Abstractions;
 using Rg.Plugins.Popup.Extensions;
+using SkiaSharp;
 using Xamarin;
 using Xamarin.Essentials;
 using Xamarin.Forms;
