@@ -51,9 +51,9 @@ namespace EvleVia.Tests
             ((IButtonController)button).SendClicked();
         });
 
-        static string Pins(Page page) => Phone.Run(() => string.Join(";", MapOf(page).Pins.Select(p => $"{p.Position}/{p.Transparency}")));
+        static string Pins(Page page) => Phone.Run(() => string.Join(";", MapOf(page).Pins.Select(p => FormattableString.Invariant($"{p.Position}/{p.Transparency}"))));
 
-        static string Camera(Page page) => Phone.Run(() => $"{MapOf(page).CameraPosition?.Target}/{MapOf(page).CameraPosition?.Zoom}");
+        static string Camera(Page page) => Phone.Run(() => FormattableString.Invariant($"{MapOf(page).CameraPosition?.Target}/{MapOf(page).CameraPosition?.Zoom}"));
 
         [Fact]
         public void MapTabShowsTheSelectedTrackerAndRefreshesOnlyWhileShown()
