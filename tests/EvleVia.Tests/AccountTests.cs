@@ -68,13 +68,10 @@ namespace EvleVia.Tests
 
         static AccountViewModel Vm(Page page) => (AccountViewModel)page.BindingContext;
 
-        static T Find<T>(Element e, Func<T, bool> match) where T : Element =>
-            e is T t && match(t) ? t : ((IElementController)e).LogicalChildren.Select(c => Find(c, match)).FirstOrDefault(f => f != null);
-
         /// <summary>Taps the button or the tappable label that shows <paramref name="text"/>.</summary>
         static void Tap(Page page, string text) => Phone.Run(() =>
         {
-            var view = Find<View>(page, v => (v as Button)?.Text == text || (v as Label)?.Text == text);
+            var view = Descendants<View>(page).FirstOrDefault(v => (v as Button)?.Text == text || (v as Label)?.Text == text);
             if (view is Button button)
                 ((IButtonController)button).SendClicked();
             else
@@ -83,7 +80,7 @@ namespace EvleVia.Tests
 
         /// <summary>Types <paramref name="text"/> into the entry with this placeholder.</summary>
         static void Type(Page page, string placeholder, string text) =>
-            Phone.Run(() => Find<Entry>(page, x => x.Placeholder == placeholder).Text = text);
+            Phone.Run(() => Descendants<Entry>(page).FirstOrDefault(x => x.Placeholder == placeholder).Text = text);
 
         static DialogRecord WaitForDialog(int count)
         {
@@ -124,7 +121,7 @@ namespace EvleVia.Tests
             var (_, page) = OpenAccount();
             try
             {
-                Phone.Run(() => Find<Picker>(page, _ => true).SelectedItem = "Italiano");
+                Phone.Run(() => Descendants<Picker>(page).FirstOrDefault(_ => true).SelectedItem = "Italiano");
                 Assert.True(Phone.WaitFor(() => Vm(page).ShouldSave));
                 string screen = Phone.ScreenText(page);
                 foreach (var text in new[] { "Indirizzo email", "Assistenza", "Assicurazione bici", "Svuota cache", "Esci", "I dati del tuo account sono cambiati." })
@@ -297,7 +294,7 @@ namespace EvleVia.Tests
 
             Phone.Run(() => Application.Current.MainPage.Navigation.PushModalAsync(new NeosuranceWebviewPage()));
             var web = WaitForPage<NeosuranceWebviewPage>();
-            Assert.Equal(AppDefines.NeosurancePageUrl, Phone.Run(() => ((UrlWebViewSource)Find<WebView>(web, _ => true).Source).Url));
+            Assert.Equal(AppDefines.NeosurancePageUrl, Phone.Run(() => ((UrlWebViewSource)Descendants<WebView>(web).FirstOrDefault(_ => true).Source).Url));
             Tap(web, TranslationResources.Close);
             WaitForPage<AccountPage>();
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -104,6 +105,10 @@ namespace EvleVia.Tests
             Assert.True(Phone.WaitFor(() => shells == 2, 15000), "the shell did not show");
             return Phone.Run(() => (AppShell)Application.Current.MainPage);
         }
+
+        /// <summary>The elements of this type under <paramref name="element"/>, in tree order.</summary>
+        protected static IEnumerable<T> Descendants<T>(Element element) where T : Element =>
+            ((IElementController)element).LogicalChildren.SelectMany(c => Descendants<T>(c).Prepend(c)).OfType<T>();
 
         /// <summary>Waits until a page of this type is the one shown, and returns it.</summary>
         protected static T WaitForPage<T>(int timeoutMs = 15000) where T : Page

@@ -25,9 +25,6 @@ namespace EvleVia.Tests
         {
         }
 
-        static IEnumerable<T> Find<T>(Element element) where T : Element =>
-            ((IElementController)element).LogicalChildren.SelectMany(c => Find<T>(c).Prepend(c)).OfType<T>();
-
         bool started;
 
         /// <summary>The card of the tracker on the vehicle list, once the list shows it.</summary>
@@ -38,7 +35,7 @@ namespace EvleVia.Tests
             Phone.Run(() => Shell.Current.GoToAsync("//main/vehicles"));
             var list = WaitForPage<DevicesPage>();
             DeviceCardControl card = null;
-            Assert.True(Phone.WaitFor(() => Phone.ScreenText(list) != null && (card = Find<DeviceCardControl>(list).FirstOrDefault(c => (c.CommandDeviceInfoParameter as EvoDeviceModel)?.UID == uid)) != null), uid);
+            Assert.True(Phone.WaitFor(() => Phone.ScreenText(list) != null && (card = Descendants<DeviceCardControl>(list).FirstOrDefault(c => (c.CommandDeviceInfoParameter as EvoDeviceModel)?.UID == uid)) != null), uid);
             return card;
         }
 
@@ -53,7 +50,7 @@ namespace EvleVia.Tests
 
         static void Tap(View view) => Phone.Run(() => ((TapGestureRecognizer)view.GestureRecognizers[0]).SendTapped(view));
 
-        static void Click(Page page, string text) => Phone.Run(() => Find<Button>(page).First(b => b.Text == text).SendClicked());
+        static void Click(Page page, string text) => Phone.Run(() => Descendants<Button>(page).First(b => b.Text == text).SendClicked());
 
         static void Back(Page page)
         {
@@ -69,12 +66,12 @@ namespace EvleVia.Tests
             var (page, vm) = OpenInfo("NX3000101");
             Phone.Run(() =>
             {
-                var fields = Find<MaterialTextField>(page).ToList();
+                var fields = Descendants<MaterialTextField>(page).ToList();
                 fields[0].Text = "Commuter";
                 fields[1].Text = "AB-123";
             });
-            Tap(Phone.Run(() => Find<DeviceTypeIcon>(page).Single(i => i.ImageSrcName == "scooter")));
-            Assert.Equal(new[] { "scooter" }, Phone.Run(() => Find<DeviceTypeIcon>(page).Where(i => i.IsSelected).Select(i => i.ImageSrcName).ToArray()));
+            Tap(Phone.Run(() => Descendants<DeviceTypeIcon>(page).Single(i => i.ImageSrcName == "scooter")));
+            Assert.Equal(new[] { "scooter" }, Phone.Run(() => Descendants<DeviceTypeIcon>(page).Where(i => i.IsSelected).Select(i => i.ImageSrcName).ToArray()));
 
             Back(page);
             var list = WaitForPage<DevicesPage>();
@@ -88,7 +85,7 @@ namespace EvleVia.Tests
         {
             var (page, vm) = OpenInfo("NX3000101");
             Tracker("NX3000101").Device.IdUtente = 1002;
-            Phone.Run(() => Find<MaterialTextField>(page).First().Text = "Commuter");
+            Phone.Run(() => Descendants<MaterialTextField>(page).First().Text = "Commuter");
             Back(page);
 
             WaitForPage<DevicesPage>();
@@ -113,7 +110,7 @@ namespace EvleVia.Tests
             try
             {
                 var (page, vm) = OpenInfo("NX3000106");
-                var picture = Phone.Run(() => Find<Image>(page).First());
+                var picture = Phone.Run(() => Descendants<Image>(page).First());
 
                 // Cancelling the choice of source leaves everything as it was.
                 Tap(picture);
@@ -150,7 +147,7 @@ namespace EvleVia.Tests
         public void TheUidShowsShortenedUntilTapped()
         {
             var (page, vm) = OpenInfo("NX3000101");
-            var uid = Phone.Run(() => Find<Label>(page).Single(l => l.Text == "...101"));
+            var uid = Phone.Run(() => Descendants<Label>(page).Single(l => l.Text == "...101"));
             Tap(uid);
             Assert.Equal("NX3000101", Phone.Run(() => uid.Text));
             Tap(uid);
@@ -198,7 +195,7 @@ namespace EvleVia.Tests
             var (page, vm) = OpenInfo("NX3000101");
             var links = new (Action, Type)[]
             {
-                (() => Tap(Phone.Run(() => Find<Label>(page).Single(l => l.Text == "3.8.2"))), typeof(FirmwareUpdatePage)),
+                (() => Tap(Phone.Run(() => Descendants<Label>(page).Single(l => l.Text == "3.8.2"))), typeof(FirmwareUpdatePage)),
                 (() => Click(page, "Self-test report"), typeof(SelftestResultsPage)),
                 (() => Click(page, "Start self-test"), typeof(SelftestExecutionPage)),
             };
@@ -213,7 +210,7 @@ namespace EvleVia.Tests
             // Without a pending update the firmware version opens nothing.
             Back(page);
             (page, vm) = OpenInfo("NX3000102");
-            Tap(Phone.Run(() => Find<Label>(page).Single(l => l.Text == "3.4.1")));
+            Tap(Phone.Run(() => Descendants<Label>(page).Single(l => l.Text == "3.4.1")));
             Assert.False(Phone.WaitFor(() => Phone.VisiblePage is not DeviceInfoPage, 1000));
         }
 
@@ -252,7 +249,7 @@ namespace EvleVia.Tests
                 var screen = Phone.ScreenText(page);
                 Assert.Contains(battery, screen);
                 Assert.Contains(lastSeen, screen);
-                Assert.Equal(ResourcesHelpers.GetResourceValue(color), Phone.Run(() => Find<Label>(page).Single(l => l.Text == battery).TextColor));
+                Assert.Equal(ResourcesHelpers.GetResourceValue(color), Phone.Run(() => Descendants<Label>(page).Single(l => l.Text == battery).TextColor));
                 Back(page);
             }
         }

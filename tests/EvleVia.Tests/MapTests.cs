@@ -40,13 +40,11 @@ namespace EvleVia.Tests
 
         static Map MapOf(Page page) => page.FindByName<Map>("_deviceMap");
 
-        static IEnumerable<Element> All(Element e) => new[] { e }.Concat(((IElementController)e).LogicalChildren.SelectMany(All));
-
         /// <summary>Taps the page's button that runs this command; it must be shown and enabled.</summary>
         static void Tap(Page page, Func<MapViewModel, ICommand> command) => Phone.Run(() =>
         {
             var target = command(Vm(page));
-            var button = All(page).OfType<VisualElement>().Single(v => (v as Button)?.Command == target || (v as ImageButton)?.Command == target);
+            var button = Descendants<VisualElement>(page).Single(v => (v as Button)?.Command == target || (v as ImageButton)?.Command == target);
             Assert.True(button.IsVisible && button.IsEnabled, "the button is not shown or not enabled");
             ((IButtonController)button).SendClicked();
         });

@@ -23,19 +23,6 @@ namespace EvleVia.Tests
 
         static string Text(string key) => TranslationResources.ResourceManager.GetString(key, TranslationResources.Culture);
 
-        /// <summary>The elements of this type on the page, in tree order.</summary>
-        static List<T> All<T>(Element element) where T : Element
-        {
-            var found = new List<T>();
-            foreach (var child in ((IElementController)element).LogicalChildren)
-            {
-                if (child is T t)
-                    found.Add(t);
-                found.AddRange(All<T>(child));
-            }
-            return found;
-        }
-
         static LoginPage Login(string email, string password)
         {
             StartApp();
@@ -104,19 +91,19 @@ namespace EvleVia.Tests
             DeviceRequests.Clear();
             Phone.Run(() =>
             {
-                var fields = All<MaterialTextField>(page);
+                var fields = Descendants<MaterialTextField>(page).ToList();
                 string[] values = { "Anna", "Verdi", "anna@evlevia.example", "secret1", "secret1" };
                 for (int i = 0; i < values.Length; i++)
                     fields[i].Text = values[i];
-                All<Picker>(page).Single().SelectedIndex = 1;
-                foreach (var toggle in All<Switch>(page))
+                Descendants<Picker>(page).Single().SelectedIndex = 1;
+                foreach (var toggle in Descendants<Switch>(page))
                     toggle.IsToggled = true;
                 // Every tap on the page but the back label: show/hide twice, the three links.
-                foreach (var tap in All<Label>(page).SelectMany(l => l.GestureRecognizers.OfType<TapGestureRecognizer>()).Where(t => t.Command != null))
+                foreach (var tap in Descendants<Label>(page).SelectMany(l => l.GestureRecognizers.OfType<TapGestureRecognizer>()).Where(t => t.Command != null))
                     tap.Command.Execute(null);
                 Assert.Equal(MaterialTextFieldInputType.Text, fields[3].InputType);
                 Assert.Equal(MaterialTextFieldInputType.Text, fields[4].InputType);
-                All<Button>(page).Single().Command.Execute(null);
+                Descendants<Button>(page).Single().Command.Execute(null);
             });
 
             var login = WaitForPage<LoginPage>();
@@ -169,10 +156,10 @@ namespace EvleVia.Tests
             var page = WaitForPage<PasswordRecoveryPage>();
             Phone.Run(() =>
             {
-                var fields = All<MaterialTextField>(page);
+                var fields = Descendants<MaterialTextField>(page).ToList();
                 fields[0].Text = email;
                 fields[1].Text = password;
-                All<Button>(page).Single().Command.Execute(null);
+                Descendants<Button>(page).Single().Command.Execute(null);
             });
             return page;
         }

@@ -42,9 +42,6 @@ namespace EvleVia.Tests
 
         static DevicesViewModel Vm(DevicesPage page) => (DevicesViewModel)page.BindingContext;
 
-        static IEnumerable<Element> Descendants(Element element) =>
-            ((IElementController)element).LogicalChildren.SelectMany(c => new[] { c }.Concat(Descendants(c)));
-
         /// <summary>The card of the tracker with this uid, as the list shows it.</summary>
         static DeviceCardControl Card(Page page, string uid)
         {
@@ -52,7 +49,7 @@ namespace EvleVia.Tests
             Assert.True(Phone.WaitFor(() =>
             {
                 Phone.ScreenText(page);
-                card = Descendants(page).OfType<DeviceCardControl>().FirstOrDefault(c => (c.CommandDeviceInfoParameter as EvoDeviceModel)?.UID == uid);
+                card = Descendants<DeviceCardControl>(page).FirstOrDefault(c => (c.CommandDeviceInfoParameter as EvoDeviceModel)?.UID == uid);
                 return card != null;
             }), "no card for " + uid);
             return card;
@@ -61,7 +58,7 @@ namespace EvleVia.Tests
         /// <summary>Taps the view of the card that shows this image (or, with none, the card's name).</summary>
         static void Tap(DeviceCardControl card, string image = null) => Phone.Run(() =>
         {
-            var view = Descendants(card).OfType<View>().First(v => image == null
+            var view = Descendants<View>(card).First(v => image == null
                 ? v is StackLayout s && s.Children.OfType<Label>().Any()
                 : v is Image i && i.Source?.ToString().Contains(image) == true);
             foreach (var tap in view.GestureRecognizers.OfType<TapGestureRecognizer>())
@@ -85,7 +82,7 @@ namespace EvleVia.Tests
             Assert.Equal("NX3000104", App.TrackerSelectedUid);
 
             Fixture.Store.Find("NX3000101").Device.FriendlyName = "Commuter";
-            Phone.Run(() => Descendants(page).OfType<RefreshView>().Single().IsRefreshing = true);
+            Phone.Run(() => Descendants<RefreshView>(page).Single().IsRefreshing = true);
             Assert.True(Phone.WaitFor(() => Phone.ScreenText(page).Contains("Commuter")));
             Assert.True(Phone.WaitFor(() => !Vm(page).IsRefreshing));
         }
@@ -95,7 +92,7 @@ namespace EvleVia.Tests
         {
             Phone.Run(() => Vm(page).AddDeviceCommand.Execute(null));
             var add = WaitForPage<AddDevicePage>();
-            Phone.Run(() => Descendants(add).OfType<Entry>().Single().Text = typed);
+            Phone.Run(() => Descendants<Entry>(add).Single().Text = typed);
             Phone.Run(() => ((AddDeviceViewModel)add.BindingContext).OkCommand.Execute(null));
             return add;
         }
@@ -159,7 +156,7 @@ namespace EvleVia.Tests
             foreach (var (uid, arm) in new[] { ("NX3000101", true), ("NX3000104", false) })
             {
                 var card = Card(page, uid);
-                Phone.Run(() => Descendants(card).OfType<Switch>().Single().IsToggled = arm);
+                Phone.Run(() => Descendants<Switch>(card).Single().IsToggled = arm);
                 var popup = WaitForPage<LockUnlockPopupProgressPage>();
                 Assert.Contains(arm ? TranslationResources.AlarmActivation : TranslationResources.AlarmDeactivation, Phone.ScreenText(popup));
                 Assert.True(Phone.WaitFor(() => Fixture.Store.Find(uid).Desired.AlarmArmed == arm));
@@ -178,7 +175,7 @@ namespace EvleVia.Tests
             UserDialogs.Toasts.Clear();
             var page = OpenVehicles();
             var folding = Card(page, "NX2000105");
-            Assert.False(Phone.Run(() => Descendants(folding).OfType<Image>().First(i => i.Source.ToString().Contains("transport_ico")).IsVisible));
+            Assert.False(Phone.Run(() => Descendants<Image>(folding).First(i => i.Source.ToString().Contains("transport_ico")).IsVisible));
             Tap(Card(page, "NX3000101"), "transport_ico");
             var popup = WaitForPage<TransportModePopupPage>();
             Phone.Run(() => ((TransportModeViewModel)popup.BindingContext).OkCommand.Execute(null));
