@@ -9,14 +9,9 @@ namespace Microsoft.AppCenter
 {
     public static class AppCenter
     {
-        /// <summary>The services named at Start.</summary>
-        public static IReadOnlyList<Type> StartedServices { get; private set; } = new Type[0];
-
+        /// <summary>Nothing to start: there is no service to send to.</summary>
         public static void Start(string appSecret, params Type[] services)
         {
-            if (string.IsNullOrWhiteSpace(appSecret))
-                throw new ArgumentException("An app secret is needed.", nameof(appSecret));
-            StartedServices = services ?? new Type[0];
         }
 
         internal static string Describe(IDictionary<string, string> properties)

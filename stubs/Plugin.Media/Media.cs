@@ -56,9 +56,6 @@ namespace Plugin.Media.Abstractions
 
         public string Path { get; }
 
-        /// <summary>A new read stream over the photo file.</summary>
-        public Stream GetStream() => File.OpenRead(Path);
-
         public void Dispose()
         {
         }

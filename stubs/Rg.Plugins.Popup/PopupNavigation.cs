@@ -65,20 +65,6 @@ namespace Rg.Plugins.Popup.Services
                 top.Parent = null;
             });
         }
-
-        /// <summary>Closes the given popup, wherever it is in the stack.</summary>
-        public Task RemovePageAsync(PopupPage page, bool animate = true)
-        {
-            return Device.InvokeOnMainThreadAsync(() =>
-            {
-                lock (_stack)
-                {
-                    if (!_stack.Remove(page))
-                        throw new InvalidOperationException("The popup page is not shown.");
-                }
-                page.Parent = null;
-            });
-        }
     }
 }
 

@@ -1,8 +1,6 @@
 // Stand-in for the Rg.Plugins.Popup package: a popup page is a ContentPage shown above every other
 // page while it is on PopupNavigation's stack.
-using System.Threading.Tasks;
 using Rg.Plugins.Popup.Animations;
-using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
 
 namespace Rg.Plugins.Popup.Pages
@@ -26,17 +24,6 @@ namespace Rg.Plugins.Popup.Pages
         {
             get => (bool)GetValue(CloseWhenBackgroundIsClickedProperty);
             set => SetValue(CloseWhenBackgroundIsClickedProperty, value);
-        }
-
-        /// <summary>
-        /// A tap on the dimmed background around the popup: closes it when
-        /// CloseWhenBackgroundIsClicked is set, else does nothing.
-        /// </summary>
-        public Task SendBackgroundClick()
-        {
-            return CloseWhenBackgroundIsClicked
-                ? PopupNavigation.Instance.RemovePageAsync(this)
-                : Task.CompletedTask;
         }
     }
 }

@@ -18,10 +18,7 @@ namespace Xamarin.CommunityToolkit.Helpers
 
         LocalizationResourceManager() { }
 
-        public static LocalizationResourceManager Current { get; } = new LocalizationResourceManager();
-
-        /// <summary>The same object as <see cref="Current"/>.</summary>
-        public static LocalizationResourceManager Instance => Current;
+        public static LocalizationResourceManager Instance { get; } = new LocalizationResourceManager();
 
         public event PropertyChangedEventHandler PropertyChanged;
 

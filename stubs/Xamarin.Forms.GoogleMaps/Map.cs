@@ -65,19 +65,6 @@ namespace Xamarin.Forms.GoogleMaps
             return Task.CompletedTask;
         }
 
-        /// <summary>
-        /// A tap on a pin, as the platform reports it: raises PinClicked, and unless a handler
-        /// marks it handled, selects the pin. Returns whether a handler handled it.
-        /// </summary>
-        public bool SendPinClicked(Pin pin)
-        {
-            var args = new PinClickedEventArgs(pin);
-            PinClicked?.Invoke(this, args);
-            if (!args.Handled)
-                SelectedPin = pin;
-            return args.Handled;
-        }
-
         void OnInitialCameraUpdate(CameraUpdate update)
         {
             if (update != null && !cameraMoved)

@@ -134,7 +134,7 @@ namespace EvleVia.Tests
             }
             finally
             {
-                Phone.Run(() => LocalizationResourceManager.Current.SetCulture(new CultureInfo("en")));
+                Phone.Run(() => LocalizationResourceManager.Instance.SetCulture(new CultureInfo("en")));
                 Phone.Run(() => AppLanguageService.SetupLanguage("en"));
             }
         }
