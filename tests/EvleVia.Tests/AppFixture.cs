@@ -4,6 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Backend;
+using EvleVia.Views;
+using EvleVia.ViewModels;
+using System.Windows.Input;
 using EvleVia.Helpers;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -104,6 +107,19 @@ namespace EvleVia.Tests
             Phone.Run(() => app.PropertyChanged += (s, e) => shells += e.PropertyName == nameof(App.MainPage) && app.MainPage is AppShell ? 1 : 0);
             Assert.True(Phone.WaitFor(() => shells == 2, 15000), "the shell did not show");
             return Phone.Run(() => (AppShell)Application.Current.MainPage);
+        }
+
+        /// <summary>
+        /// Starts signed in, waits until the vehicle list holds the tracker, runs the list's command
+        /// on it (opening its info or its map) and returns the page that shows.
+        /// </summary>
+        protected static T OpenFromList<T>(string uid, Func<DevicesViewModel, ICommand> command) where T : Page
+        {
+            StartSignedIn();
+            var list = (DevicesViewModel)WaitForPage<DevicesPage>().BindingContext;
+            Assert.True(Phone.WaitFor(() => list.DevicesList?.Any(t => t.UID == uid) == true, 15000), uid + " is not listed");
+            Phone.Run(() => command(list).Execute(list.DevicesList.First(t => t.UID == uid)));
+            return WaitForPage<T>();
         }
 
         /// <summary>The elements of this type under <paramref name="element"/>, in tree order.</summary>

@@ -23,12 +23,7 @@ namespace EvleVia.Tests
         /// <summary>Signs in, opens the tracker's info screen and from there its CicloRegistro page.</summary>
         static CicloRegistroViewModel Open(string uid)
         {
-            StartSignedIn();
-            var devices = WaitForPage<DevicesPage>();
-            var list = (DevicesViewModel)devices.BindingContext;
-            Assert.True(Phone.WaitFor(() => Phone.Run(() => list.DevicesList?.Any(d => d.UID == uid) == true)));
-            Phone.Run(() => list.OpenInfoCommand.Execute(list.DevicesList.First(d => d.UID == uid)));
-            var info = WaitForPage<DeviceInfoPage>();
+            var info = OpenFromList<DeviceInfoPage>(uid, list => list.OpenInfoCommand);
             Phone.Run(() => ((DeviceInfoViewModel)info.BindingContext).CicloRegistroTapCommand.Execute(null));
             var page = WaitForPage<CicloRegistroPage>();
             return Phone.Run(() => (CicloRegistroViewModel)page.BindingContext);

@@ -21,14 +21,8 @@ namespace EvleVia.Tests
         }
 
         /// <summary>Signs in, opens the tracker's info from the vehicle list and returns its view model.</summary>
-        static DeviceInfoViewModel OpenInfo(string uid)
-        {
-            StartSignedIn();
-            var list = (DevicesViewModel)WaitForPage<DevicesPage>().BindingContext;
-            Assert.True(Phone.WaitFor(() => list.DevicesList?.Any(t => t.UID == uid) == true));
-            Phone.Run(() => list.OpenInfoCommand.Execute(list.DevicesList.First(t => t.UID == uid)));
-            return (DeviceInfoViewModel)WaitForPage<DeviceInfoPage>().BindingContext;
-        }
+        static DeviceInfoViewModel OpenInfo(string uid) =>
+            (DeviceInfoViewModel)OpenFromList<DeviceInfoPage>(uid, list => list.OpenInfoCommand).BindingContext;
 
         /// <summary>Taps a link of the tracker's info and returns the popup it opens.</summary>
         static T Tap<T>(DeviceInfoViewModel info, Func<DeviceInfoViewModel, ICommand> link) where T : Page

@@ -26,12 +26,7 @@ namespace EvleVia.Tests
         /// <summary>Signs in, taps the tracker in the vehicle list and waits for the map tab to show its data.</summary>
         static MapBottomSheetPage OpenMap(string uid)
         {
-            StartSignedIn();
-            var devices = WaitForPage<DevicesPage>();
-            var list = Phone.Run(() => (DevicesViewModel)devices.BindingContext);
-            Assert.True(Phone.WaitFor(() => list.DevicesList?.Any(t => t.UID == uid) == true, 15000));
-            Phone.Run(() => list.OpenDeviceMapCommand.Execute(list.DevicesList.First(t => t.UID == uid)));
-            var page = WaitForPage<MapBottomSheetPage>();
+            var page = OpenFromList<MapBottomSheetPage>(uid, list => list.OpenDeviceMapCommand);
             Assert.True(Phone.WaitFor(() => Vm(page).Trk?.UID == uid && !Vm(page).AppLoading && Vm(page).PinList != null, 15000));
             return page;
         }
