@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 
@@ -44,11 +45,17 @@ namespace PhonePlatform
             }
         }
 
-        /// <summary>Runs <paramref name="create"/> on the main thread, starts the app and shows its pages.</summary>
+        /// <summary>
+        /// Runs <paramref name="create"/> on the main thread, starts the app and shows its pages. As on a
+        /// phone, the app's temp folder is its own cache folder (in its data folder), and the push
+        /// plug-in registers at launch.
+        /// </summary>
         public static Application Start(Func<Application> create)
         {
             Init();
             s_quit.Reset();
+            Environment.SetEnvironmentVariable("TMPDIR", System.IO.Directory.CreateDirectory(System.IO.Path.Combine(FileSystem.AppDataDirectory, "cache")).FullName);
+            AppLaunching();
             return Run(() =>
             {
                 var app = create();
@@ -118,6 +125,8 @@ namespace PhonePlatform
         }
 
         static partial void InitApp();
+
+        static partial void AppLaunching();
 
         private static partial Assembly GetAppAssembly();
 

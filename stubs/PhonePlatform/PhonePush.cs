@@ -16,7 +16,7 @@ namespace PhonePlatform
     public static partial class Phone
     {
         /// <summary>Stores the token the phone's push service gave the app.</summary>
-        public static void SetPushToken(string token)
+        static void SetPushToken(string token)
         {
             SecureStorage.SetAsync(StorageConstants.PushTokenKey, token).GetAwaiter().GetResult();
             Console.WriteLine("[push] token " + token);
@@ -31,6 +31,9 @@ namespace PhonePlatform
         }
 
         static partial void InitApp() => DependencyService.RegisterSingleton<IPushNativeRegistrationService>(new PushRegistration());
+
+        /// <summary>The push plug-in gets a token when the app launches and none is stored.</summary>
+        static partial void AppLaunching() => DependencyService.Get<IPushNativeRegistrationService>().Register();
 
         private static partial Assembly GetAppAssembly() => typeof(EvleVia.App).Assembly;
 

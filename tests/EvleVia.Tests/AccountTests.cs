@@ -142,9 +142,8 @@ namespace EvleVia.Tests
         [Fact]
         public void LogoutEndsTheSessionAndUnregistersThePush()
         {
-            Phone.SetPushToken("fcm-logout");
             var (_, page) = OpenAccount();
-            Assert.True(Phone.WaitFor(() => Fixture.Store.Smartphones.Any(p => p.Token == "fcm-logout")));
+            Assert.True(Phone.WaitFor(() => Fixture.Store.Smartphones.Any()));
 
             Tap(page, TranslationResources.Logout);
             WaitForPage<LoginPage>();
@@ -252,7 +251,6 @@ namespace EvleVia.Tests
         [Fact]
         public void LinksCacheClearAndVersionTaps()
         {
-            Phone.SetPushToken("fcm-version");
             var (_, page) = OpenAccount();
             DeviceRequests.Clear();
             Tap(page, TranslationResources.SupportTicket);
@@ -263,23 +261,15 @@ namespace EvleVia.Tests
             Assert.Contains(TranslationResources.SupportTicketUri, DeviceRequests.Log[0]);
             Assert.Contains(AppDefines.NeosurancePageUrl, DeviceRequests.Log[1]);
 
-            // The app's temp folder is the process's: it is pointed at a folder of this test first.
-            string tmp = Environment.GetEnvironmentVariable("TMPDIR");
-            var cache = Directory.CreateTempSubdirectory("evlevia-cache").FullName;
-            try
-            {
-                Environment.SetEnvironmentVariable("TMPDIR", cache);
-                Assert.Equal(cache, Path.GetTempPath().TrimEnd('/'));
-                File.WriteAllText(Path.Combine(cache, "picture.jpg"), "x");
-                Directory.CreateDirectory(Path.Combine(cache, "thumbs"));
-                Tap(page, TranslationResources.ClearCache);
-                Assert.Empty(Directory.EnumerateFileSystemEntries(cache));
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("TMPDIR", tmp);
-                Directory.Delete(cache, true);
-            }
+            // The app's temp folder is its own cache folder: only that is emptied.
+            string cache = Path.Combine(FileSystem.AppDataDirectory, "cache");
+            Assert.Equal(cache, Path.GetTempPath().TrimEnd('/'));
+            File.WriteAllText(Path.Combine(cache, "picture.jpg"), "x");
+            Directory.CreateDirectory(Path.Combine(cache, "thumbs"));
+            var kept = Directory.GetFileSystemEntries(FileSystem.AppDataDirectory);
+            Tap(page, TranslationResources.ClearCache);
+            Assert.Empty(Directory.EnumerateFileSystemEntries(cache));
+            Assert.Equal(kept, Directory.GetFileSystemEntries(FileSystem.AppDataDirectory));
 
             Fixture.Store.Smartphones.Clear();
             string version = Phone.Run(() => Vm(page).AppVersionString);
@@ -289,8 +279,9 @@ namespace EvleVia.Tests
             Tap(page, version);
             var alert = WaitForDialog(2);
             Assert.Equal("Push Token", alert.Title);
-            Assert.Contains("fcm-version", alert.Message);
-            Assert.Contains(Fixture.Store.Smartphones, p => p.Token == "fcm-version");
+            string token = SecureStorage.GetAsync(StorageConstants.PushTokenKey).Result;
+            Assert.Contains(token, alert.Message);
+            Assert.Contains(Fixture.Store.Smartphones, p => p.Token == token);
 
             Phone.Run(() => Application.Current.MainPage.Navigation.PushModalAsync(new NeosuranceWebviewPage()));
             var web = WaitForPage<NeosuranceWebviewPage>();

@@ -72,6 +72,8 @@ namespace EvleVia.Tests
         {
             Fixture = fixture;
             fixture.RestartServer();
+            // The app's start points the temp folder into its data folder; each test's data folder is new.
+            Environment.SetEnvironmentVariable("TMPDIR", MachineTemp);
             Environment.SetEnvironmentVariable("EVLEVIA_APPDATA", Directory.CreateTempSubdirectory("evlevia").FullName);
             Environment.SetEnvironmentVariable("EVLEVIA_OFFLINE", null);
             Phone.Dialogs.Clear();
@@ -87,6 +89,8 @@ namespace EvleVia.Tests
             App.TrackersList = null;
             App.TrackerSelectedUid = string.Empty;
         }
+
+        static readonly string MachineTemp = Path.GetTempPath();
 
         protected AppFixture Fixture { get; }
 

@@ -13,6 +13,7 @@ using EvleVia.Views.Selftest;
 using PhonePlatform;
 using Rg.Plugins.Popup.Services;
 using SkiaSharp;
+using Xamarin.Essentials;
 using Xamarin.Forms;
 using XF.Material.Forms.UI;
 using Xunit;
@@ -157,21 +158,23 @@ namespace EvleVia.Tests
         [Fact]
         public void TheTestPushReachesEveryPhoneOfTheAccountInItsLanguage()
         {
-            Phone.SetPushToken("fcm-test");
             var (page, vm) = OpenInfo("NX3000101");
+            string token = SecureStorage.GetAsync(StorageConstants.PushTokenKey).Result;
             Fixture.Store.Smartphones.Add(new Backend.Smartphone { UserId = 1001, Token = "fcm-it", AppLanguage = "it" });
             Assert.True(Phone.WaitFor(() => vm.PushCanBeSent));
 
             Click(page, "Test notification");
             Assert.True(Phone.WaitFor(() => Phone.Dialogs.Count == 1));
             Assert.Equal(TranslationResources.RequestSent, Phone.Dialogs[0].Message);
-            Assert.Equal(new[] { "fcm-test: Test notification from Urban", "fcm-it: Notifica di test da Urban" },
+            Assert.Equal(new[] { token + ": Test notification from Urban", "fcm-it: Notifica di test da Urban" },
                 Fixture.Store.Pushes.Select(p => $"{p.Token}: {p.Text}"));
         }
 
         [Fact]
         public void WithoutAPushTokenNoTestPushCanBeSent()
         {
+            Card("NX3000101");
+            SecureStorage.Remove(StorageConstants.PushTokenKey);
             var (page, vm) = OpenInfo("NX3000101");
             Assert.False(Phone.WaitFor(() => vm.PushNotificationTestCommand.CanExecute(null), 1000));
             Assert.DoesNotContain("Test notification", Phone.ScreenText(page));

@@ -217,12 +217,14 @@ namespace EvleVia.Tests
         [Fact]
         public void LoginRegistersThePhonesPushToken()
         {
-            Phone.SetPushToken("fcm-phone-1");
             StartSignedIn();
 
+            // The phone's push plug-in got its token when the app launched.
+            string token = Stored(StorageConstants.PushTokenKey);
+            Assert.False(string.IsNullOrEmpty(token));
             var phone = Assert.Single(Fixture.Store.Smartphones);
-            Assert.Equal(("fcm-phone-1", "fcm", 1001), (phone.Token, phone.Os, phone.UserId));
-            Assert.Equal("fcm-phone-1", Stored(StorageConstants.LastSentPushTokenKey));
+            Assert.Equal((token, "fcm", 1001), (phone.Token, phone.Os, phone.UserId));
+            Assert.Equal(token, Stored(StorageConstants.LastSentPushTokenKey));
         }
     }
 }
