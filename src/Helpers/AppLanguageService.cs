@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Threading;
 using EvleVia.Resources;
+using Xamarin.CommunityToolkit.Helpers;
 
 namespace EvleVia.Helpers
 {
@@ -37,8 +38,9 @@ namespace EvleVia.Helpers
             {
                 lang = "en";
             }
-            //Resx language
+            //Resx language, and the XAML texts bound through LocalizationResourceManager
             TranslationResources.Culture = new CultureInfo(lang, false);
+            LocalizationResourceManager.Instance.SetCulture(TranslationResources.Culture);
             // Sets the thread's UI culture as well as the resource culture, so culture-dependent
             // formatting on this thread matches the chosen language.
             Thread.CurrentThread.CurrentUICulture = TranslationResources.Culture;
@@ -47,9 +49,9 @@ namespace EvleVia.Helpers
 
         public static string GetCurrentLanguage()
         {
-            // Passes no argument, so the result comes from the thread's UI culture, which an
-            // earlier SetupLanguage call may have set.
-            return SetupLanguage();
+            // The language an earlier SetupLanguage call chose; before any, the thread's UI culture.
+            // A UI culture set inside an async flow does not outlast it, so the thread's is not asked again.
+            return SetupLanguage(TranslationResources.Culture?.Name);
         }
     }
 }

@@ -11,7 +11,6 @@ using EvleVia.Helpers;
 using EvleVia.Models;
 using EvleVia.Resources;
 using EvleVia.Services;
-using Xamarin.CommunityToolkit.Helpers;
 
 namespace EvleVia.ViewModels
 {
@@ -286,7 +285,7 @@ namespace EvleVia.ViewModels
                 }
 
                 //force culture from view models live, since this viewmodel is setted up at very init, so not using inside strings should be localized
-                LocalizationResourceManager.Instance.SetCulture(new System.Globalization.CultureInfo(UserAccountInfo.Language));
+                AppLanguageService.SetupLanguage(UserAccountInfo.Language);
 
                 //phone number cleanup only,remove spaces before comparing
                 var tmpAccInfoPhn = UserAccountInfo.PhoneNumber?.Replace(" ", "") ?? "";
@@ -374,7 +373,7 @@ namespace EvleVia.ViewModels
             // the update then fails.
             if (App.UserInfo?.Language != UserAccountInfo?.Language)
             {
-                LocalizationResourceManager.Instance.SetCulture(new System.Globalization.CultureInfo(UserAccountInfo.Language));
+                AppLanguageService.SetupLanguage(UserAccountInfo.Language);
             }
 
             var info_update_req = await restService.UserInfoUpdate(UserAccountInfo);

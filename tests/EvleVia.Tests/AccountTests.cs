@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -11,7 +10,6 @@ using EvleVia.Views.Popups;
 using EvleVia.Views.WebViews;
 using PhonePlatform;
 using Rg.Plugins.Popup.Services;
-using Xamarin.CommunityToolkit.Helpers;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xunit;
@@ -119,24 +117,18 @@ namespace EvleVia.Tests
         public void ItalianSwitchesTheTextsLiveAndIsKeptByTheServer()
         {
             var (_, page) = OpenAccount();
-            try
-            {
-                Phone.Run(() => Descendants<Picker>(page).FirstOrDefault(_ => true).SelectedItem = "Italiano");
-                Assert.True(Phone.WaitFor(() => Vm(page).ShouldSave));
-                string screen = Phone.ScreenText(page);
-                foreach (var text in new[] { "Indirizzo email", "Assistenza", "Assicurazione bici", "Svuota cache", "Esci", "I dati del tuo account sono cambiati." })
-                    Assert.Contains(text, screen);
-                Phone.Answer(true);
-                Tap(page, "Salvare i dati");
-                Assert.True(Phone.WaitFor(() => Demo.Language == "it" && !Vm(page).ShouldSave));
-                Assert.Equal("it", App.UserInfo.Language);
-                Assert.Contains("Esci", Phone.ScreenText(page));
-            }
-            finally
-            {
-                Phone.Run(() => LocalizationResourceManager.Instance.SetCulture(new CultureInfo("en")));
-                Phone.Run(() => AppLanguageService.SetupLanguage("en"));
-            }
+            Phone.Run(() => Descendants<Picker>(page).FirstOrDefault(_ => true).SelectedItem = "Italiano");
+            Assert.True(Phone.WaitFor(() => Vm(page).ShouldSave));
+            string screen = Phone.ScreenText(page);
+            // XAML texts and texts set in code alike.
+            foreach (var text in new[] { "Indirizzo email", "Assistenza", "Assicurazione bici", "Svuota cache", "Esci", "I dati del tuo account sono cambiati.", "Cambia numero" })
+                Assert.Contains(text, screen);
+            Phone.Answer(true);
+            Tap(page, "Salvare i dati");
+            Assert.Equal("Salvare i dati?", WaitForDialog(1).Title);
+            Assert.True(Phone.WaitFor(() => Demo.Language == "it" && !Vm(page).ShouldSave));
+            Assert.Equal("it", App.UserInfo.Language);
+            Assert.Contains("Esci", Phone.ScreenText(page));
         }
 
         [Fact]

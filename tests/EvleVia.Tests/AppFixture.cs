@@ -31,6 +31,9 @@ namespace EvleVia.Tests
         public WebApplication Server { get; private set; }
         public BackendStore Store { get; private set; }
 
+        /// <summary>The method and path of each request the server got since it started.</summary>
+        public List<string> Requests { get; } = new List<string>();
+
         public AppFixture()
         {
             StartServer("http://127.0.0.1:0");
@@ -44,6 +47,13 @@ namespace EvleVia.Tests
         void StartServer(string address)
         {
             Server = BackendApp.Build(new[] { "--urls", address });
+            Requests.Clear();
+            Server.Use((context, next) =>
+            {
+                lock (Requests)
+                    Requests.Add(context.Request.Method + " " + context.Request.Path);
+                return next();
+            });
             Server.StartAsync().GetAwaiter().GetResult();
             Store = Server.Services.GetRequiredService<BackendStore>();
         }

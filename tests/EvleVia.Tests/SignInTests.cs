@@ -49,7 +49,7 @@ namespace EvleVia.Tests
         {
             Login("other@evlevia.example", "other1234");
 
-            WaitForPage<DevicesPage>();
+            var list = WaitForPage<DevicesPage>();
             Assert.IsType<AppShell>(Phone.Run(() => Application.Current.MainPage));
             Assert.Equal("//main/vehicles", Phone.Run(() => Shell.Current.CurrentState.Location.OriginalString));
             Assert.Equal("other@evlevia.example", App.UserInfo.WebapiEmail);
@@ -58,6 +58,10 @@ namespace EvleVia.Tests
             Assert.Equal("1002", Stored(StorageConstants.UserId));
             Assert.Equal("other@evlevia.example", Stored(StorageConstants.EmailKey));
             Assert.Equal("other1234", Stored(StorageConstants.PasswordKey));
+
+            // The XAML texts follow the account's language as well as those set in code.
+            Assert.Contains("Aggiungi dispositivo", Phone.ScreenText(list));
+            Assert.Contains("Protezione disattivata", Phone.ScreenText(list));
         }
 
         [Theory]

@@ -24,14 +24,14 @@ namespace EvleVia.Tests
         AppShell shell;
 
         /// <summary>Signs in on the login page, which opens the vehicles tab, and waits for its list.</summary>
-        DevicesPage OpenVehicles()
+        DevicesPage OpenVehicles(string email = "demo@evlevia.example", string password = "demo1234")
         {
             StartApp();
             var login = (LoginViewModel)WaitForPage<LoginPage>().BindingContext;
             Phone.Run(() =>
             {
-                login.UserEmail = "demo@evlevia.example";
-                login.Pass = "demo1234";
+                login.UserEmail = email;
+                login.Pass = password;
                 login.LoginCommand.Execute(null);
             });
             var page = WaitForPage<DevicesPage>();
@@ -110,6 +110,20 @@ namespace EvleVia.Tests
             Assert.Equal(7, App.TrackersList.Count);
             Assert.Contains(Phone.Dialogs, d => d.Message == TranslationResources.PairingOkMessage);
             Assert.Contains("...201", Phone.ScreenText(page));
+        }
+
+        [Fact]
+        public void AnItalianAccountPairsInItalianAndItsListStaysItalian()
+        {
+            Fixture.Store.FindUser("other@evlevia.example").PhoneVerified = true;
+            var page = OpenVehicles("other@evlevia.example", "other1234");
+            AddDevice(page, "NX3000201");
+            Assert.True(Phone.WaitFor(() => Phone.VisiblePage is DevicesPage && Vm(page).DevicesList.Count == 2, 15000));
+            Assert.Contains("POST /api/device/NX3000201/pair/it", Fixture.Requests);
+            Assert.Contains(Phone.Dialogs, d => d.Message == "Il dispositivo è stato associato al tuo account.");
+            Assert.True(Phone.WaitFor(() => Phone.ScreenText(page).Contains("...201")));
+            foreach (var text in new[] { "Aggiungi dispositivo", "Protezione disattivata" })
+                Assert.Contains(text, Phone.ScreenText(page));
         }
 
         [Fact]
