@@ -99,24 +99,8 @@ namespace EvleVia.ViewModels
                 loggedIn = await loginViewModel.LoginAsync();
             }
 
-            if (loggedIn)
-            {
-                await Device.InvokeOnMainThreadAsync(() =>
-                {
-                    try
-                    {
-                        PageService pageService = new();
-                        // The shell is set again here after LoginAsync has already set it on
-                        // success.
-                        pageService.AppChangeMainPage(new AppShell());
-                    }
-                    catch (Exception cEx)
-                    {
-                        AppCenterHelpers.TrackError(cEx);
-                    }
-                });
-            }
-            else
+            // On success LoginAsync has set the shell, as on a typed login.
+            if (!loggedIn)
             {
                 await Device.InvokeOnMainThreadAsync(() =>
                 {

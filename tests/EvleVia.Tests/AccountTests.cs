@@ -29,9 +29,9 @@ namespace EvleVia.Tests
         Backend.User Demo => Fixture.Store.FindUser(Email);
 
         /// <summary>
-        /// Starts the app with a stored session and returns the shell the loading page sets (the
-        /// login sets one just before it). Its start runs the phone check, as the first shell of a
-        /// new process does (shells of earlier tests still poll, so the check is made due only then).
+        /// Starts the app with a stored session and returns the shell the login sets. Its start
+        /// runs the phone check, as the first shell of a new process does (shells of earlier tests
+        /// still poll, so the check is made due only then).
         /// </summary>
         static AppShell SignIn()
         {
@@ -39,18 +39,18 @@ namespace EvleVia.Tests
             SecureStorage.SetAsync(StorageConstants.PasswordKey, "demo1234").Wait();
             SecureStorage.SetAsync(StorageConstants.WebToken, "stored-token").Wait();
             ShellPhoneCheckDue.SetValue(null, false);
-            int shells = 0;
+            bool shown = false;
             Phone.Start(() =>
             {
                 var app = new App();
                 app.PropertyChanged += (s, e) =>
                 {
-                    if (e.PropertyName == nameof(App.MainPage) && app.MainPage is AppShell && ++shells == 2)
-                        ShellPhoneCheckDue.SetValue(null, true);
+                    if (e.PropertyName == nameof(App.MainPage) && app.MainPage is AppShell && !shown)
+                        ShellPhoneCheckDue.SetValue(null, shown = true);
                 };
                 return app;
             });
-            Assert.True(Phone.WaitFor(() => shells == 2 && !(bool)ShellPhoneCheckDue.GetValue(null), 15000), "the shell did not show");
+            Assert.True(Phone.WaitFor(() => shown && !(bool)ShellPhoneCheckDue.GetValue(null), 15000), "the shell did not show");
             return Phone.Run(() => (AppShell)Application.Current.MainPage);
         }
 

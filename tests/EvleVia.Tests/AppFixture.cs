@@ -108,8 +108,7 @@ namespace EvleVia.Tests
 
         /// <summary>
         /// Starts the app with a stored session (email, password and a token), so it logs in by
-        /// itself; returns the shell once it shows. The login sets a shell, then the loading page
-        /// sets a second one: the second is the one that stays.
+        /// itself; returns the shell once it shows.
         /// </summary>
         protected static AppShell StartSignedIn(string email = "demo@evlevia.example", string password = "demo1234")
         {
@@ -117,10 +116,8 @@ namespace EvleVia.Tests
             SecureStorage.SetAsync(StorageConstants.PasswordKey, password).Wait();
             SecureStorage.SetAsync(StorageConstants.WebToken, "stored-token").Wait();
             var app = StartApp();
-            int shells = 0;
-            Phone.Run(() => app.PropertyChanged += (s, e) => shells += e.PropertyName == nameof(App.MainPage) && app.MainPage is AppShell ? 1 : 0);
-            Assert.True(Phone.WaitFor(() => shells == 2, 15000), "the shell did not show");
-            return Phone.Run(() => (AppShell)Application.Current.MainPage);
+            Assert.True(Phone.WaitFor(() => app.MainPage is AppShell, 15000), "the shell did not show");
+            return Phone.Run(() => (AppShell)app.MainPage);
         }
 
         /// <summary>

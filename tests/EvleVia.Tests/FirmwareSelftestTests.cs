@@ -161,6 +161,7 @@ namespace EvleVia.Tests
             Phone.TapPush("EvleVia", "Autotest Urban");
 
             var page = WaitForPage<SelftestResultsPage>();
+            Assert.False(Phone.WaitFor(() => Phone.VisiblePage != page, 1000), "the report did not stay");
             var vm = (SelftestVm)page.BindingContext;
             Assert.Equal("NX3000101", Phone.Run(() => vm.Tracker.UID));
             Assert.True(Phone.WaitFor(() => Phone.ScreenText(page).Contains("10001")));

@@ -201,11 +201,17 @@ namespace EvleVia.Tests
             SecureStorage.SetAsync(StorageConstants.PasswordKey, password).Wait();
             if (token != null)
                 SecureStorage.SetAsync(StorageConstants.WebToken, token).Wait();
-            StartApp();
+            var app = StartApp();
+            int shells = 0;
+            Phone.Run(() => app.PropertyChanged += (s, e) => shells += e.PropertyName == nameof(App.MainPage) && app.MainPage is AppShell ? 1 : 0);
 
             if (signedIn)
             {
-                Assert.True(Phone.WaitFor(() => Application.Current.MainPage is AppShell, 15000));
+                // The login sets the shell once and opens the vehicles tab, as a typed login does.
+                Assert.True(Phone.WaitFor(() => shells == 1, 15000));
+                WaitForPage<DevicesPage>();
+                Assert.False(Phone.WaitFor(() => shells > 1, 1000), "a second shell was set");
+                Assert.Equal("//main/vehicles", Phone.Run(() => Shell.Current.CurrentState.Location.OriginalString));
                 Assert.Equal(1001, Fixture.Store.Tokens[Stored(StorageConstants.WebToken)]);
                 Assert.Equal("demo@evlevia.example", App.UserInfo.WebapiEmail);
             }
