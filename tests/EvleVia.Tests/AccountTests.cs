@@ -46,7 +46,10 @@ namespace EvleVia.Tests
                 app.PropertyChanged += (s, e) =>
                 {
                     if (e.PropertyName == nameof(App.MainPage) && app.MainPage is AppShell && !shown)
-                        ShellPhoneCheckDue.SetValue(null, shown = true);
+                    {
+                        shown = true;
+                        ShellPhoneCheckDue.SetValue(null, true);
+                    }
                 };
                 return app;
             });
