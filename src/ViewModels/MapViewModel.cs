@@ -33,6 +33,8 @@ namespace EvleVia.ViewModels
 
         public bool StopTimer;
 
+        private bool PauseTimer;
+
         public Map DeviceMap;
 
         private double bottomSheetRelativeY = 0.93;
@@ -390,6 +392,7 @@ namespace EvleVia.ViewModels
             {
                 // The timer keeps firing while the callback returns true; setting StopTimer ends
                 // it at the next tick, and also makes DeviceRefreshData return early in between.
+                // PauseTimer only skips the refresh of the ticks that fall while it is set.
                 // The refresh task is not awaited here, so ticks can overlap with a slow request.
                 Device.StartTimer(TimeSpan.FromSeconds(AppDefines.AppBackgroundTimerSpan), (() =>
                 {
@@ -535,8 +538,8 @@ namespace EvleVia.ViewModels
 
                 List <Task> laTask = new List<Task>();
                 // The periodic refresh is paused while the arm request is in flight so a refresh
-                // cannot overwrite the twin state with the pre-change value.
-                StopTimer = true;
+                // cannot overwrite the twin state with the pre-change value; the timer keeps running.
+                PauseTimer = true;
                 Task<BaseApiResponseModel> restTask = apiService.DeviceAlarmArmedSet(Trk.UID, newAlarmArmedStatus);
 
                 var popup = new LockUnlockPopupProgressPage(newAlarmArmedStatus ? EvleVia.Resources.TranslationResources.AlarmActivation : EvleVia.Resources.TranslationResources.AlarmDeactivation);
@@ -552,7 +555,7 @@ namespace EvleVia.ViewModels
                 // Waits until the progress popup is closed before resuming refresh and changing
                 // the lock icon.
                 await popup.PopupClosedTask;
-                StopTimer = false;
+                PauseTimer = false;
 
                 try
                 {
@@ -587,9 +590,8 @@ namespace EvleVia.ViewModels
 
         async Task DeviceRefreshData()
         {
-            // Skipped while the timer is stopped, which also covers the window of an arm or disarm
-            // request.
-            if (StopTimer)
+            // Skipped while the timer is stopped or paused for an arm or disarm request.
+            if (StopTimer || PauseTimer)
             {
                 return;
             }

@@ -114,17 +114,30 @@ namespace EvleVia.Tests
         }
 
         [Fact]
-        public void LockArmsAndDisarmsWithTheProgressPopup()
+        public void LockArmsAndDisarmsWithTheProgressPopupAndOnlyPausesTheRefresh()
         {
-            var page = OpenMap("NX3000101");
-            foreach (var (arm, title, icon) in new[] { (true, TranslationResources.AlarmActivation, "map-locked.svg"), (false, TranslationResources.AlarmDeactivation, "map-unlocked.svg") })
+            int span = AppDefines.AppBackgroundTimerSpan;
+            AppDefines.AppBackgroundTimerSpan = 1;
+            try
             {
-                Tap(page, vm => vm.LockImageTapCommand);
-                var popup = WaitForPage<LockUnlockPopupProgressPage>(3000);
-                Assert.Contains(title, Phone.ScreenText(popup));
-                Assert.True(Phone.WaitFor(() => Fixture.Store.Find("NX3000101").Desired.AlarmArmed == arm));
-                WaitForPage<MapBottomSheetPage>(10000);
-                Assert.True(Phone.WaitFor(() => Vm(page).LockUnlockImgSrc.EndsWith(icon) && Vm(page).LockImageTapCommand.CanExecute(null)));
+                var page = OpenMap("NX3000101");
+                foreach (var (arm, title, icon) in new[] { (true, TranslationResources.AlarmActivation, "map-locked.svg"), (false, TranslationResources.AlarmDeactivation, "map-unlocked.svg") })
+                {
+                    Tap(page, vm => vm.LockImageTapCommand);
+                    var popup = WaitForPage<LockUnlockPopupProgressPage>(3000);
+                    Assert.Contains(title, Phone.ScreenText(popup));
+                    Assert.True(Phone.WaitFor(() => Fixture.Store.Find("NX3000101").Desired.AlarmArmed == arm));
+                    WaitForPage<MapBottomSheetPage>(10000);
+                    Assert.True(Phone.WaitFor(() => Vm(page).LockUnlockImgSrc.EndsWith(icon) && Vm(page).LockImageTapCommand.CanExecute(null)));
+                }
+
+                // Refresh ticks fell while the popup was open; the map tab still refreshes after it.
+                Fixture.Store.Find("NX3000101").Device.FriendlyName = "Urban Evening";
+                Assert.True(Phone.WaitFor(() => Phone.ScreenText(page).Contains("Urban Evening"), 5000));
+            }
+            finally
+            {
+                AppDefines.AppBackgroundTimerSpan = span;
             }
         }
 
