@@ -67,14 +67,21 @@ namespace EvleVia
 
                 VersionTracking.Track();
 
-                // Both values are read synchronously, and both must be present, or the app stays
-                // logged out with UserId -1 and an empty token.
-                string userId = SecureStorage.GetAsync(StorageConstants.UserId).Result;
-                string userToken = SecureStorage.GetAsync(StorageConstants.WebToken).Result;
-                if (!string.IsNullOrWhiteSpace(userId) && !string.IsNullOrWhiteSpace(userToken))
+                // Both values are read synchronously, and both must be present and readable, or the
+                // app stays logged out with UserId -1 and an empty token.
+                try
                 {
-                    UserId = int.Parse(userId);
-                    WebApiToken = userToken;
+                    string userId = SecureStorage.GetAsync(StorageConstants.UserId).Result;
+                    string userToken = SecureStorage.GetAsync(StorageConstants.WebToken).Result;
+                    if (!string.IsNullOrWhiteSpace(userId) && !string.IsNullOrWhiteSpace(userToken))
+                    {
+                        UserId = int.Parse(userId);
+                        WebApiToken = userToken;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    AppCenterHelpers.TrackError(ex);
                 }
 
                 Connectivity.ConnectivityChanged += OnConnectivity_ConnectivityChanged;
@@ -204,7 +211,7 @@ namespace EvleVia
             if (pushBodyContent.Contains("Autotest ") || pushBodyContent.Contains("autotest "))
             {
                 trackerQueryKey = pushBodyContent.Replace("Autotest ", "").Replace("autotest ", "");
-                goToPage = "//main/vehicles/autotest?uid=" + TrackerSelectedUid;
+                goToPage = "//main/vehicles/autotest?uid=";
             }
             else if (pushBodyContent.Contains("Notifica di test da ") || pushBodyContent.Contains("Notificación de prueba de ") || pushBodyContent.Contains("Test notification from "))
             {
@@ -213,18 +220,26 @@ namespace EvleVia
             else if (pushBodyContent.Contains("Test ("))
             {
                 // The key is the text between the first ") (" and the last ")". For "Test (a)
-                // (B1)", start is 7 + 3 = 10 and end is 12, so the key is "B1".
+                // (B1)", start is 7 + 3 = 10 and end is 12, so the key is "B1". Without a ")"
+                // after the start there is no key.
                 int startIndex = pushBodyContent.IndexOf(") (") + ") (".Length;
                 int endIndex = pushBodyContent.LastIndexOf(")");
-                trackerQueryKey = pushBodyContent.Substring(startIndex, endIndex - startIndex);
+                if (endIndex >= startIndex)
+                {
+                    trackerQueryKey = pushBodyContent.Substring(startIndex, endIndex - startIndex);
+                }
             }
             else if (pushBodyContent.Contains(" ("))
             {
                 // The key is the text between the first " (" and the last ")". For "Car (X9)",
-                // start is 3 + 2 = 5 and end is 7, so the key is "X9".
+                // start is 3 + 2 = 5 and end is 7, so the key is "X9". Without a ")" after the
+                // start there is no key.
                 int startIndex = pushBodyContent.IndexOf(" (") + " (".Length;
                 int endIndex = pushBodyContent.LastIndexOf(")");
-                trackerQueryKey = pushBodyContent.Substring(startIndex, endIndex - startIndex);
+                if (endIndex >= startIndex)
+                {
+                    trackerQueryKey = pushBodyContent.Substring(startIndex, endIndex - startIndex);
+                }
             }
 
             // The key stays empty when no body pattern matched, so nothing is selected and an
@@ -239,13 +254,13 @@ namespace EvleVia
                     trackerUIDFound = TrackersList.Count(t => trackerQueryKey.Contains(t.UID));
                 }
                 EvoDeviceModel selectedTracker = null;
-                // A friendly-name match takes precedence over a UID match. If First finds nothing
-                // it throws, and the catch leaves selectedTracker null.
+                // A friendly-name match takes precedence over a UID match. Both look for the name
+                // or UID inside the key, as the counts do.
                 if (trackerFriendlyFound > 0)
                 {
                     try
                     {
-                        selectedTracker = TrackersList.First(t => t.FriendlyName.Contains(trackerQueryKey));
+                        selectedTracker = TrackersList.First(t => trackerQueryKey.Contains(t.FriendlyName));
                     }
                     catch (Exception) { }
 
@@ -254,7 +269,7 @@ namespace EvleVia
                 {
                     try
                     {
-                        selectedTracker = TrackersList.First(t => t.UID.Contains(trackerQueryKey));
+                        selectedTracker = TrackersList.First(t => trackerQueryKey.Contains(t.UID));
                     }
                     catch (Exception) { }
                 }
@@ -277,6 +292,11 @@ namespace EvleVia
                     }
                 }
 
+            }
+            // The self-test report is that of the tracker the push names, once it is selected.
+            if (goToPage.EndsWith("?uid="))
+            {
+                goToPage += TrackerSelectedUid;
             }
             return goToPage;
         }

@@ -135,10 +135,10 @@ namespace EvleVia.Helpers
         public static readonly string[] TrackerBatteryImagePrefixSrc = new string[]
         {
             "battery_ok",//Unknown = 0
-            "battery_ok",//VeryLow = 1
-            "battery_ok",//Low = 2
-            "battery_low",//Medium = 3
-            "battery_low",//High = 4
+            "battery_ok",//Above 70 % = 1
+            "battery_ok",//41 to 70 % = 2
+            "battery_low",//21 to 40 % = 3
+            "battery_low",//20 % or less = 4
             "battery_c",//Charging = 5
         };
 

@@ -222,9 +222,8 @@ namespace EvleVia.Models
             {
                 bool available = false;
                 var fw = FwVersionNum;
-                // Both parts are compared separately, so "4.2" gives false here while "3.8" gives
-                // true.
-                if (fw[0] >= 3 && fw[1] >= 8)
+                // Firmware 3.8 or later: "3.8" and "4.2" give true, "3.4" gives false.
+                if (fw[0] > 3 || (fw[0] == 3 && fw[1] >= 8))
                 {
                     available = true;
                 }
@@ -252,7 +251,7 @@ namespace EvleVia.Models
 
         /// <summary>
         /// HwVersion must be non-null, otherwise Split throws outside any try. Hardware 3 with
-        /// firmware 3.3.5 or later passes, as does any firmware 3.x with minor above 3.
+        /// firmware 3.3.5 or later passes, as does any firmware 3.4 or later.
         /// </summary>
         public bool SelftestAvailable
         {
@@ -263,8 +262,7 @@ namespace EvleVia.Models
                 int.TryParse(HwVersion.Split('.')[0], out hwVersion);
 
                 var fw = FwVersionNum;
-                // Minor above 3 is tested on its own, so "4.0" does not pass.
-                if ((hwVersion == 3 && fw[0] == 3 && fw[1] == 3 && fw[2] >= 5) || (fw[0] >= 3 && fw[1] > 3))
+                if ((hwVersion == 3 && fw[0] == 3 && fw[1] == 3 && fw[2] >= 5) || fw[0] > 3 || (fw[0] == 3 && fw[1] > 3))
                 {
                     return true;
                 }
@@ -298,8 +296,8 @@ namespace EvleVia.Models
 
         /// <summary>
         /// Group types 3 and 4 have no call limit. When the last call fell in a different month
-        /// (month number only, year ignored), the default allowance is shown instead of the stored
-        /// count.
+        /// (or the same month of another year), the default allowance is shown instead of the
+        /// stored count.
         /// </summary>
         public string AlarmCallsMonthLeft
         {
@@ -312,7 +310,7 @@ namespace EvleVia.Models
 
                 if (DateLastAlarmCall != null)
                 {
-                    if ((((DateTime)DateLastAlarmCall).Month != DateTime.UtcNow.Month))
+                    if ((((DateTime)DateLastAlarmCall).Month != DateTime.UtcNow.Month) || ((DateTime)DateLastAlarmCall).Year != DateTime.UtcNow.Year)
                     {
                         return AppDefines.AlarmCallsLeftDefaultValue.ToString();
                     }
@@ -542,8 +540,7 @@ namespace EvleVia.Models
                     LastMessageFormatted = TranslationResources.PairingNoDataMessage;
                 }
 
-                // The result is discarded; a null DateLastMessage throws here and skips the icon
-                // refresh below.
+                // The result is discarded.
                 var nothing = LastMessageFormatString();
                 TrackerMapIconCreator();
             }
@@ -619,8 +616,7 @@ namespace EvleVia.Models
         }
 
         /// <summary>
-        /// A null dateTime makes both casts throw; the first one is caught, the final one is not.
-        /// The result uses the local time zone.
+        /// A null dateTime gives an empty text. The result uses the local time zone.
         /// </summary>
         public string DateMessageFormatString(DateTime? dateTime, string format = "dd/MM/yyyy HH:mm.ss")
         {
@@ -642,7 +638,7 @@ namespace EvleVia.Models
 
             }
 
-            return ((DateTime)tmpDate).ToString(format);
+            return tmpDate?.ToString(format) ?? string.Empty;
         }
 
         /// <summary>

@@ -193,6 +193,33 @@ namespace EvleVia.Tests
         }
 
         [Fact]
+        public void APushSelectsTheTrackerItsBodyNamesAndABrokenBodyIsIgnored()
+        {
+            Card("NX3000102");
+            Phone.TapPush("EvleVia", "Test notification from Urban (NX3000101)");
+            Assert.Equal("NX3000101", App.TrackerSelectedUid);
+
+            // An autotest push routes to the report of the tracker it names, not of the one selected before.
+            Phone.Run(() => App.TrackerSelectedUid = "NX3000102");
+            Assert.Equal("//main/vehicles/autotest?uid=NX3000101", Phone.Run(() => App.PushContentParse("Autotest Urban")));
+
+            int crashes = Phone.Crashes.Count;
+            Phone.TapPush("EvleVia", "Alarm (Urban");
+            Phone.TapPush("EvleVia", "Test (Urban");
+            Assert.Equal(crashes, Phone.Run(() => Phone.Crashes.Count));
+        }
+
+        [Fact]
+        public void FirmwareFourOffersTransportModeAndTheSelftest()
+        {
+            Tracker("NX3000102").Device.FirmwareVersion = "4.0.1";
+            var card = Card("NX3000102");
+            Assert.True(Phone.Run(() => Descendants<Image>(card).First(i => i.Source.ToString().Contains("transport_ico")).IsVisible));
+            var (page, _) = OpenInfo("NX3000102");
+            Assert.Contains("Start self-test", Phone.ScreenText(page));
+        }
+
+        [Fact]
         public void FirmwareAndSelftestLinksOpenTheirPagesForTheTracker()
         {
             var (page, vm) = OpenInfo("NX3000101");
@@ -240,6 +267,7 @@ namespace EvleVia.Tests
         public void BatteryAndLastSeenLabelsFollowTheTrackerData()
         {
             Tracker("NX3000101").Device.DateLastMessage = null;
+            Tracker("NX3000102").Device.DateLastMessage = null;
             var lastCargo = Tracker("NX3000103").Device.DateLastMessage.Value.ToLocalTime().ToString("dd/MM/yyyy HH:mm.ss");
             var expected = new[]
             {
@@ -255,6 +283,8 @@ namespace EvleVia.Tests
                 Assert.Equal(ResourcesHelpers.GetResourceValue(color), Phone.Run(() => Descendants<Label>(page).Single(l => l.Text == battery).TextColor));
                 Back(page);
             }
+            // Without a last message date a tracker still gets the map pin icon of its type and state.
+            Assert.Equal("lock_mtb.png", App.TrackersList.Single(t => t.UID == "NX3000102").MapIconDescriptor.BundleName);
         }
     }
 }

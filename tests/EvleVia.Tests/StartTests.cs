@@ -1,7 +1,9 @@
 using System;
+using EvleVia.Helpers;
 using EvleVia.ViewModels;
 using EvleVia.Views;
 using PhonePlatform;
+using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xunit;
 
@@ -28,6 +30,16 @@ namespace EvleVia.Tests
             var viewModel = (LoginViewModel)login.BindingContext;
             Phone.Run(() => viewModel.UserEmail = "demo@evlevia.example");
             Assert.Contains("demo@evlevia.example", Phone.Run(() => Phone.ScreenText(login)));
+        }
+
+        [Fact]
+        public void AStoredUserIdThatIsNoNumberStartsAtTheLoginPage()
+        {
+            SecureStorage.SetAsync(StorageConstants.UserId, "user").Wait();
+            SecureStorage.SetAsync(StorageConstants.WebToken, "stored-token").Wait();
+            StartApp();
+            WaitForPage<LoginPage>();
+            Assert.Equal(-1, App.UserId);
         }
 
         [Fact]
