@@ -128,8 +128,9 @@ namespace EvleVia.Services
                         var downloadInfo = container.GetBlobClient(blob.Name).Download();
                         if (downloadInfo != null)
                         {
-                            using var fileStream = File.OpenWrite(localFilePath);
-                            downloadInfo.Value.Content.CopyTo(fileStream);
+                            using var download = downloadInfo.Value;
+                            using var fileStream = File.Create(localFilePath);
+                            download.Content.CopyTo(fileStream);
 
                             ret = true;
                         }
@@ -171,8 +172,8 @@ namespace EvleVia.Services
                 {
 
                     using var uploadFileStream = File.OpenRead(localFilePath);
-                    var blobClient = container.UploadBlob($"{uid}_{userid}", uploadFileStream);
-                    if (blobClient != null && blobClient.Value.LastModified.Second < 30)
+                    var blobClient = container.GetBlobClient($"{uid}_{userid}").Upload(uploadFileStream, true);
+                    if (blobClient != null)
                     {
                         ret = true;
                     }

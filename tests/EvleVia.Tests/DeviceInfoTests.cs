@@ -145,6 +145,28 @@ namespace EvleVia.Tests
         }
 
         [Fact]
+        public void ADownloadedPhotoReplacesAWholeLargerStoredOne()
+        {
+            var blob = new BlobContainerClient(Environment.GetEnvironmentVariable("EVLEVIA_STORAGE_CONNECTION"), "evo-mobile-app-pics").GetBlobClient("NX3000104_1001");
+            var stored = Path.Combine(AppDefines.TrackerPhotoDefaultFolder, "NX3000104");
+            var photo = new byte[] { 1, 2, 3, 4 };
+            File.WriteAllBytes(stored, new byte[100]);
+            blob.Upload(new BinaryData(photo), true);
+            App.PictureSyncWithBlogStorageExecuted.Remove("NX3000104");
+            try
+            {
+                Card("NX3000104");
+                Assert.True(Phone.WaitFor(() => App.PictureSyncWithBlogStorageExecuted.Contains("NX3000104")));
+                Assert.Equal(photo, File.ReadAllBytes(stored));
+            }
+            finally
+            {
+                File.Delete(stored);
+                blob.DeleteIfExists();
+            }
+        }
+
+        [Fact]
         public void TheUidShowsShortenedUntilTapped()
         {
             var (page, vm) = OpenInfo("NX3000101");
