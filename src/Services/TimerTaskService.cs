@@ -47,6 +47,7 @@ namespace EvleVia.Services
             // Each call to OnStart registers another platform timer, and every one of them keeps
             // firing until SetStopTimer.
             if (!Stopwatch.IsRunning) Stopwatch.Start();
+            TimerContinueFiring = true;
 
             Device.StartTimer(new TimeSpan(0, 0, DefaultTimespanSeconds), () =>
             {

@@ -98,6 +98,24 @@ namespace EvleVia.Tests
         }
 
         [Fact]
+        public void FirmwareUpdatePingsAgainBackOnTheFirstStep()
+        {
+            var page = Tap<FirmwareUpdatePage>(OpenInfo("NX3000101"), i => i.FwVerTapCommand);
+            var vm = (FirmwareUpdateViewModel)page.BindingContext;
+            Assert.True(Phone.WaitFor(() => vm.CurrentViewSelectedPosition == 1));
+
+            Fixture.Store.Find("NX3000101").Online = false;
+            int pings = Calls("PING");
+            Phone.Run(() =>
+            {
+                vm.CurrentViewSelectedPosition = 0;
+                vm.ItemChangedCommand.Execute(null);
+            });
+            Assert.True(Phone.WaitFor(() => Calls("PING") > pings, 10000), "no ping after going back");
+            Phone.Run(() => vm.CancelCommand.Execute(null));
+        }
+
+        [Fact]
         public void SelftestRunPingsThenStartsAndOffersTheStartAgainWhenItFails()
         {
             var page = Tap<SelftestExecutionPage>(OpenInfo("NX3000101"), i => i.SelftestStartTapCommand);
