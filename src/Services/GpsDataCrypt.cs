@@ -57,7 +57,7 @@ namespace EvleVia.Services
                 string[] splitData = t.EncryptedData.Split(';');
                 if (splitData.Length != 4)
                 {
-                    return null;
+                    return new TelemetryData { Latitude = -90000, Longitude = -90000 };
                 }
 
 

@@ -114,6 +114,17 @@ namespace EvleVia.Tests
         }
 
         [Fact]
+        public void AnEncryptedPositionNotInFourPartsIsLeftOffTheAlarmTrail()
+        {
+            var tracker = Fixture.Store.Find("NX3000106");
+            tracker.Device.IsAlarm = true;
+            var oldest = tracker.Telemetries[2];
+            oldest.EncryptedData = oldest.EncryptedData.Substring(0, oldest.EncryptedData.LastIndexOf(';'));
+            var page = OpenMap("NX3000106");
+            Assert.Equal("45.4781,9.2254/0;45.4781,9.2254/0.4;45.4779,9.2231/0.5", Pins(page));
+        }
+
+        [Fact]
         public void LockArmsAndDisarmsWithTheProgressPopupAndOnlyPausesTheRefresh()
         {
             int span = AppDefines.AppBackgroundTimerSpan;
