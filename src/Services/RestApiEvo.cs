@@ -31,11 +31,17 @@ namespace EvleVia.Services
 			string payload = JsonConvert.SerializeObject(loginRequest);
 			// For Login requests we need to temporary disable Bearer Token
 			var tmpInstanceUsesBearerToken = _instanceUsesBearerToken;
-			// The flag is restored only after the await returns normally; if PostRequest throws,
-			// the instance stays without the bearer token for later calls.
 			_instanceUsesBearerToken = false;
-			var response = await PostRequest(AppDefines.BackendEvoUrl + "/token/create", payload);
-			_instanceUsesBearerToken = tmpInstanceUsesBearerToken;
+			HttpResponseMessage response;
+			try
+			{
+				response = await PostRequest(AppDefines.BackendEvoUrl + "/token/create", payload);
+			}
+			finally
+			{
+				// Restored also when the request throws, so later calls still carry the token.
+				_instanceUsesBearerToken = tmpInstanceUsesBearerToken;
+			}
 			return await ParseHttpResponse<LoginResponse>(response);
 		}
 
@@ -359,9 +365,7 @@ namespace EvleVia.Services
 
 		public async Task<StringMessageRequest> SharingStop(string uid, string sharingToken)
 		{
-			// This uses the same share/start path as SharingStart, with the token in the place of
-			// the start time.
-			HttpResponseMessage response = await GetRequest(AppDefines.BackendEvoUrl + "/share/start/" + uid + "/" + sharingToken);
+			HttpResponseMessage response = await GetRequest(AppDefines.BackendEvoUrl + "/share/stop/" + uid + "/" + sharingToken);
 			return await ParseHttpResponse<StringMessageRequest>(response);
 		}
 
@@ -372,8 +376,15 @@ namespace EvleVia.Services
 			_instanceUsesBearerToken = false;
 			// The firmware list is read from a separate URL, and the request is sent with no
 			// bearer token.
-			HttpResponseMessage response = await GetRequest(AppDefines.FotaFwUpdateJsonUrl);
-			_instanceUsesBearerToken = tmpInstanceUsesBearerToken;
+			HttpResponseMessage response;
+			try
+			{
+				response = await GetRequest(AppDefines.FotaFwUpdateJsonUrl);
+			}
+			finally
+			{
+				_instanceUsesBearerToken = tmpInstanceUsesBearerToken;
+			}
 			return await ParseHttpResponse<List<FotaInfoModel>>(response);
 		}
 

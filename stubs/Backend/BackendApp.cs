@@ -384,7 +384,7 @@ namespace Backend
                 s.Sharings.Add(sharing);
                 return Text(sharing.Token);
             });
-            api.MapGet("/share/start/{uid}/{token}", (string uid, string token, HttpContext c) =>
+            api.MapGet("/share/stop/{uid}/{token}", (string uid, string token, HttpContext c) =>
             {
                 var (t, err) = Owned(s, c, uid);
                 if (err != null)
