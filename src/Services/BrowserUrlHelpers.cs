@@ -41,14 +41,14 @@ namespace EvleVia.Services
             {
                 try
                 {
-                    OpenBrowser(uri);
+                    await OpenBrowser(uri);
 
                 }
                 catch (Exception)
                 {
                     try
                     {
-                        OpenBrowserCustom(uri);
+                        await OpenBrowserCustom(uri);
                     }
                     catch (Exception)
                     {

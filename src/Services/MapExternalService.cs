@@ -59,7 +59,7 @@ namespace EvleVia.Services
             // app is used.
             if (await Launcher.CanOpenAsync("comgooglemaps://"))
             {
-                 await Launcher.OpenAsync($"comgooglemaps://?q={latitud},{longitud}({placeName})");
+                 await Launcher.OpenAsync(FormattableString.Invariant($"comgooglemaps://?q={latitud},{longitud}({placeName})"));
             }
             else
             {

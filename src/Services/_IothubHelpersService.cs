@@ -15,7 +15,6 @@ namespace EvleVia.Services
     {
 
 
-        static ServiceClient s_serviceClient;
 
 
 
@@ -31,7 +30,7 @@ namespace EvleVia.Services
                 return null;
             }
 
-            s_serviceClient = ServiceClient.CreateFromConnectionString(AppDefines.IothubServiceConnStr);
+            var serviceClient = ServiceClient.CreateFromConnectionString(AppDefines.IothubServiceConnStr);
 
             CloudToDeviceMethodResult response = null;
 
@@ -51,7 +50,7 @@ namespace EvleVia.Services
 
                 var methodInvocation = new CloudToDeviceMethod("fwUpdate") { ConnectionTimeout = timeoutConnection, ResponseTimeout = timeoutResponse };
                 methodInvocation.SetPayloadJson(JsonConvert.SerializeObject(fotaInfoModel));
-                response = await s_serviceClient.InvokeDeviceMethodAsync(uid, methodInvocation);
+                response = await serviceClient.InvokeDeviceMethodAsync(uid, methodInvocation);
 
                 Console.WriteLine("Response status: {0}, payload:", response.Status);
                 Console.WriteLine(response.GetPayloadAsJson());
@@ -71,7 +70,7 @@ namespace EvleVia.Services
                 };
             }
 
-            await s_serviceClient.CloseAsync();
+            await serviceClient.CloseAsync();
             return response;
 
 
@@ -84,7 +83,7 @@ namespace EvleVia.Services
             {
                 return null;
             }
-            s_serviceClient = ServiceClient.CreateFromConnectionString(AppDefines.IothubServiceConnStr);
+            var serviceClient = ServiceClient.CreateFromConnectionString(AppDefines.IothubServiceConnStr);
 
             CloudToDeviceMethodResult response = null;
 
@@ -107,7 +106,7 @@ namespace EvleVia.Services
 
                 methodInvocation.SetPayloadJson("{}");
 
-                response = await s_serviceClient.InvokeDeviceMethodAsync(uid, methodInvocation);
+                response = await serviceClient.InvokeDeviceMethodAsync(uid, methodInvocation);
 
                 Console.WriteLine("Response status: {0}, payload:", response.Status);
                 Console.WriteLine(response.GetPayloadAsJson());
@@ -127,7 +126,7 @@ namespace EvleVia.Services
                 };
             }
 
-            await s_serviceClient.CloseAsync();
+            await serviceClient.CloseAsync();
             return response;
 
 
@@ -139,7 +138,7 @@ namespace EvleVia.Services
             {
                 return null;
             }
-            s_serviceClient = ServiceClient.CreateFromConnectionString(AppDefines.IothubServiceConnStr);
+            var serviceClient = ServiceClient.CreateFromConnectionString(AppDefines.IothubServiceConnStr);
 
             CloudToDeviceMethodResult response = null;
 
@@ -168,7 +167,7 @@ namespace EvleVia.Services
                     methodInvocation.SetPayloadJson(JsonStringPayload);
                 }
 
-                response = await s_serviceClient.InvokeDeviceMethodAsync(uid, methodInvocation);
+                response = await serviceClient.InvokeDeviceMethodAsync(uid, methodInvocation);
 
                 Console.WriteLine("Response status: {0}, payload:", response.Status);
                 Console.WriteLine(response.GetPayloadAsJson());
@@ -188,7 +187,7 @@ namespace EvleVia.Services
                 };
             }
 
-            await s_serviceClient.CloseAsync();
+            await serviceClient.CloseAsync();
             return response;
 
 
