@@ -280,12 +280,8 @@ namespace EvleVia.ViewModels
                     using (file)
                         PhotoCropToSquare(file.Path, photoFile);
 
-                    // The blob name is fixed per tracker and user and an upload does not
-                    // overwrite, so an older picture is deleted first.
-                    var svc = new BlobStoragePictureService();
-                    if (svc.ExistsPicture(trk.UID, trk.IdUtente))
-                        svc.DeletePicture(trk.UID, trk.IdUtente);
-                    svc.UploadPicture(trk.UID, trk.IdUtente, photoFile);
+                    // The blob name is fixed per tracker and user; an upload replaces an older picture.
+                    new BlobStoragePictureService().UploadPicture(trk.UID, trk.IdUtente, photoFile);
                 });
 
                 // The local file is the newest, so PhotoPath need not download it again.

@@ -103,10 +103,15 @@ namespace EvleVia.Tests
             var blob = new BlobContainerClient(connection, "evo-mobile-app-pics").GetBlobClient("NX3000106_1001");
             var stored = Path.Combine(AppDefines.TrackerPhotoDefaultFolder, "NX3000106");
             var photo = Path.Combine(Directory.CreateTempSubdirectory("photo").FullName, "bike.png");
-            using (var bitmap = new SKBitmap(400, 200))
-            using (var png = bitmap.Encode(SKEncodedImageFormat.Png, 100))
-            using (var file = File.Create(photo))
+            void Save(SKColor color)
+            {
+                using var bitmap = new SKBitmap(400, 200);
+                bitmap.Erase(color);
+                using var png = bitmap.Encode(SKEncodedImageFormat.Png, 100);
+                using var file = File.Create(photo);
                 png.SaveTo(file);
+            }
+            Save(SKColors.Blue);
             Environment.SetEnvironmentVariable("EVLEVIA_MEDIA_FILE", photo);
             try
             {
@@ -127,6 +132,17 @@ namespace EvleVia.Tests
                 using (var uploaded = SKBitmap.Decode(blob.DownloadContent().Value.Content.ToArray()))
                     Assert.Equal(250, uploaded.Width);
                 Assert.Equal(stored, Phone.Run(() => ((FileImageSource)picture.Source).File));
+
+                // Another photo replaces the uploaded one.
+                Save(SKColors.Red);
+                Phone.Answer(TranslationResources.PhotoPick);
+                Tap(picture);
+                Assert.True(Phone.WaitFor(() =>
+                {
+                    using var uploaded = SKBitmap.Decode(blob.DownloadContent().Value.Content.ToArray());
+                    var pixel = uploaded.GetPixel(125, 125);
+                    return pixel.Red > 200 && pixel.Blue < 50;
+                }));
 
                 Back(page);
                 var card = Card("NX3000106");
