@@ -64,6 +64,11 @@ namespace Backend
                 {
                     store.Tick(DateTime.UtcNow);
                     var path = c.Request.Path.Value ?? "";
+                    if (store.DropPath != null && path.StartsWith(store.DropPath))
+                    {
+                        c.Abort();
+                        return;
+                    }
                     if (path.StartsWith("/api/") && !OpenRoutes.Any(r => path.StartsWith(r)))
                     {
                         var auth = c.Request.Headers.Authorization.ToString();

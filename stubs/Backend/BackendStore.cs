@@ -29,6 +29,8 @@ namespace Backend
         public int SelfTestSeconds { get; set; } = 10;
         /// <summary>Below this battery percentage a tracker refuses a firmware update.</summary>
         public int FotaMinBattery { get; set; } = 30;
+        /// <summary>Requests whose path starts with this get no reply: the connection drops, as on a failing network.</summary>
+        public string DropPath { get; set; }
         int lastTestId = 10000;
 
         class Seed

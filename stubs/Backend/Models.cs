@@ -62,7 +62,7 @@ namespace Backend
         [JsonProperty("segnaleGsm")] public int? GsmSignal { get; set; }
         [JsonProperty("operatoreGsm")] public int? GsmOperator { get; set; }
         [JsonProperty("nChiamateRimanenti")] public int? AlarmCallsLeft { get; set; }
-        [JsonProperty("isAllarme")] public bool IsAlarm { get; set; }
+        [JsonProperty("isAllarme")] public bool? IsAlarm { get; set; } = false;
     }
 
     /// <summary>Twin properties (DeviceTwin keys); unset ones stay null and are left out.</summary>
