@@ -94,7 +94,14 @@ namespace EvleVia.ViewModels
                 await PageServiceVm.DisplayAlert(TranslationResources.Success + "!" , TranslationResources.PairingOkMessage, TranslationResources.Continue);
                 AppLoading = true;
                 //update device list
-                App.TrackersList = await restService.DeviceListGet(1000, 1);
+                try
+                {
+                    App.TrackersList = await restService.DeviceListGet(1000, 1);
+                }
+                catch (Exception)
+                {
+                    // The list page reloads the list when it shows again.
+                }
                 AppLoading = false;
                 await Device.InvokeOnMainThreadAsync(async () =>
                 {

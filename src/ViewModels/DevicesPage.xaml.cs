@@ -124,10 +124,9 @@ namespace EvleVia.ViewModels
                 }
                 else
                 {
-                    // The message template has XXX replaced by the current device count and YYY by
-                    // the same limit used in RefreshDataAsync; the count here includes fleet
-                    // devices, unlike the limit check.
-                    await PageServiceVm.DisplayAlert(TranslationResources.Warning, (TranslationResources.CantAddDevice.Replace("XXX", $"{DevicesList.Count}").Replace("YYY", $"{Math.Max((App.UserInfo?.MybikeDevsMax).Value, AppDefines.MyBikeDevicesMinimumLimit)}")), TranslationResources.Cancel);
+                    // The message template has XXX replaced by the personal device count and YYY by
+                    // the same limit used in RefreshDataAsync; fleet devices count in neither.
+                    await PageServiceVm.DisplayAlert(TranslationResources.Warning, (TranslationResources.CantAddDevice.Replace("XXX", $"{DevicesList.Count(d => d.DeviceTwinProps?.DeviceType?.ToUpperInvariant().IndexOf("FLEET") != 0)}").Replace("YYY", $"{Math.Max((App.UserInfo?.MybikeDevsMax).Value, AppDefines.MyBikeDevicesMinimumLimit)}")), TranslationResources.Cancel);
                 }
             });
 
@@ -239,10 +238,8 @@ namespace EvleVia.ViewModels
                         if (App.TrackersList != null && App.TrackersList.Count > 0)
                         {
                             App.TrackerSelectedUid = App.TrackersList[0].UID;
-                            // IsAlarm.Value throws if any device has no IsAlarm value; the
-                            // exception is swallowed by the catch below and the default selection
-                            // of the first device stays.
-                            var devAlarm = App.TrackersList.FirstOrDefault(t => t.IsAlarm.Value);
+                            // A device with no IsAlarm value counts as not in alarm.
+                            var devAlarm = App.TrackersList.FirstOrDefault(t => t.IsAlarm == true);
                             if (devAlarm != null)
                             {
                                 App.TrackerSelectedUid = devAlarm.UID;
@@ -272,8 +269,8 @@ namespace EvleVia.ViewModels
                 // with "FLEET" (case-insensitive); devices with no twin or no type count toward
                 // it. The limit is the larger of the account's MybikeDevsMax and
                 // AppDefines.MyBikeDevicesMinimumLimit, so with a max of 1 and a minimum of 2, two
-                // personal devices block adding.
-                if (DevicesList.Where(d => 
+                // personal devices block adding. Before any list has loaded, adding is allowed.
+                if (DevicesList?.Where(d => 
                 {
                     DeviceTwin devTwin = d.DeviceTwinProps;
                     if (devTwin != null && (devTwin
@@ -342,7 +339,7 @@ namespace EvleVia.ViewModels
                     // The popup closing is awaited before the refresh so the list is reloaded only
                     // after the user has seen the outcome.
                     await popup.PopupClosedTask;
-                    var currentArmValue = trk.DeviceTwinProps.AlarmArmed.Value;
+                    var currentArmValue = trk.DeviceTwinProps.AlarmArmed == true;
 
                     await RefreshDataAsync();
                 }

@@ -127,6 +127,19 @@ namespace EvleVia.Tests
         }
 
         [Fact]
+        public void AddDeviceClosesAfterPairingWhenTheListReloadFails()
+        {
+            var page = OpenVehicles();
+            Fixture.Store.DropPath = "/api/device/1000/";
+            int crashes = Phone.Crashes.Count;
+            var add = AddDevice(page, "NX3000201");
+            WaitForPage<DevicesPage>();
+            Assert.Equal(1001, Fixture.Store.Find("NX3000201").Device.IdUtente);
+            Assert.False(Phone.Run(() => ((AddDeviceViewModel)add.BindingContext).AppLoading));
+            Assert.Equal(crashes, Phone.Crashes.Count);
+        }
+
+        [Fact]
         public void AddDeviceRefusesUnknownForeignAndEmptyUids()
         {
             var page = OpenVehicles();
@@ -164,6 +177,17 @@ namespace EvleVia.Tests
         }
 
         [Fact]
+        public void WhenTheFirstListLoadFailsAddingADeviceStillOpens()
+        {
+            Fixture.Store.DropPath = "/api/device/1000/";
+            StartSignedIn();
+            var page = WaitForPage<DevicesPage>();
+            Assert.True(Phone.WaitFor(() => Vm(page).CanExecuteAddDevice));
+            Phone.Run(() => Vm(page).AddDeviceCommand.Execute(null));
+            WaitForPage<AddDevicePage>();
+        }
+
+        [Fact]
         public void TheAlarmSwitchArmsAndDisarmsWithTheProgressPopup()
         {
             var page = OpenVehicles();
@@ -181,6 +205,19 @@ namespace EvleVia.Tests
                 Assert.Contains(arm ? "map-locked" : "map-unlocked", Phone.Run(() => card.LockIconSvgSource));
             }
             Assert.DoesNotContain("Alarm!", Phone.ScreenText(page));
+        }
+
+        [Fact]
+        public void ArmingATrackerWithNoArmedValueReloadsTheList()
+        {
+            var tracker = Fixture.Store.Find("NX3000101");
+            tracker.Desired.AlarmArmed = null;
+            var page = OpenVehicles();
+            var card = Card(page, "NX3000101");
+            tracker.Device.FriendlyName = "Commuter";
+            Phone.Run(() => Descendants<Switch>(card).Single().IsToggled = true);
+            Assert.True(Phone.WaitFor(() => Phone.ScreenText(page).Contains("Commuter"), 15000));
+            Assert.True(tracker.Desired.AlarmArmed);
         }
 
         [Fact]
