@@ -31,6 +31,10 @@ namespace EvleVia.ViewModels
         /// start one.
         /// </summary>
         private bool PingIsRunning;
+        /// <summary>
+        /// Guards against a second update request while the first one is still running.
+        /// </summary>
+        private bool UpdateIsRunning;
 
         #region ViewModel Properties
         private EvoDeviceModel tracker;
@@ -98,9 +102,23 @@ namespace EvleVia.ViewModels
                 }
             };
 
-            // Firing the command again before the previous run finishes starts a second request;
-            // nothing here blocks that.
-            UpdateStartCommand = new Command(async () => await FwUpdateExecutionAsync());
+            // Firing the command again before the previous run finishes does nothing.
+            UpdateStartCommand = new Command(async () =>
+            {
+                if (UpdateIsRunning)
+                {
+                    return;
+                }
+                UpdateIsRunning = true;
+                try
+                {
+                    await FwUpdateExecutionAsync();
+                }
+                finally
+                {
+                    UpdateIsRunning = false;
+                }
+            });
             CancelCommand = new Command(() =>
             {
                 TimerService?.SetStopTimer();
@@ -138,8 +156,8 @@ namespace EvleVia.ViewModels
         #region Attributes Update
         /// <summary>
         /// Asks the tracker for a direct-method PING. On status 200 it stops the timer and adds
-        /// steps 2 and 3 to the carousel. Any other status, or an exception, leaves step 0 showing
-        /// so the next tick can try again.
+        /// steps 2 and 3 to the carousel, unless they are there already. Any other status, or an
+        /// exception, leaves step 0 showing so the next tick can try again.
         /// </summary>
         private async Task SendPingMethod()
         {
@@ -167,24 +185,26 @@ namespace EvleVia.ViewModels
                     TimerService?.SetStopTimer();
 
                     //update FOTA Steps
-                    FotaSteps.Add(
-                        new CarouselStepsModel
-                        {
-                            DescriptionText = TranslationResources.FotaStep2,
-                            ImagePath = null,
-                            AnimationPath = "00_update.json",
-                        });
+                    // A later success, as when the page shows again, finds the steps there and
+                    // only moves to step 1.
+                    if (FotaSteps.Count < 2)
+                    {
+                        FotaSteps.Add(
+                            new CarouselStepsModel
+                            {
+                                DescriptionText = TranslationResources.FotaStep2,
+                                ImagePath = null,
+                                AnimationPath = "00_update.json",
+                            });
 
-                    // After a first success the timer is stopped, so these steps are only added
-                    // again if step 0 restarts the timer and a later ping succeeds. In that case
-                    // they are appended a second time.
-                    FotaSteps.Add(
-                        new CarouselStepsModel
-                        {
-                            DescriptionText = TranslationResources.FotaStep3,
-                            ImagePath = null,
-                            AnimationPath = "00_push_notification.json",
-                        });
+                        FotaSteps.Add(
+                            new CarouselStepsModel
+                            {
+                                DescriptionText = TranslationResources.FotaStep3,
+                                ImagePath = null,
+                                AnimationPath = "00_push_notification.json",
+                            });
+                    }
 
                     UpdateLabelVisible = true;
                     // Short pause so the carousel has the new items before the position moves to

@@ -54,6 +54,19 @@ namespace EvleVia.Tests
             Assert.Equal("3.9.0", Fixture.Store.Find("NX3000101").Device.FirmwareVersion);
         }
 
+        [Fact]
+        public void FirmwareUpdateShownAgainKeepsItsSteps()
+        {
+            var page = Tap<FirmwareUpdatePage>(OpenInfo("NX3000101"), i => i.FwVerTapCommand);
+            var vm = (FirmwareUpdateViewModel)page.BindingContext;
+            Assert.True(Phone.WaitFor(() => vm.CurrentViewSelectedPosition == 1));
+            int pings = Calls("PING", 200);
+            // The app goes to the background and back: the page disappears and appears again.
+            Phone.Run(() => { ((IPageController)page).SendDisappearing(); ((IPageController)page).SendAppearing(); });
+            Assert.True(Phone.WaitFor(() => Calls("PING", 200) > pings));
+            Assert.False(Phone.WaitFor(() => vm.FotaSteps.Count != 3, 2000));
+        }
+
         [Theory]
         [InlineData("NX3000103", "", nameof(TranslationResources.FotaUpdateFailLowBattery))]
         [InlineData("NX3000101", "no firmware", nameof(TranslationResources.FotaUpdateFailWrongVersionDetected))]
@@ -149,6 +162,18 @@ namespace EvleVia.Tests
             WaitForPage<SelftestResultsPage>();
             Phone.Run(() => vm.CancelCommand.Execute(null));
             WaitForPage<DeviceInfoPage>();
+        }
+
+        [Fact]
+        public void SelftestReportRefreshesATrackerWithNoAlarmFlagWhenTheListFails()
+        {
+            var info = OpenInfo("NX3000101");
+            var tracker = Fixture.Store.Find("NX3000101");
+            tracker.Device.IsAlarm = null;
+            Fixture.Store.StartSelfTest(tracker, 300);
+            Fixture.Store.DropPath = "/api/device/1000/";
+            var vm = (SelftestVm)Tap<SelftestResultsPage>(info, i => i.SelftestReportTapCommand).BindingContext;
+            Assert.True(Phone.WaitFor(() => vm.Tracker.LastTest.IdTest == 10002 && vm.TestTitle == TranslationResources.SelftestReportInProgressTitle));
         }
 
         [Fact]

@@ -146,11 +146,11 @@ namespace EvleVia.ViewModels.Selftest
                     return;
                 }
                 PingTimerShouldRun = true;
-                // The timer ticks every DirectMethodsTimeout seconds and sends pings on a
-                // background task. It keeps going while the return value is true.
+                // The timer ticks every DirectMethodsTimeout seconds and sends pings on the main
+                // thread, which owns the bound steps. It keeps going while the return value is true.
                 Device.StartTimer(TimeSpan.FromSeconds(AppDefines.DirectMethodsTimeout), () =>
                 {
-                    Task.Run(async () =>
+                    Device.BeginInvokeOnMainThread(async () =>
                     {
                         if (PingTimerShouldRun)
                         {
@@ -170,7 +170,7 @@ namespace EvleVia.ViewModels.Selftest
         {
             // Only status 200 counts as a reply, and any other status is retried on the next tick.
             // Because pings from the timer and the direct call can overlap, this code can run more
-            // than once.
+            // than once; its changes to the steps all run on the main thread.
             var result = await App.RestCreateService().PingDirectMethod(Tracker.UID);
 
             if (result.statusCode == 200)

@@ -95,8 +95,15 @@ namespace EvleVia.ViewModels.Selftest
                 ? TranslationResources.SelftestReportInProgressTitle
                 : TranslationResources.SelftestReportTitle;
 
-            // - Refresh tracker's list.
-            App.TrackersList = await App.RestCreateService().DeviceListGet(1000, 1);
+            // - Refresh tracker's list; when it fails, the report still refreshes below.
+            try
+            {
+                App.TrackersList = await App.RestCreateService().DeviceListGet(1000, 1);
+            }
+            catch (Exception)
+            {
+                // - Continue.
+            }
 
             TestTitle = Tracker?.LastTest?.TestInProgress == true
                 ? TranslationResources.SelftestReportInProgressTitle
@@ -154,9 +161,8 @@ namespace EvleVia.ViewModels.Selftest
                         // Telemetry window in seconds: 1 normally, 3 when the tracker reports an
                         // alarm.
                         int timeframeSeconds = 1;
-                        // IsAlarm is nullable; a null value throws here and the whole refresh is
-                        // dropped by the catch below.
-                        if (tracker.IsAlarm.Value)
+                        // IsAlarm is nullable; a null value counts as no alarm.
+                        if (tracker.IsAlarm == true)
                             timeframeSeconds = 3;
 
                         tracker.LastTest = await RestApiService.SelfTestRead(tracker.UID);
