@@ -137,17 +137,20 @@ namespace EvleVia.ViewModels.CicloRegistro {
                 // The stored ID is re-paired rather than only read back, and the result decides
                 // between the OK and error panels.
                 CicloRegistroResponseModel ret = await httpHelper.CicloRegistroPair(EvoDevice.UID, EvoDevice.DeviceTwinProps.CicloID);
-                // Reached only when the request returns; if it throws, the empty catch leaves
-                // AppLoading set to true.
+                // Reached only when the request returns; if it throws, the catch clears it.
                 AppLoading = false;
-                // Both 200 and 204 count as a valid pairing; any other code shows the error panel.
-                if (ret.StatusCode == 200 || ret.StatusCode == 204) {
+                // Both 200 and 204 count as a valid pairing; any other code, no response or a
+                // failed request shows the error panel.
+                if (ret?.StatusCode == 200 || ret?.StatusCode == 204) {
                     RegistrationStatus = CicloRegistrationStatus.CicloIdOk;
                     return;
                 }
                 RegistrationStatus = CicloRegistrationStatus.CicloIdError;
             }
-            catch (Exception) { }
+            catch (Exception) {
+                AppLoading = false;
+                RegistrationStatus = CicloRegistrationStatus.CicloIdError;
+            }
         }
 
         /// <summary>
