@@ -35,6 +35,9 @@ namespace EvleVia.ViewModels
 
         private bool PauseTimer;
 
+        /// <summary>Counts the timers started on appearing; only the newest one refreshes.</summary>
+        private int TimerRound;
+
         public Map DeviceMap;
 
         private double bottomSheetRelativeY = 0.93;
@@ -393,10 +396,12 @@ namespace EvleVia.ViewModels
                 // The timer keeps firing while the callback returns true; setting StopTimer ends
                 // it at the next tick, and also makes DeviceRefreshData return early in between.
                 // PauseTimer only skips the refresh of the ticks that fall while it is set.
+                // A timer left from an earlier appearing ends once a newer one is started.
                 // The refresh task is not awaited here, so ticks can overlap with a slow request.
+                var round = ++TimerRound;
                 Device.StartTimer(TimeSpan.FromSeconds(AppDefines.AppBackgroundTimerSpan), (() =>
                 {
-                    if (!StopTimer)
+                    if (!StopTimer && round == TimerRound)
                     {
                         try
                         {
@@ -405,7 +410,7 @@ namespace EvleVia.ViewModels
                         catch (Exception e1)
                         {}
                     }
-                    return !StopTimer;
+                    return !StopTimer && round == TimerRound;
                 }));
             }
             catch (Exception e3)
@@ -459,7 +464,7 @@ namespace EvleVia.ViewModels
         {
             if (!OnAppearingInProgress)
             { 
-                if (Trk.Telemetries != null && Trk.Telemetries.Count > 0)
+                if (Trk?.Telemetries != null && Trk.Telemetries.Count > 0)
                 {
                     // The first idle after appearing comes from the initial camera placement, not
                     // from the user, so it is skipped and the default zoom is kept.
@@ -522,6 +527,8 @@ namespace EvleVia.ViewModels
             {
                 if (Trk?.DeviceTwinProps == null)
                 {
+                    AppLoading = false;
+                    LockLoading = false;
                     return;
                 }
             }
@@ -611,7 +618,7 @@ namespace EvleVia.ViewModels
                             Int32 telemetriesRequested = 1;
                             // In alarm the last three telemetries are fetched so the map can show
                             // a short trail; otherwise only the latest position.
-                            if (_trk.IsAlarm.Value)
+                            if (_trk.IsAlarm == true)
                             { 
                                 telemetriesRequested = 3;
                             }
@@ -845,7 +852,7 @@ namespace EvleVia.ViewModels
                 {
                     // The screen is kept awake only while the tracker is in alarm; leaving the
                     // page turns it off again.
-                    Device.BeginInvokeOnMainThread(new Action(() => DeviceDisplay.KeepScreenOn = Trk.IsAlarm.Value));
+                    Device.BeginInvokeOnMainThread(new Action(() => DeviceDisplay.KeepScreenOn = Trk.IsAlarm == true));
                 }
                 catch (Exception e2)
                 { }
@@ -924,7 +931,7 @@ namespace EvleVia.ViewModels
 
                 Name = Trk.FriendlyName;
                 
-                if(Trk.IsAlarm == false)
+                if(Trk.IsAlarm != true)
                 {
                     PlateImgSrc = "plateid_blue.png";
                     StatusImgSrc = "park_blue.png";
@@ -975,10 +982,10 @@ namespace EvleVia.ViewModels
                                     // 0.1 more transparent, so 0.4 up to 0.8 for the fifth.
                                     for (int i = 0; i < Math.Min(Trk.Telemetries.Count, 5); i++)
                                     {
-                                        // Coordinates beyond 80 degrees in either axis are
-                                        // skipped; a skipped point still does not advance the
-                                        // transparency.
-                                        if (Math.Abs(Trk.Telemetries[i].Latitude) > 80 || Math.Abs(Trk.Telemetries[i].Longitude) > 80)
+                                        // Latitudes beyond 80 degrees and longitudes beyond 180
+                                        // are skipped; a skipped point still does not advance
+                                        // the transparency.
+                                        if (Math.Abs(Trk.Telemetries[i].Latitude) > 80 || Math.Abs(Trk.Telemetries[i].Longitude) > 180)
                                         {
                                             continue;
                                         }
@@ -1022,7 +1029,7 @@ namespace EvleVia.ViewModels
             // Without telemetry the view zooms out to the fixed central position at zoom 3 and
             // shows the no-position state.
             Boolean positionAvailable = Trk.Telemetries != null && Trk.Telemetries.Count > 0;
-            AlarmMapStyle(Trk.IsAlarm.Value && !positionAvailable);
+            AlarmMapStyle(Trk.IsAlarm == true && !positionAvailable);
             if (positionAvailable == false)
             {
                 this.ChangePositionAvailable(false);
@@ -1047,7 +1054,7 @@ namespace EvleVia.ViewModels
             try
             {
                 Boolean positionAvailable = Trk.Telemetries != null && Trk.Telemetries.Count > 0;
-                AlarmMapStyle(Trk.IsAlarm.Value && !positionAvailable);
+                AlarmMapStyle(Trk.IsAlarm == true && !positionAvailable);
                 if (positionAvailable == false)
                 {
                     this.ChangePositionAvailable(false);
@@ -1085,7 +1092,7 @@ namespace EvleVia.ViewModels
 
             // The parking no-GPS image is chosen by model type and shown only when not in alarm;
             // in alarm without position nothing static is shown.
-            if (Trk.IsAlarm.Value == false && available == false)
+            if (Trk.IsAlarm != true && available == false)
             {
                 NoPositionImage = String.Format("parking_nogps{0}.png", Trk.ModelType);
                 NoPositionStaticImageVisibility = true;

@@ -97,8 +97,9 @@ namespace EvleVia.Tests
         [InlineData("NX2000105", false, "", "49.684391,8.619998/3", false)]
         [InlineData("NX2000105", true, "", "49.684391,8.619998/3", false)]
         [InlineData("NX3000106", false, "45.4781,9.2254/0", "45.4781,9.2254/17.5", false)]
+        [InlineData("NX3000101", null, "45.4642,9.19/0", "45.4642,9.19/17.5", false)]
         [InlineData("NX3000104", false, "45.4853,9.2041/0;45.4853,9.2041/0.4;45.4821,9.2003/0.5;45.479,9.1968/0.6", "45.4853,9.2041/17.5", true)]
-        public void PositionsOnTheMap(string uid, bool alarm, string pins, string camera, bool police)
+        public void PositionsOnTheMap(string uid, bool? alarm, string pins, string camera, bool police)
         {
             Fixture.Store.Find(uid).Device.IsAlarm |= alarm;
             var page = OpenMap(uid);
@@ -107,7 +108,7 @@ namespace EvleVia.Tests
             Assert.Equal(police, screen.Contains("Police"));
             Assert.Equal(pins != "", screen.Contains("Share") && screen.Contains("Go to"));
             Assert.Equal(pins == "", Vm(page).PositionNotAvailable);
-            Assert.Equal(pins == "" && !alarm ? "parking_nogps2.png" : "", Vm(page).NoPositionImage);
+            Assert.Equal(pins == "" && alarm != true ? "parking_nogps2.png" : "", Vm(page).NoPositionImage);
 
             Phone.Run(() => Vm(page).MapGotoCommand.Execute(null));
             Assert.Equal(pins != "", Phone.WaitFor(() => DeviceRequests.Log.Any(r => r.StartsWith("[map]")), 1000));
@@ -139,6 +140,36 @@ namespace EvleVia.Tests
             {
                 AppDefines.AppBackgroundTimerSpan = span;
             }
+        }
+
+        [Fact]
+        public void ALockTappedWhileTheTwinIsUnknownStaysUsable()
+        {
+            var page = OpenMap("NX3000101");
+            var tracker = Fixture.Store.Find("NX3000101");
+            // The server loses the tracker's twin (offline, so nothing brings it back).
+            (tracker.Online, tracker.Desired) = (false, null);
+            Phone.Run(() => Shell.Current.GoToAsync("//main/vehicles"));
+            WaitForPage<DevicesPage>();
+            Phone.Run(() => Shell.Current.GoToAsync("//main/map"));
+            page = WaitForPage<MapBottomSheetPage>();
+            Assert.True(Phone.WaitFor(() => Vm(page).Trk.DeviceTwinProps == null && !Vm(page).AppLoading));
+            Tap(page, vm => vm.LockImageTapCommand);
+            Assert.True(Phone.WaitFor(() => !Vm(page).AppLoading && Vm(page).LockImageTapCommand.CanExecute(null), 3000));
+        }
+
+        [Fact]
+        public void AMapOfATrackerNoLongerListedCanBeMoved()
+        {
+            StartSignedIn();
+            WaitForPage<DevicesPage>();
+            Assert.True(Phone.WaitFor(() => App.TrackersList?.Count > 0, 15000));
+            // The selected tracker is not in the list (as after unpairing it elsewhere); the user pans the map.
+            App.TrackerSelectedUid = "NX3000201";
+            Phone.Run(() => Shell.Current.GoToAsync("//main/map"));
+            var page = WaitForPage<MapBottomSheetPage>();
+            Phone.Run(() => MapOf(page).AnimateCamera(CameraUpdateFactory.NewCameraPosition(new CameraPosition(new Position(45.46, 9.19), 12))));
+            Assert.Null(Vm(page).Trk);
         }
 
         [Fact]
