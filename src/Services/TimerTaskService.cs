@@ -57,14 +57,12 @@ namespace EvleVia.Services
                     // once every 5 seconds.
                     if (Stopwatch.Elapsed.TotalSeconds >= DefaultTimeoutSeconds)
                     {
-                        Device.BeginInvokeOnMainThread(() =>
+                        Device.BeginInvokeOnMainThread(async () =>
                         {
-                            // Execute method as Void (Fire & Forget)
-                            Task.Run(async () =>
-                            {
-                                if (TimerActionAsync != null)
-                                    await TimerActionAsync();
-                            });
+                            // Execute method as Void (Fire & Forget), on the main thread, which
+                            // owns what the action binds
+                            if (TimerActionAsync != null)
+                                await TimerActionAsync();
                         });
                         // Restart timer
                         Stopwatch.Restart();
