@@ -539,9 +539,8 @@ namespace EvleVia.ViewModels
             {
                 IRestService apiService = new RestApiEvo();
 
-                // AlarmArmed is nullable; a null value throws here and is caught below, which
-                // re-enables the lock.
-                bool newAlarmArmedStatus = !Trk.DeviceTwinProps.AlarmArmed.Value;
+                // AlarmArmed is nullable; a null value counts as not armed, as on the vehicle list.
+                bool newAlarmArmedStatus = Trk.DeviceTwinProps.AlarmArmed != true;
 
                 List <Task> laTask = new List<Task>();
                 // The periodic refresh is paused while the arm request is in flight so a refresh

@@ -156,8 +156,12 @@ namespace EvleVia.Tests
         [Fact]
         public void ALockTappedWhileTheTwinIsUnknownStaysUsable()
         {
-            var page = OpenMap("NX3000101");
             var tracker = Fixture.Store.Find("NX3000101");
+            // With no armed value in the twin the lock arms the tracker, as the list's switch does.
+            tracker.Desired.AlarmArmed = null;
+            var page = OpenMap("NX3000101");
+            Tap(page, vm => vm.LockImageTapCommand);
+            Assert.True(Phone.WaitFor(() => tracker.Desired.AlarmArmed == true && !Vm(page).AppLoading, 15000));
             // The server loses the tracker's twin (offline, so nothing brings it back).
             (tracker.Online, tracker.Desired) = (false, null);
             Phone.Run(() => Shell.Current.GoToAsync("//main/vehicles"));
