@@ -132,8 +132,8 @@ namespace EvleVia.ViewModels
 
         /// <summary>
         /// Returns true only after the token, user id, email and password are stored and the shell
-        /// is shown. Any failure, including exceptions, ends with AppLoading cleared and false
-        /// returned.
+        /// is shown. Any failure, including exceptions, shows an alert and ends with AppLoading
+        /// cleared and false returned.
         /// </summary>
         public async Task<bool> LoginAsync()
         {
@@ -244,9 +244,9 @@ namespace EvleVia.ViewModels
 
                                 return true;
                             }
-                            catch (Exception) { }
+                            catch (Exception) { await ServerCommonErrorsAlerts.DisplayCommonErrorAlert(errorString: "error", title: TranslationResources.LoginError); }
                         }
-                        catch (Exception) { }
+                        catch (Exception) { await ServerCommonErrorsAlerts.DisplayCommonErrorAlert(errorString: "error", title: TranslationResources.LoginError); }
                     }
                     else
                     {
@@ -290,8 +290,8 @@ namespace EvleVia.ViewModels
                 }
                 #endregion
             }
-            catch (NullReferenceException) {; }
-            catch (Exception) {; }
+            catch (NullReferenceException) { await ServerCommonErrorsAlerts.DisplayCommonErrorAlert(errorString: "error", title: TranslationResources.LoginError); }
+            catch (Exception) { await ServerCommonErrorsAlerts.DisplayCommonErrorAlert(errorString: "error", title: TranslationResources.LoginError); }
 
             AppLoading = false;
             return false;

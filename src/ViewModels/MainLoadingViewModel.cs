@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 using EvleVia.Helpers;
 using EvleVia.Services;
@@ -60,8 +61,8 @@ namespace EvleVia.ViewModels
                                   catch (Exception) { /* Just Ignore */ }
                               }
                           });
-            // Not awaited, so exceptions thrown inside the task are not caught by the callers' try
-            // blocks. Offline, the page waits for the connectivity change instead.
+            // Not awaited: AppStartupInit handles its own failures. Offline, the page waits for the
+            // connectivity change instead.
             if (!NowOffline)
                 AppStartupInit();
         }
@@ -79,24 +80,36 @@ namespace EvleVia.ViewModels
 
         #region Logic
 
+        /// <summary>Set while a startup runs, so further events start no other one meanwhile.</summary>
+        static int startupRunning;
+
         /// <summary>
         /// Builds a LoginViewModel only to reuse its login. Automatic login runs only when email,
-        /// password and token are all stored; otherwise the session is cleared and the login page
-        /// is shown.
+        /// password and token are all stored; otherwise, or when they cannot be read, the session
+        /// is cleared and the login page is shown.
         /// </summary>
         private static async Task AppStartupInit()
         {
-            LoginViewModel loginViewModel = new()
-            {
-                UserEmail = await SecureStorage.GetAsync(StorageConstants.EmailKey),
-                Pass = await SecureStorage.GetAsync(StorageConstants.PasswordKey)
-            };
-            var token = await SecureStorage.GetAsync(StorageConstants.WebToken);
-
+            if (Interlocked.Exchange(ref startupRunning, 1) == 1)
+                return;
             bool loggedIn = false;
-            if (!string.IsNullOrWhiteSpace(loginViewModel.UserEmail) && !string.IsNullOrWhiteSpace(loginViewModel.Pass) && !string.IsNullOrWhiteSpace(token))
+            try
             {
-                loggedIn = await loginViewModel.LoginAsync();
+                LoginViewModel loginViewModel = new()
+                {
+                    UserEmail = await SecureStorage.GetAsync(StorageConstants.EmailKey),
+                    Pass = await SecureStorage.GetAsync(StorageConstants.PasswordKey)
+                };
+                var token = await SecureStorage.GetAsync(StorageConstants.WebToken);
+
+                if (!string.IsNullOrWhiteSpace(loginViewModel.UserEmail) && !string.IsNullOrWhiteSpace(loginViewModel.Pass) && !string.IsNullOrWhiteSpace(token))
+                {
+                    loggedIn = await loginViewModel.LoginAsync();
+                }
+            }
+            catch (Exception cEx)
+            {
+                AppCenterHelpers.TrackError(cEx);
             }
 
             // On success LoginAsync has set the shell, as on a typed login.
@@ -126,11 +139,12 @@ namespace EvleVia.ViewModels
                     }
                 });
             }
+            startupRunning = 0;
         }
 
         /// <summary>
         /// Called on every connectivity change. Each time the device is online, another startup
-        /// login is started.
+        /// login is started, unless one is still running.
         /// </summary>
         void ConnectivityCheck()
         {

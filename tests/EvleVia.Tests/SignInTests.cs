@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using EvleVia.Helpers;
@@ -23,9 +24,10 @@ namespace EvleVia.Tests
 
         static string Text(string key) => TranslationResources.ResourceManager.GetString(key, TranslationResources.Culture);
 
-        static LoginPage Login(string email, string password)
+        static LoginPage Login(string email, string password, bool started = false)
         {
-            StartApp();
+            if (!started)
+                StartApp();
             var page = WaitForPage<LoginPage>();
             var viewModel = (LoginViewModel)page.BindingContext;
             Phone.Run(() =>
@@ -78,6 +80,28 @@ namespace EvleVia.Tests
             Assert.Same(page, Phone.VisiblePage);
             Assert.Null(Stored(StorageConstants.WebToken));
             Assert.Empty(Fixture.Store.Tokens);
+        }
+
+        [Theory]
+        [InlineData(null)]
+        [InlineData("/api/token/verify")]
+        public void ASignInThePhoneCannotFinishSaysSoOnTheLoginPage(string droppedPath)
+        {
+            // Secure storage that cannot be read once the app is built (the start still gives the
+            // login page), or the connection lost while the user is fetched.
+            Fixture.DropPath = droppedPath;
+            Phone.Start(() =>
+            {
+                var app = new App();
+                if (droppedPath == null)
+                    File.WriteAllText(Path.Combine(FileSystem.AppDataDirectory, "securestorage.json"), "{");
+                return app;
+            });
+            var page = Login("demo@evlevia.example", "demo1234", started: true);
+
+            Assert.Equal(Text(nameof(TranslationResources.ServerErr_ERROR)), NextAlert());
+            Assert.Equal(Text(nameof(TranslationResources.LoginError)), Phone.Dialogs[0].Title);
+            Assert.Same(page, Phone.VisiblePage);
         }
 
         static RegisterPage OpenRegistration()
