@@ -113,7 +113,7 @@ namespace EvleVia.ViewModels
 
         /// <summary>
         /// The blank string " " is sent as the number to clear it on the server. The old value is
-        /// restored locally only if the reply lacks "OK".
+        /// restored locally if the reply lacks "OK" or the request fails.
         /// </summary>
         public async Task RemovePhoneTappedAsync()
         {
@@ -121,13 +121,21 @@ namespace EvleVia.ViewModels
 
             string oldPhone = App.UserInfo.PhoneNumber;
             App.UserInfo.PhoneNumber = " ";
-            var response = await App.RestCreateService().UserInfoUpdate(App.UserInfo);
+            BaseApiResponseModel response = null;
+            try
+            {
+                response = await App.RestCreateService().UserInfoUpdate(App.UserInfo);
+            }
+            catch (Exception ex)
+            {
+                AppCenterHelpers.TrackError(ex);
+            }
 
             AppLoading = false;
 
-            // Any reply containing "OK" in any letter case counts as success. A null result throws
-            // here.
-            if (response.result.ToUpper().Contains("OK"))
+            // Any reply containing "OK" in any letter case counts as success; no reply or no result
+            // is a failure.
+            if (response?.result?.ToUpper().Contains("OK") == true)
             {
                 await PageServiceVm.PopModalAsync();
             }
@@ -167,37 +175,58 @@ namespace EvleVia.ViewModels
             }
 
             // The profile is changed before the update is sent. On failure it falls back to the
-            // spaced-stripped cloud number, or to empty if there was none.
+            // spaced-stripped cloud number, or to empty if there was none, and the page stays
+            // open with an alert.
             App.UserInfo.PhoneNumber = PhoneVerified;
 
             IRestService _restApi = App.RestCreateService();
-            var response = await _restApi.UserInfoUpdate(App.UserInfo);
+            BaseApiResponseModel response = null;
+            try
+            {
+                response = await _restApi.UserInfoUpdate(App.UserInfo);
+            }
+            catch (Exception ex)
+            {
+                AppCenterHelpers.TrackError(ex);
+            }
 
-            if (!response.result.ToUpper().Contains("OK"))
+            if (response?.result?.ToUpper().Contains("OK") != true)
             {
                 App.UserInfo.PhoneNumber = cloudNumber;
+                AppLoading = false;
+                await PageServiceVm.DisplayAlert(TranslationResources.ServerError, TranslationResources.ServerErr_ERROR, TranslationResources.Retry);
+                return;
             }
             else
             {
-                // Asks the server to send the SMS code in the current app language. The reply is
-                // not checked before the user is prompted for the code.
-                await _restApi.PhoneNumberRegister(AppLanguageService.GetCurrentLanguage());
-
-                string verificationCode = await PromptSmsVerifyCode();
-
-                // A cancelled dialog or an empty entry skips verification. The number stays saved
-                // but unverified, and the modal still closes.
-                if (!string.IsNullOrEmpty(verificationCode))
+                try
                 {
-                    var verifyResponse = await _restApi.PhoneNumberVerify(verificationCode);
-                    if (verifyResponse.result.ToUpper().Contains("OK"))
+                    // Asks the server to send the SMS code in the current app language. The reply is
+                    // not checked before the user is prompted for the code.
+                    await _restApi.PhoneNumberRegister(AppLanguageService.GetCurrentLanguage());
+
+                    string verificationCode = await PromptSmsVerifyCode();
+
+                    // A cancelled dialog or an empty entry skips verification. The number stays saved
+                    // but unverified, and the modal still closes.
+                    if (!string.IsNullOrEmpty(verificationCode))
                     {
-                        await PageServiceVm.DisplayAlert(TranslationResources.Success, TranslationResources.PhoneVerificationOK, TranslationResources.Ok);
+                        var verifyResponse = await _restApi.PhoneNumberVerify(verificationCode);
+                        if (verifyResponse.result.ToUpper().Contains("OK"))
+                        {
+                            await PageServiceVm.DisplayAlert(TranslationResources.Success, TranslationResources.PhoneVerificationOK, TranslationResources.Ok);
+                        }
+                        else
+                        {
+                            await PageServiceVm.DisplayAlert(TranslationResources.Error, TranslationResources.PhoneVerificationError, TranslationResources.Ok);
+                        }
                     }
-                    else
-                    {
-                        await PageServiceVm.DisplayAlert(TranslationResources.Error, TranslationResources.PhoneVerificationError, TranslationResources.Ok);
-                    }
+                }
+                catch (Exception ex)
+                {
+                    // The number is saved; only its SMS verification could not run.
+                    AppCenterHelpers.TrackError(ex);
+                    await PageServiceVm.DisplayAlert(TranslationResources.ServerError, TranslationResources.ServerErr_ERROR, TranslationResources.Ok);
                 }
             }
 

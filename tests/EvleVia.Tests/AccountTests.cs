@@ -221,6 +221,43 @@ namespace EvleVia.Tests
         }
 
         [Fact]
+        public void PhoneNumberChangesTheServerNeverGetsOrRefusesAreUndoneAndSaySo()
+        {
+            var (_, account) = OpenAccount();
+            Tap(account, TranslationResources.ChangeNumber);
+            var page = WaitForPage<PhoneNumberVerificationPage>();
+            // The connection drops: the number is neither removed nor saved, and the page stays.
+            Fixture.DropPath = "/api/utenti/update";
+            Type(page, TranslationResources.PhoneNumber, "");
+            Tap(page, TranslationResources.Ok);
+            Assert.Equal(TranslationResources.PhoneNumberRemoveError, WaitForDialog(1).Message);
+            Type(page, TranslationResources.PhoneNumber, "333 1234567");
+            Tap(page, TranslationResources.Ok);
+            Assert.Equal(TranslationResources.ServerErr_ERROR, WaitForDialog(2).Message);
+            Assert.Same(page, Phone.VisiblePage);
+            Assert.False(Phone.Run(() => ((BaseViewModel)page.BindingContext).AppLoading));
+            Assert.Equal("+393471234567", App.UserInfo.PhoneNumber);
+
+            // The number is saved but its SMS cannot be asked for.
+            Fixture.DropPath = "/api/utenti/phonenumbersend/en";
+            Tap(page, TranslationResources.Ok);
+            Assert.Equal(TranslationResources.ServerErr_ERROR, WaitForDialog(3).Message);
+            WaitForPage<AccountPage>();
+            Assert.Equal("+393331234567", Demo.PhoneNumber);
+
+            // The session has ended elsewhere, so the server refuses the next number.
+            Tap(account, TranslationResources.ChangeNumber);
+            page = WaitForPage<PhoneNumberVerificationPage>();
+            Fixture.Store.Tokens.Clear();
+            Type(page, TranslationResources.PhoneNumber, "333 7654321");
+            Tap(page, TranslationResources.Ok);
+            Assert.Equal(TranslationResources.ServerErr_ERROR, WaitForDialog(4).Message);
+            Assert.Same(page, Phone.VisiblePage);
+            Assert.Equal("+393331234567", App.UserInfo.PhoneNumber);
+            Assert.Equal(4, Phone.Dialogs.Count);
+        }
+
+        [Fact]
         public void UnverifiedPhoneAlertOpensVerificationOrStaysAwayWhenAsked()
         {
             Demo.PhoneVerified = false;
