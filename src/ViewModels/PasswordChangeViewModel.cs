@@ -156,11 +156,11 @@ namespace EvleVia.ViewModels
 				}
 				catch (NullReferenceException)
 				{
-
+					await PageServiceVm.DisplayAlert(TranslationResources.ServerError, TranslationResources.ServerErr_ERROR, TranslationResources.Cancel);
 				}
 				catch (Exception)
 				{
-
+					await PageServiceVm.DisplayAlert(TranslationResources.ServerError, TranslationResources.ServerErr_ERROR, TranslationResources.Cancel);
 				}
 				finally
 				{

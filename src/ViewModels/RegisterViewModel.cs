@@ -279,8 +279,8 @@ namespace EvleVia.ViewModels
                     return;
                 }
             }
-            catch (NullReferenceException) { }
-            catch (Exception) { }
+            catch (NullReferenceException) { await ServerCommonErrorsAlerts.DisplayCommonErrorAlert("error", "", TranslationResources.Cancel); }
+            catch (Exception) { await ServerCommonErrorsAlerts.DisplayCommonErrorAlert("error", "", TranslationResources.Cancel); }
             
             AppLoading = false;
         }
