@@ -331,8 +331,7 @@ namespace EvleVia.ViewModels
                 {
                     if (await PageServiceVm.DisplayAlert(TranslationResources.SaveData + "?", TranslationResources.AccountDataChanged + "\r\n"+ TranslationResources.SaveDataAnswer+"?", TranslationResources.Yes, TranslationResources.Cancel))
                     {
-                        // A failed save leaves the pending state set, so the save bar stays
-                        // visible and leaving is still blocked.
+                        // The pending state set here is checked again after the reload below.
                         var save_status = await SaveChangesAsync();
                         try
                         {
@@ -355,8 +354,9 @@ namespace EvleVia.ViewModels
                 }
             }
             // Always reloads from App.UserInfo afterwards, so a declined or failed save discards
-            // the edits on screen.
+            // the edits on screen; the save bar and the app language then follow the reloaded data.
             await OnAppearingVm();
+            CheckIfDataIsModified();
         }
 
         private async Task<bool> SaveChangesAsync()
@@ -369,8 +369,8 @@ namespace EvleVia.ViewModels
             //check info changed for logout
             bool dataChangeShoudLogout = false;
 
-            // Applies the new culture before the server call, so the UI switches language even if
-            // the update then fails.
+            // Applies the new culture before the server call; if the update fails, the reload in
+            // PromptDataModified switches it back.
             if (App.UserInfo?.Language != UserAccountInfo?.Language)
             {
                 AppLanguageService.SetupLanguage(UserAccountInfo.Language);
@@ -407,8 +407,8 @@ namespace EvleVia.ViewModels
             AppLoading = false;
             if (!saveOk)
             {
-                //restore data
-                UserAccountInfo = App.UserInfo;
+                //restore data, as a copy, so the checks of the screen cannot change App.UserInfo
+                UserAccountInfo = Newtonsoft.Json.JsonConvert.DeserializeObject<UserModel>(Newtonsoft.Json.JsonConvert.SerializeObject(App.UserInfo));
             }
             return saveOk;
         }
