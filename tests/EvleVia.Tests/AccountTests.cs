@@ -227,7 +227,7 @@ namespace EvleVia.Tests
             Tap(account, TranslationResources.ChangeNumber);
             var page = WaitForPage<PhoneNumberVerificationPage>();
             // The connection drops: the number is neither removed nor saved, and the page stays.
-            Fixture.DropPath = "/api/utenti/update";
+            Fixture.Store.DropPath = "/api/utenti/update";
             Type(page, TranslationResources.PhoneNumber, "");
             Tap(page, TranslationResources.Ok);
             Assert.Equal(TranslationResources.PhoneNumberRemoveError, WaitForDialog(1).Message);
@@ -239,7 +239,7 @@ namespace EvleVia.Tests
             Assert.Equal("+393471234567", App.UserInfo.PhoneNumber);
 
             // The number is saved but its SMS cannot be asked for.
-            Fixture.DropPath = "/api/utenti/phonenumbersend/en";
+            Fixture.Store.DropPath = "/api/utenti/phonenumbersend/en";
             Tap(page, TranslationResources.Ok);
             Assert.Equal(TranslationResources.ServerErr_ERROR, WaitForDialog(3).Message);
             WaitForPage<AccountPage>();

@@ -34,9 +34,6 @@ namespace EvleVia.Tests
         /// <summary>The method and path of each request the server got since it started.</summary>
         public List<string> Requests { get; } = new List<string>();
 
-        /// <summary>Requests to this path lose their connection, as on a network failure; none at each start.</summary>
-        public string DropPath { get; set; }
-
         public AppFixture()
         {
             StartServer("http://127.0.0.1:0");
@@ -51,16 +48,10 @@ namespace EvleVia.Tests
         {
             Server = BackendApp.Build(new[] { "--urls", address });
             Requests.Clear();
-            DropPath = null;
             Server.Use((context, next) =>
             {
                 lock (Requests)
                     Requests.Add(context.Request.Method + " " + context.Request.Path);
-                if (context.Request.Path.Value == DropPath)
-                {
-                    context.Abort();
-                    return Task.CompletedTask;
-                }
                 return next();
             });
             Server.StartAsync().GetAwaiter().GetResult();

@@ -89,7 +89,7 @@ namespace EvleVia.Tests
         {
             // Secure storage that cannot be read once the app is built (the start still gives the
             // login page), or the connection lost while the user is fetched.
-            Fixture.DropPath = droppedPath;
+            Fixture.Store.DropPath = droppedPath;
             Phone.Start(() =>
             {
                 var app = new App();
