@@ -45,7 +45,10 @@ namespace PhonePlatform
             }
             catch (Exception ex)
             {
-                Console.Error.WriteLine("[platform] " + ex);
+                // An exception out of a page's Appearing or Disappearing is a crash on a phone.
+                lock (Crashes)
+                    Crashes.Add(ex);
+                Console.Error.WriteLine("[crash] " + ex);
             }
             finally
             {
