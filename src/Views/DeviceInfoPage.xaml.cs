@@ -98,10 +98,11 @@ namespace EvleVia.Views
         protected override bool OnBackButtonPressed()
         {
             // Returning true consumes the back press, so the page is closed only by
-            // ClosePageAsync, run on the main thread.
+            // ClosePageAsync, run on the main thread; without a view model a new PageService
+            // closes it.
             Device.BeginInvokeOnMainThread(async () =>
             {
-                await viewModel?.ClosePageAsync();
+                await (viewModel?.ClosePageAsync() ?? new PageService().PopModalAsync());
             });
             return true;
         }
@@ -110,8 +111,8 @@ namespace EvleVia.Views
         protected async void ImageTappedEvent(object sender, EventArgs e)
         {
             // Photo source selection and cropping run only when ImageTapAsync returns true.
-            if (await viewModel?.ImageTapAsync())
-                await viewModel?.SelectPhotoSourceAndCrop();
+            if (viewModel != null && await viewModel.ImageTapAsync())
+                await viewModel.SelectPhotoSourceAndCrop();
         }
 
         /// <summary>

@@ -256,5 +256,25 @@ namespace EvleVia.Tests
                 Back(page);
             }
         }
+
+        [Fact]
+        public void PagesBuiltWithoutTheirTrackerIgnoreTapsAndClose()
+        {
+            Card("NX3000101");
+            // The selected tracker was unpaired elsewhere: the list no longer has it.
+            App.TrackerSelectedUid = "NX3000199";
+            var page = Phone.Run(() => new DeviceInfoPage());
+            Phone.Run(() => Shell.Current.Navigation.PushModalAsync(page));
+            WaitForPage<DeviceInfoPage>();
+            int crashes = Phone.Crashes.Count;
+            Tap(Phone.Run(() => Descendants<Image>(page).First()));
+            Back(page);
+
+            Phone.Run(() => PopupNavigation.Instance.PushAsync(new SelftestExecutionPage()));
+            WaitForPage<SelftestExecutionPage>();
+            Phone.Run(() => PopupNavigation.Instance.PopAsync());
+            WaitForPage<DevicesPage>();
+            Assert.Equal(crashes, Phone.Crashes.Count);
+        }
     }
 }

@@ -41,8 +41,8 @@ namespace EvleVia.Views.Selftest
         {
             base.OnDisappearing();
             // Completes PopupClosedTask with whether the test was started; SetResult can succeed
-            // only once per task.
-            _taskCompletionSource.SetResult((bool)viewModel?.TestStarted);
+            // only once per task, and only the device constructor creates the source.
+            _taskCompletionSource?.SetResult((bool)viewModel?.TestStarted);
             viewModel?.CancelVm(false);
         }
     }
