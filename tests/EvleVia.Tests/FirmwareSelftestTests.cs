@@ -147,8 +147,10 @@ namespace EvleVia.Tests
             var run = WaitForPage<SelftestExecutionPage>();
             Phone.Run(() => ((SelfTestExecutionVm)run.BindingContext).CancelCommand.Execute(null));
             WaitForPage<SelftestResultsPage>();
+            Assert.False(page.PopupClosedTask.IsCompleted, "closed while shown");
             Phone.Run(() => vm.CancelCommand.Execute(null));
             WaitForPage<DeviceInfoPage>();
+            Assert.True(page.PopupClosedTask.IsCompleted);
         }
 
         [Fact]

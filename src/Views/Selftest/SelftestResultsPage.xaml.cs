@@ -49,14 +49,14 @@ namespace EvleVia.Views.Selftest
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            // TrySetResult lets later appearances pass without throwing; the task completes on the
-            // first appearance.
-            _taskCompletionSource?.TrySetResult(true);
             viewModel?.OnAppearingVm();
         }
         protected override void OnDisappearing()
         {
             base.OnDisappearing();
+            // The task completes when the popup first closes; TrySetResult lets later closes pass
+            // without throwing.
+            _taskCompletionSource?.TrySetResult(true);
             viewModel?.OnDisappearingVm();
         }
     }
