@@ -135,7 +135,7 @@ namespace EvleVia.Views
                 if (viewModel == null || viewModel.Trk == null || trackerSelected == null || trackerSelected.UID != viewModel.Trk.UID || viewModel.receivedForegroundUpdate)
                 {
                     // A new view model is built when none exists, it has no tracker, the selected
-                    // tracker changed, or a foreground update was received.
+                    // tracker is missing or changed, or a foreground update was received.
                     viewModel = new MapViewModel(_deviceMap);
                     BindingContext = viewModel;
                 }

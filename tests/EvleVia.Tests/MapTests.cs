@@ -237,6 +237,16 @@ namespace EvleVia.Tests
                 Assert.Contains(text, screen);
             Assert.Equal(Vm(tab).LockUnlockImgSrc, Vm(page).LockUnlockImgSrc);
             Assert.True(Phone.Run(() => page.FindByName<Grid>("mapLayoutPage").IsVisible));
+
+            // Its tracker is unpaired elsewhere: the reloaded list lacks it when the page shows again.
+            Fixture.Store.Find("NX3000104").Device.IdUtente = 0;
+            App.TrackersList = App.TrackersList.Where(t => t.UID != "NX3000104").ToList();
+            int crashes = Phone.Crashes.Count;
+            Phone.Run(() => Shell.Current.Navigation.PushAsync(new ContentPage()));
+            Assert.True(Phone.WaitFor(() => Phone.VisiblePage is not MapPage));
+            Phone.Run(() => Shell.Current.Navigation.PopAsync());
+            WaitForPage<MapPage>();
+            Assert.Equal(crashes, Phone.Crashes.Count);
         }
     }
 }
