@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using EvleVia.Models;
+using EvleVia.Services;
 using EvleVia.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -31,8 +32,9 @@ namespace EvleVia.Views
 
                 await viewModel?.OnAppearingVm();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                AppCenterHelpers.TrackError(ex);
             }
         }
 
