@@ -324,5 +324,25 @@ namespace EvleVia.Tests
             // Without a last message date a tracker still gets the map pin icon of its type and state.
             Assert.Equal("lock_mtb.png", App.TrackersList.Single(t => t.UID == "NX3000102").MapIconDescriptor.BundleName);
         }
+
+        [Fact]
+        public void PagesBuiltWithoutTheirTrackerIgnoreTapsAndClose()
+        {
+            Card("NX3000101");
+            // The selected tracker was unpaired elsewhere: the list no longer has it.
+            App.TrackerSelectedUid = "NX3000199";
+            var page = Phone.Run(() => new DeviceInfoPage());
+            Phone.Run(() => Shell.Current.Navigation.PushModalAsync(page));
+            WaitForPage<DeviceInfoPage>();
+            int crashes = Phone.Crashes.Count;
+            Tap(Phone.Run(() => Descendants<Image>(page).First()));
+            Back(page);
+
+            Phone.Run(() => PopupNavigation.Instance.PushAsync(new SelftestExecutionPage()));
+            WaitForPage<SelftestExecutionPage>();
+            Phone.Run(() => PopupNavigation.Instance.PopAsync());
+            WaitForPage<DevicesPage>();
+            Assert.Equal(crashes, Phone.Crashes.Count);
+        }
     }
 }
