@@ -126,7 +126,7 @@ namespace EvleVia.ViewModels
                 {
                     // The message template has XXX replaced by the personal device count and YYY by
                     // the same limit used in RefreshDataAsync; fleet devices count in neither.
-                    await PageServiceVm.DisplayAlert(TranslationResources.Warning, (TranslationResources.CantAddDevice.Replace("XXX", $"{DevicesList.Count(d => d.DeviceTwinProps?.DeviceType?.ToUpperInvariant().IndexOf("FLEET") != 0)}").Replace("YYY", $"{Math.Max((App.UserInfo?.MybikeDevsMax).Value, AppDefines.MyBikeDevicesMinimumLimit)}")), TranslationResources.Cancel);
+                    await PageServiceVm.DisplayAlert(TranslationResources.Warning, (TranslationResources.CantAddDevice.Replace("XXX", $"{DevicesList.Count(IsPersonalDevice)}").Replace("YYY", $"{Math.Max((App.UserInfo?.MybikeDevsMax).Value, AppDefines.MyBikeDevicesMinimumLimit)}")), TranslationResources.Cancel);
                 }
             });
 
@@ -270,20 +270,7 @@ namespace EvleVia.ViewModels
                 // it. The limit is the larger of the account's MybikeDevsMax and
                 // AppDefines.MyBikeDevicesMinimumLimit, so with a max of 1 and a minimum of 2, two
                 // personal devices block adding. Before any list has loaded, adding is allowed.
-                if (DevicesList?.Where(d => 
-                {
-                    DeviceTwin devTwin = d.DeviceTwinProps;
-                    if (devTwin != null && (devTwin
-                                   .DeviceType?
-                                   .ToUpperInvariant()?
-                                   .IndexOf("FLEET") == 0))
-                    {
-                        return false;
-                    }
-
-                    return true;
-                }
-                ).Count() >= Math.Max((App.UserInfo?.MybikeDevsMax).Value, AppDefines.MyBikeDevicesMinimumLimit))
+                if (DevicesList?.Where(IsPersonalDevice).Count() >= Math.Max((App.UserInfo?.MybikeDevsMax).Value, AppDefines.MyBikeDevicesMinimumLimit))
                 {
                     CanExecuteAddDevice = false;
                 }
@@ -293,6 +280,21 @@ namespace EvleVia.ViewModels
                 }
             }
 
+        }
+
+        /// <summary>A device counts toward the add-device limit unless its twin type starts with "FLEET".</summary>
+        private static bool IsPersonalDevice(EvoDeviceModel d)
+        {
+            DeviceTwin devTwin = d.DeviceTwinProps;
+            if (devTwin != null && (devTwin
+                           .DeviceType?
+                           .ToUpperInvariant()?
+                           .IndexOf("FLEET") == 0))
+            {
+                return false;
+            }
+
+            return true;
         }
 
         private async Task DeviceChangeArmedValue(EvoDeviceModel trk)
