@@ -1,6 +1,7 @@
 using Microsoft.AppCenter.Crashes;
 using Newtonsoft.Json;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using EvleVia.Helpers;
@@ -19,7 +20,7 @@ namespace EvleVia
 
         public static double ScreenWidth;
         public static double ScreenHeight;
-        public static System.Collections.Generic.List<string> PictureSyncWithBlogStorageExecuted = new System.Collections.Generic.List<string>();
+        public static List<string> PictureSyncWithBlobStorageExecuted = new List<string>();
 
         static string _webApiToken = string.Empty;
 
@@ -42,14 +43,14 @@ namespace EvleVia
 
         public static UserModel UserInfo = null;
 
-        public static System.Collections.Generic.List<EvoDeviceModel> TrackersList = null;
+        public static List<EvoDeviceModel> TrackersList = null;
 
         public static string TrackerSelectedUid = string.Empty;
         public static PushContentModel PushTappedLastContent = null;
 
-        public static Services.IRestService RestCreateService()
+        public static IRestService RestCreateService()
         {
-            return new Services.RestApiEvo();
+            return new RestApiEvo();
         }
 
         public App(string selectedTrackerUid = null)
@@ -287,8 +288,6 @@ namespace EvleVia
                     if (string.IsNullOrWhiteSpace(goToPage) && pageService.RootPageIsShell())
                     {
                         goToPage = "//main/map";
-                        if((Shell.Current as AppShell).MapTabIsEnabled){
-                        }
                     }
                 }
 
@@ -315,8 +314,8 @@ namespace EvleVia
 
                     if (!string.IsNullOrWhiteSpace(goToPage))
                     {
-                        var pageSevice = new ViewModels.PageService();
-                        await pageSevice.GoToShellRouteAsync(goToPage);
+                        var pageService = new ViewModels.PageService();
+                        await pageService.GoToShellRouteAsync(goToPage);
                         // The tapped content is cleared only after navigation, so a tap that
                         // yields no route stays pending for a later call.
                         PushTappedLastContent = null;

@@ -197,18 +197,18 @@ namespace EvleVia.Models
                 {
                     if (FirmwareVersion?.Length>=1)
                     {
-                        string[] dataString = FirmwareVersion.Split('.');
-                        if (dataString != null && dataString.Length > 0) { 
+                        string[] versionParts = FirmwareVersion.Split('.');
+                        if (versionParts != null && versionParts.Length > 0) { 
 
-                            for (int i = 0; i < Math.Min(dataString.Length,3); i++)
+                            for (int i = 0; i < Math.Min(versionParts.Length,3); i++)
                             {
-                                int.TryParse(dataString[i], out ret[i]);
+                                int.TryParse(versionParts[i], out ret[i]);
                             }
                         }                        
                     }
 
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
 
                 }
@@ -356,7 +356,7 @@ namespace EvleVia.Models
                             defaultPhotoApplied = true;
                         }
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         // ignored
                     }
@@ -369,18 +369,18 @@ namespace EvleVia.Models
                     {
                         // A download is tried when no local photo exists, or when this UID has not
                         // yet been synced in this run.
-                        if (!defaultPhotoApplied || !App.PictureSyncWithBlogStorageExecuted.Contains(UID))
+                        if (!defaultPhotoApplied || !App.PictureSyncWithBlobStorageExecuted.Contains(UID))
                         {
                             var svc = new BlobStoragePictureService();
                             bool picServiceOk = svc.DownloadPicture(UID, IdUtente, file);
                             if (picServiceOk)
                             {
                                 photoPath = file;
-                                App.PictureSyncWithBlogStorageExecuted.Add(UID);
+                                App.PictureSyncWithBlobStorageExecuted.Add(UID);
                             }
                         }
                     }
-                    catch (Exception exxx)
+                    catch (Exception)
                     {
                         //ignored
                     }
@@ -477,24 +477,24 @@ namespace EvleVia.Models
         {
             get
             {
-                string stringInit = "resource://EvleVia.Resources.Map.map-unlocked.svg";
+                string lockImageSource = "resource://EvleVia.Resources.Map.map-unlocked.svg";
                 if (DeviceTwinProps != null)
                 {
                     if (DeviceTwinProps.AlarmArmed == true)
                     {
                         if (IsAlarm == true)
                         {
-                            stringInit = "resource://EvleVia.Resources.Map.map-alarm.svg";
+                            lockImageSource = "resource://EvleVia.Resources.Map.map-alarm.svg";
                         }
                         else
                         {
-                            stringInit = "resource://EvleVia.Resources.Map.map-locked.svg";
+                            lockImageSource = "resource://EvleVia.Resources.Map.map-locked.svg";
                         }
                     }
                 }
 
 
-                return stringInit;
+                return lockImageSource;
             }
         }
 
@@ -517,7 +517,7 @@ namespace EvleVia.Models
                     {
                         if (!string.IsNullOrWhiteSpace(Telemetries[i].EncryptedData))
                         {
-                            Telemetries[i] = Services.GpsDataCrypt.DecryptEncryptedTelemetryData(Telemetries[i], GpsKey);
+                            Telemetries[i] = GpsDataCrypt.DecryptEncryptedTelemetryData(Telemetries[i], GpsKey);
                         }
                     }
                     // A first telemetry latitude whose integer part is 98 is treated as no
@@ -540,11 +540,9 @@ namespace EvleVia.Models
                     LastMessageFormatted = TranslationResources.PairingNoDataMessage;
                 }
 
-                // The result is discarded.
-                var nothing = LastMessageFormatString();
                 TrackerMapIconCreator();
             }
-            catch (Exception ee)
+            catch (Exception)
             {
                 //ignored
             }
@@ -628,12 +626,9 @@ namespace EvleVia.Models
 
             try
             {
-                DateTime? changedDateTime = ((DateTime)dateTime)
-                    .ToLocalTime();
-
-                tmpDate = (DateTime)changedDateTime;
+                tmpDate = ((DateTime)dateTime).ToLocalTime();
             }
-            catch (Exception e)
+            catch (Exception)
             {
 
             }
@@ -691,11 +686,11 @@ namespace EvleVia.Models
                         currentCourse -= 360;
 
                     // In base al numero pari più vicino restituisco il file
-                    int num = (currentCourse / 30) * 30;
+                    int courseStep = (currentCourse / 30) * 30;
                     // Values from 345 to 360 after the shift would give 360, so they wrap to the 0
                     // image.
-                    if (num > 330) num = 0;
-                    MapIconDescriptor = BitmapDescriptorFactory.FromBundle($"alarm_{modelTypeString}_{num}.png");
+                    if (courseStep > 330) courseStep = 0;
+                    MapIconDescriptor = BitmapDescriptorFactory.FromBundle($"alarm_{modelTypeString}_{courseStep}.png");
                 }
                 else
                 {

@@ -285,8 +285,8 @@ namespace EvleVia.ViewModels
                 });
 
                 // The local file is the newest, so PhotoPath need not download it again.
-                if (!App.PictureSyncWithBlogStorageExecuted.Contains(trk.UID))
-                    App.PictureSyncWithBlogStorageExecuted.Add(trk.UID);
+                if (!App.PictureSyncWithBlobStorageExecuted.Contains(trk.UID))
+                    App.PictureSyncWithBlobStorageExecuted.Add(trk.UID);
                 // Cleared first so that the same path still notifies the bindings.
                 trk.PhotoPath = null;
                 trk.PhotoPath = photoFile;

@@ -168,11 +168,11 @@ namespace EvleVia.Tests
             var photo = new byte[] { 1, 2, 3, 4 };
             File.WriteAllBytes(stored, new byte[100]);
             blob.Upload(new BinaryData(photo), true);
-            App.PictureSyncWithBlogStorageExecuted.Remove("NX3000104");
+            App.PictureSyncWithBlobStorageExecuted.Remove("NX3000104");
             try
             {
                 Card("NX3000104");
-                Assert.True(Phone.WaitFor(() => App.PictureSyncWithBlogStorageExecuted.Contains("NX3000104")));
+                Assert.True(Phone.WaitFor(() => App.PictureSyncWithBlobStorageExecuted.Contains("NX3000104")));
                 Assert.Equal(photo, File.ReadAllBytes(stored));
             }
             finally
