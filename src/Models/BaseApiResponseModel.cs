@@ -29,7 +29,6 @@ namespace EvleVia.Models
         /// </summary>
         public BaseApiResponseModel(HttpResponseMessage httpResponseMessage)
         {
-            statusCode = -1;
             // The null-conditional compare is false for a null reply, so a missing response goes
             // to the failure branch.
             if (httpResponseMessage?.IsSuccessStatusCode==true)
@@ -50,8 +49,7 @@ namespace EvleVia.Models
                 }
             }
 
-            // Overwrites the -1 set above whenever a reply exists; for example a 404 reply gives
-            // statusCode 404.
+            // -1 without a reply; for example a 404 reply gives statusCode 404.
             statusCode = (int?)httpResponseMessage?.StatusCode ?? -1;
 
             // Content is kept only when present, so responseContent stays null for a null reply.

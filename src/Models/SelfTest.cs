@@ -1,5 +1,4 @@
 using System;
-using System.Windows;
 using Newtonsoft.Json;
 using EvleVia.Resources;
 
@@ -52,7 +51,7 @@ namespace EvleVia.Models
                             return statuses[this.TestStatus];
                     }
                 }
-                catch (Exception ee)
+                catch (Exception)
                 {
                     //ignored
                 }
@@ -74,7 +73,7 @@ namespace EvleVia.Models
                 {
                     if (RequestDateToDevice !=null)
                     {
-                        if (RequestDateToDevice is DateTime rd)
+                        if (RequestDateToDevice is DateTime)
                         {
                             int checkResult = -1;
                             // prendo in considerazione prima la data di start rispetto all'ora di richiesta
@@ -88,7 +87,7 @@ namespace EvleVia.Models
                                         ((DateTime)StartTestDate).AddSeconds((this.DurataPrevista + 1));
                                     checkResult = currentTime.CompareTo(checkTime);
                                 }
-                                catch (Exception e)
+                                catch (Exception)
                                 {
                                     // ignored
                                 }
@@ -101,7 +100,7 @@ namespace EvleVia.Models
                                     var checkTime = ((DateTime)RequestDateToDevice).AddSeconds((this.DurataPrevista + 1));
                                     checkResult = currentTime.CompareTo(checkTime);
                                 }
-                                catch (Exception e)
+                                catch (Exception)
                                 {
                                     // ignored
                                 }
@@ -151,11 +150,10 @@ namespace EvleVia.Models
                 {
                     if (RequestDateToDevice != null)
                     {
-                        var tmpdate = (DateTime)RequestDateToDevice;
-                        return tmpdate.ToLocalTime().ToString("dd/MM/yyyy HH:mm");
+                        return ((DateTime)RequestDateToDevice).ToLocalTime().ToString("dd/MM/yyyy HH:mm");
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     //ignored
                 }
@@ -175,11 +173,10 @@ namespace EvleVia.Models
                 {
                     if (StartTestDate != null)
                     {
-                        var tmpdate = (DateTime)StartTestDate;
-                        return tmpdate.ToLocalTime().ToString("dd/MM/yyyy HH:mm");
+                        return ((DateTime)StartTestDate).ToLocalTime().ToString("dd/MM/yyyy HH:mm");
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     //ignored
                 }
@@ -199,11 +196,10 @@ namespace EvleVia.Models
                 {
                     if (EndTestDate != null)
                     {
-                        var tmpdate = (DateTime)EndTestDate;
-                        return tmpdate.ToLocalTime().ToString("dd/MM/yyyy HH:mm");
+                        return ((DateTime)EndTestDate).ToLocalTime().ToString("dd/MM/yyyy HH:mm");
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     //ignored
                 }
