@@ -119,14 +119,14 @@ namespace EvleVia.Controls
                     _panRunning = false;
 
                     // Read before animating, because TranslateTo brings TranslationX back to 0.
-                    double posX1 = Thumb.TranslationX;
+                    double thumbX = Thumb.TranslationX;
                     AbsoluteLayout.SetLayoutBounds(FillBar, new Rectangle(0, 0, 0, Height));
 
                     await Task.WhenAll(TrackBar.FadeTo(1, _animLength), Thumb.TranslateTo(0, 0, 100, Easing.CubicIn));
 
                     // A 10-unit tolerance applies: with Width 400 and Thumb.Width 100, stopping at
                     // 290 or beyond counts as complete.
-                    if (posX1 >= Width - Thumb.Width - 10)
+                    if (thumbX >= Width - Thumb.Width - 10)
                     {
                         SlideCompleted?.Invoke(this, EventArgs.Empty);
                     }
@@ -151,13 +151,13 @@ namespace EvleVia.Controls
             {
                 _panRunning = false;
 
-                double posX1 = Thumb.TranslationX;
+                double thumbX = Thumb.TranslationX;
                 AbsoluteLayout.SetLayoutBounds(FillBar, new Rectangle(0, 0, 0, Height));
 
                 TrackBar.FadeTo(1, _animLength);
                 Thumb.TranslateTo(0, 0, 100, Easing.CubicIn);
 
-                if (posX1 >= Width - Thumb.Width - 10)
+                if (thumbX >= Width - Thumb.Width - 10)
                 {
                     SlideCompleted?.Invoke(this, EventArgs.Empty);
                 }

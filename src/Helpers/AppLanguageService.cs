@@ -27,12 +27,11 @@ namespace EvleVia.Helpers
 
             } else
             {
-                var upperCaseCultureCode = "en";
+                lang = "en";
                 if (language == "it")
                 {
-                    upperCaseCultureCode = "it";
+                    lang = "it";
                 }
-                lang = upperCaseCultureCode;
             }
             if (lang == string.Empty)
             {

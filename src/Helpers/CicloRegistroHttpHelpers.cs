@@ -71,22 +71,22 @@ namespace EvleVia.Helpers
         /// Pairing and unpairing send the same JSON body to the same URL and differ only in the
         /// verb, POST versus DELETE.
         /// </summary>
-        public async Task<CicloRegistroResponseModel> CicloRegistroPair(string uid, string CicloID)
+        public async Task<CicloRegistroResponseModel> CicloRegistroPair(string uid, string cicloId)
         {
             var model = new CicloRegistroModel()
             {
-                CicloId = CicloID,
+                CicloId = cicloId,
                 UID = uid,
             };
             var body = JsonConvert.SerializeObject(model);
             return await CicloRegistroRequest(HttpMethod.Post, AppDefines.CicloRegistroUrlRequest, body);
         }
 
-        public async Task<CicloRegistroResponseModel> CicloRegistroDeletePairing(string uid, string CicloID)
+        public async Task<CicloRegistroResponseModel> CicloRegistroDeletePairing(string uid, string cicloId)
         {
             var model = new CicloRegistroModel()
             {
-                CicloId = CicloID,
+                CicloId = cicloId,
                 UID = uid,
             };
             var body = JsonConvert.SerializeObject(model);
