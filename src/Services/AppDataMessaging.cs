@@ -2,7 +2,6 @@ using System;
 
 using Xamarin.Forms;
 using EvleVia.Models;
-using NotImplementedException = System.NotImplementedException;
 using EvleVia.Helpers;
 
 namespace EvleVia.Services
@@ -12,46 +11,46 @@ namespace EvleVia.Services
     {
         public void SendAppTrackerListUpdated()
         {
-            MessagingCenter.Send(this, EvleVia.Helpers.AppDefines.AppBackgroundDataUpdated);
+            MessagingCenter.Send(this, AppDefines.AppBackgroundDataUpdated);
 
         }
         public void SendAppOnResume()
         {
-            MessagingCenter.Send(this, EvleVia.Helpers.AppDefines.AppOnResumeFired);
+            MessagingCenter.Send(this, AppDefines.AppOnResumeFired);
 
         }
         public void SendAppOnSleep()
         {
-            MessagingCenter.Send(this, EvleVia.Helpers.AppDefines.AppOnSleepFired);
+            MessagingCenter.Send(this, AppDefines.AppOnSleepFired);
 
         }
         public void SendTrackerUpdated(EvoDeviceModel tracker)
         {
-            MessagingCenter.Send(this, EvleVia.Helpers.AppDefines.AppTrackerUpdated, tracker);
+            MessagingCenter.Send(this, AppDefines.AppTrackerUpdated, tracker);
         }
         public void SendTrackerRemoved(EvoDeviceModel tracker)
         {
-            MessagingCenter.Send(this, EvleVia.Helpers.AppDefines.AppTrackerRemoved, tracker);
+            MessagingCenter.Send(this, AppDefines.AppTrackerRemoved, tracker);
         }
         public void SendTrackerSelectedChanged(EvoDeviceModel tracker)
         {
-            MessagingCenter.Send(this, EvleVia.Helpers.AppDefines.AppTrackerSelectedChanged, tracker);
+            MessagingCenter.Send(this, AppDefines.AppTrackerSelectedChanged, tracker);
         }
 
         public void SendTrackerImageUpdated(EvoDeviceModel tracker)
         {
-            MessagingCenter.Send(this, EvleVia.Helpers.AppDefines.AppTrackerImageUpdated, tracker);
+            MessagingCenter.Send(this, AppDefines.AppTrackerImageUpdated, tracker);
         }
 
         public void SendAppConnectivityChanged(bool isActuallyConnected)
         {
-            MessagingCenter.Send(this, EvleVia.Helpers.AppDefines.AppConnectivityChanged, isActuallyConnected);
+            MessagingCenter.Send(this, AppDefines.AppConnectivityChanged, isActuallyConnected);
 
         }
 
         public void SendAppPushNotificationTapped(string jsonStringPushContent)
         {
-            MessagingCenter.Send(this, EvleVia.Helpers.AppDefines.AppPushNotificationTapped, jsonStringPushContent);
+            MessagingCenter.Send(this, AppDefines.AppPushNotificationTapped, jsonStringPushContent);
 
         }
 

@@ -35,8 +35,8 @@ namespace EvleVia.Services
                     var blobs = container.GetBlobs(BlobTraits.None, BlobStates.None, filename, default);
                     if (blobs != null)
                     {
-                        var imgName = blobs.FirstOrDefault(b => b.Name == filename);
-                        if (imgName != null)
+                        var matchingBlob = blobs.FirstOrDefault(b => b.Name == filename);
+                        if (matchingBlob != null)
                         {
                             return true;
                         }
@@ -76,8 +76,8 @@ namespace EvleVia.Services
                 var container = new BlobContainerClient(AppDefines.EvoAzureStorageConnectionString, picturesContainer);
                 if (container.Exists())
                 {
-                    var blob = container.DeleteBlob($"{uid}_{userid}", DeleteSnapshotsOption.IncludeSnapshots, null);
-                    if (blob != null)
+                    var deleteResponse = container.DeleteBlob($"{uid}_{userid}", DeleteSnapshotsOption.IncludeSnapshots, null);
+                    if (deleteResponse != null)
                     {
                         ret = true;
                     }
@@ -172,8 +172,8 @@ namespace EvleVia.Services
                 {
 
                     using var uploadFileStream = File.OpenRead(localFilePath);
-                    var blobClient = container.GetBlobClient($"{uid}_{userid}").Upload(uploadFileStream, true);
-                    if (blobClient != null)
+                    var uploadResponse = container.GetBlobClient($"{uid}_{userid}").Upload(uploadFileStream, true);
+                    if (uploadResponse != null)
                     {
                         ret = true;
                     }

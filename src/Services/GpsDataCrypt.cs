@@ -61,10 +61,8 @@ namespace EvleVia.Services
                 }
 
 
-                DecryptString(splitData[0], key);
-
-                ris.Latitude = ConvertoToDouble(DecryptString(splitData[0], key));
-                ris.Longitude = ConvertoToDouble(DecryptString(splitData[1], key));
+                ris.Latitude = ConvertToDouble(DecryptString(splitData[0], key));
+                ris.Longitude = ConvertToDouble(DecryptString(splitData[1], key));
                 ris.Angle = Convert.ToInt32(DecryptString(splitData[2], key));
                 ris.Speed = Convert.ToInt32(DecryptString(splitData[3], key));
 
@@ -92,7 +90,7 @@ namespace EvleVia.Services
             };
         }
 
-        public static double ConvertoToDouble(string s)
+        public static double ConvertToDouble(string s)
         {
             try
             {

@@ -49,17 +49,14 @@ namespace EvleVia.Services
 
         public async Task NavigateUsingGoogleMapsToNorribex(Placemark placemark)
         {
-            MapLaunchOptions options = new MapLaunchOptions();
-            options.Name = placemark.FeatureName;
-            options.NavigationMode = NavigationMode.None;
-            double latitud = placemark.Location.Latitude;
-            double longitud = placemark.Location.Longitude;
+            double latitude = placemark.Location.Latitude;
+            double longitude = placemark.Location.Longitude;
             string placeName = placemark.FeatureName;
             // Google Maps opens only when its URL scheme is available; otherwise the platform map
             // app is used.
             if (await Launcher.CanOpenAsync("comgooglemaps://"))
             {
-                 await Launcher.OpenAsync(FormattableString.Invariant($"comgooglemaps://?q={latitud},{longitud}({placeName})"));
+                 await Launcher.OpenAsync(FormattableString.Invariant($"comgooglemaps://?q={latitude},{longitude}({placeName})"));
             }
             else
             {
@@ -71,8 +68,8 @@ namespace EvleVia.Services
         {
             // The invariant culture keeps the decimal point a dot on any device locale, and the
             // format gives six to seven decimals, so 45.5 becomes "45.500000".
-            var latitude = $"{placemark.Location.Latitude.ToString("0.000000#", CultureInfo.InvariantCulture)}";
-            var longitude = $"{placemark.Location.Longitude.ToString("0.000000#", CultureInfo.InvariantCulture)}";
+            var latitude = placemark.Location.Latitude.ToString("0.000000#", CultureInfo.InvariantCulture);
+            var longitude = placemark.Location.Longitude.ToString("0.000000#", CultureInfo.InvariantCulture);
 
             var location = new ShareTextRequest
             {
@@ -82,7 +79,7 @@ namespace EvleVia.Services
             await Share.RequestAsync(location);
         }
 
-        public async Task ShareContinousLocationToContact(Placemark placemark, string url)
+        public async Task ShareContinuousLocationToContact(Placemark placemark, string url)
         {
             var location = new ShareTextRequest
             {
@@ -95,11 +92,10 @@ namespace EvleVia.Services
         private async Task<string> BigDataReverseGeocodingString(double lat, double lng)
         {
             var lang = AppLanguageService.GetCurrentLanguage();
-            var result = string.Empty;
 
             // The same invariant formatting keeps a comma locale from breaking the query string.
-            var latitude = $"{lat.ToString("0.000000#", CultureInfo.InvariantCulture)}";
-            var longitude = $"{lng.ToString("0.000000#", CultureInfo.InvariantCulture)}";
+            var latitude = lat.ToString("0.000000#", CultureInfo.InvariantCulture);
+            var longitude = lng.ToString("0.000000#", CultureInfo.InvariantCulture);
 
             var requestUri = $"https://api.bigdatacloud.net/data/reverse-geocode-client?latitude={latitude}&longitude={longitude}&localityLanguage={lang}";
 
@@ -140,7 +136,7 @@ namespace EvleVia.Services
             }
 
             // An empty result makes the JSON deserializer return null instead of throwing.
-            return result;
+            return string.Empty;
         }
 
         public async Task<BigDataReverseGeocodeResponseModel> BigDataReverseGeocoding(double lat, double lng)

@@ -127,8 +127,7 @@ namespace EvleVia.Services
 			// The current user's profile comes from a POST to the token verify endpoint, not from
 			// a GET.
 			HttpResponseMessage response = await PostRequest(AppDefines.BackendEvoUrl + "/token/verify");
-			var model = await ParseHttpResponse<UserModel>(response);
-			return model;
+			return await ParseHttpResponse<UserModel>(response);
 		}
 
 		public async Task<BaseApiResponseModel> UserInfoUpdate(UserModel data)
@@ -275,10 +274,10 @@ namespace EvleVia.Services
 		public async Task<BaseApiResponseModel> DeviceAlarmArmedSet(string uid, bool alarmArmed)
 		{
 			// The backend expects the words on and off in the path, not a boolean.
-			var tmpDesiredSteate = "off";
+			var desiredState = "off";
 			if (alarmArmed)
-				tmpDesiredSteate = "on";
-			string url = AppDefines.BackendEvoUrl + "/comandi/" + uid + "/alarm/" + tmpDesiredSteate;
+				desiredState = "on";
+			string url = AppDefines.BackendEvoUrl + "/comandi/" + uid + "/alarm/" + desiredState;
 			HttpResponseMessage resp = null;
 			try
 			{

@@ -29,7 +29,7 @@ namespace EvleVia.Services
             bool commonErrorFound = false;
 
             // Check common errors
-            var tmpSvc = new PageService();
+            var pageService = new PageService();
             // Matching is exact and case-sensitive. The codes are the literal strings the backend
             // sends, so "ERR-AUTH" and "AUTH" are separate cases, and "error" does not match
             // "Errore update".
@@ -39,27 +39,27 @@ namespace EvleVia.Services
                 //  Login errors
                 //
                 case "ServerErr_UserNotFound":
-                    await tmpSvc.DisplayAlert(tmpTitle, TranslationResources.ServerErr_UserNotFound, tmpCancelText);
+                    await pageService.DisplayAlert(tmpTitle, TranslationResources.ServerErr_UserNotFound, tmpCancelText);
                     commonErrorFound = true;
                     break;
                 case "ServerErr_WrongPassword":
-                    await tmpSvc.DisplayAlert(tmpTitle, TranslationResources.ServerErr_WrongPassword, tmpCancelText);
+                    await pageService.DisplayAlert(tmpTitle, TranslationResources.ServerErr_WrongPassword, tmpCancelText);
                     commonErrorFound = true;
                     break;
                 case "AUTH":
-                    await tmpSvc.DisplayAlert(tmpTitle, TranslationResources.ServerErr_AUTH, tmpCancelText);
+                    await pageService.DisplayAlert(tmpTitle, TranslationResources.ServerErr_AUTH, tmpCancelText);
                     commonErrorFound = true;
                     break;
                 case "AUTHINVALID":
-                    await tmpSvc.DisplayAlert(tmpTitle, TranslationResources.ServerErr_AUTHINVALID, tmpCancelText);
+                    await pageService.DisplayAlert(tmpTitle, TranslationResources.ServerErr_AUTHINVALID, tmpCancelText);
                     commonErrorFound = true;
                     break;
                 case "PENDING":
-                    await tmpSvc.DisplayAlert(tmpTitle, TranslationResources.ServerErr_PENDING, tmpCancelText);
+                    await pageService.DisplayAlert(tmpTitle, TranslationResources.ServerErr_PENDING, tmpCancelText);
                     commonErrorFound = true;
                     break;
                 case "USER DISATTIVATO":
-                    await tmpSvc.DisplayAlert(tmpTitle, TranslationResources.ServerErr_USER_DISATTIVATO, tmpCancelText);
+                    await pageService.DisplayAlert(tmpTitle, TranslationResources.ServerErr_USER_DISATTIVATO, tmpCancelText);
                     commonErrorFound = true;
                     break;
                 //
@@ -67,11 +67,11 @@ namespace EvleVia.Services
                 //
                 case "INVALID DEVICE":
                     // This case alone ignores the title argument and uses its own localized title.
-                    await tmpSvc.DisplayAlert(TranslationResources.ServerErr_INVALID_DEVICE_title, TranslationResources.ServerErr_INVALID_DEVICE, tmpCancelText);
+                    await pageService.DisplayAlert(TranslationResources.ServerErr_INVALID_DEVICE_title, TranslationResources.ServerErr_INVALID_DEVICE, tmpCancelText);
                     commonErrorFound = true;
                     break;
                 case "INVALID DEVICE - (Preaccoppiare)":
-                    await tmpSvc.DisplayAlert(tmpTitle, TranslationResources.ServerErr_INVALID_DEVICE_Preaccoppiare, tmpCancelText);
+                    await pageService.DisplayAlert(tmpTitle, TranslationResources.ServerErr_INVALID_DEVICE_Preaccoppiare, tmpCancelText);
                     commonErrorFound = true;
                     break;
 
@@ -79,43 +79,43 @@ namespace EvleVia.Services
                 //  Resistration errors
                 //
                 case "GENERIC ERROR":
-                    await tmpSvc.DisplayAlert(tmpTitle, TranslationResources.ServerErr_GENERIC_ERROR, tmpCancelText);
+                    await pageService.DisplayAlert(tmpTitle, TranslationResources.ServerErr_GENERIC_ERROR, tmpCancelText);
                     commonErrorFound = true;
                     break;
                 case "ERR-AUTH":
-                    await tmpSvc.DisplayAlert(tmpTitle, TranslationResources.ServerErr_ERR_AUTH, tmpCancelText);
+                    await pageService.DisplayAlert(tmpTitle, TranslationResources.ServerErr_ERR_AUTH, tmpCancelText);
                     commonErrorFound = true;
                     break;
                 case "ERR-MAIL":
-                    await tmpSvc.DisplayAlert(tmpTitle, TranslationResources.ServerErr_ERR_MAIL, tmpCancelText);
+                    await pageService.DisplayAlert(tmpTitle, TranslationResources.ServerErr_ERR_MAIL, tmpCancelText);
                     commonErrorFound = true;
                     break;
                 case "ERR-DB":
-                    await tmpSvc.DisplayAlert(tmpTitle, TranslationResources.ServerErr_ERR_DB, tmpCancelText);
+                    await pageService.DisplayAlert(tmpTitle, TranslationResources.ServerErr_ERR_DB, tmpCancelText);
                     commonErrorFound = true;
                     break;
                 case "ERR-DUPLICATE":
-                    await tmpSvc.DisplayAlert(tmpTitle, TranslationResources.ServerErr_ERR_DUPLICATE, tmpCancelText);
+                    await pageService.DisplayAlert(tmpTitle, TranslationResources.ServerErr_ERR_DUPLICATE, tmpCancelText);
                     commonErrorFound = true;
                     break;
                 case "ERR-NOTFOUND":
-                    await tmpSvc.DisplayAlert(tmpTitle, TranslationResources.ServerErr_NOTFOUND, tmpCancelText);
+                    await pageService.DisplayAlert(tmpTitle, TranslationResources.ServerErr_NOTFOUND, tmpCancelText);
                     commonErrorFound = true;
                     break;
                 case "ERRORE PUT":
-                    await tmpSvc.DisplayAlert(tmpTitle, TranslationResources.ServerErr_ERRORE_PUT, tmpCancelText);
+                    await pageService.DisplayAlert(tmpTitle, TranslationResources.ServerErr_ERRORE_PUT, tmpCancelText);
                     commonErrorFound = true;
                     break;
                 case "ERRORE GIA PRESENTE TOKEN":
-                    await tmpSvc.DisplayAlert(tmpTitle, TranslationResources.ServerErr_ERRORE_GIA_PRESENTE_TOKEN, tmpCancelText);
+                    await pageService.DisplayAlert(tmpTitle, TranslationResources.ServerErr_ERRORE_GIA_PRESENTE_TOKEN, tmpCancelText);
                     commonErrorFound = true;
                     break;
                 case "Errore update":
-                    await tmpSvc.DisplayAlert(tmpTitle, TranslationResources.ServerErr_ERRORE_UPDATE, tmpCancelText);
+                    await pageService.DisplayAlert(tmpTitle, TranslationResources.ServerErr_ERRORE_UPDATE, tmpCancelText);
                     commonErrorFound = true;
                     break;
                 case "error":
-                    await tmpSvc.DisplayAlert(tmpTitle, TranslationResources.ServerErr_ERROR, tmpCancelText);
+                    await pageService.DisplayAlert(tmpTitle, TranslationResources.ServerErr_ERROR, tmpCancelText);
                     commonErrorFound = true;
                     break;
                 default:

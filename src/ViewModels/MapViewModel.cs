@@ -735,7 +735,7 @@ namespace EvleVia.ViewModels
                     StringMessageRequest sharingUid = await App.RestCreateService().SharingStart(Trk.UID, startTs, stopTs);
                     // The link carries the sharing id and the stop time, so it can tell when the
                     // share has run out.
-                    await mapService.ShareContinousLocationToContact(location, AppDefines.SharingLocationFrontendUrl + "/" + sharingUid.Content + "/" + stopTs);
+                    await mapService.ShareContinuousLocationToContact(location, AppDefines.SharingLocationFrontendUrl + "/" + sharingUid.Content + "/" + stopTs);
 
                 }
             }
