@@ -267,7 +267,7 @@ namespace EvleVia.ViewModels
 
                 MapSetInitialCamera(_deviceMap);
             }
-            catch (Exception e1)
+            catch (Exception)
             { }
         }
 
@@ -276,12 +276,12 @@ namespace EvleVia.ViewModels
             StopTimer = true;
             try
             {
-                Xamarin.Forms.Device.BeginInvokeOnMainThread(new Action(() =>
+                Device.BeginInvokeOnMainThread(() =>
                 {
                     DeviceDisplay.KeepScreenOn = false;
-                }));
+                });
             }
-            catch (Exception e1) { }
+            catch (Exception) { }
         }
     
         public async Task OnAppearingVm()
@@ -301,12 +301,11 @@ namespace EvleVia.ViewModels
             
             // Hybrid is the default when no style was ever saved; assigning it through the
             // property also refreshes the switch icon.
-            MapType detailMapType = (MapType)Preferences.Get(StorageConstants.DetailMapTypeKey, (Int32)MapType.Hybrid); 
-            DetailMapType = detailMapType;
+            DetailMapType = (MapType)Preferences.Get(StorageConstants.DetailMapTypeKey, (Int32)MapType.Hybrid);
 
             try
             {
-                EvoDeviceModel res = null;
+                EvoDeviceModel selectedTracker = null;
 
                 // Without a selected tracker uid, or with no loaded trackers, there is nothing to
                 // show, so the screen goes back to the vehicle list and stops here.
@@ -316,9 +315,9 @@ namespace EvleVia.ViewModels
                     {
                         try
                         {
-                            res = App.TrackersList.FirstOrDefault(t => t.UID == App.TrackerSelectedUid);
+                            selectedTracker = App.TrackersList.FirstOrDefault(t => t.UID == App.TrackerSelectedUid);
                         }
-                        catch (Exception e1)
+                        catch (Exception)
                         {
                         }
                     }
@@ -336,15 +335,15 @@ namespace EvleVia.ViewModels
 
                 // A selected uid not found in the list leaves Trk as it was, and the lock state is
                 // not refreshed.
-                if(res != null)
+                if(selectedTracker != null)
                 {
-                    Trk = res;
+                    Trk = selectedTracker;
 
                     try
                     {
-                        if (res.DeviceTwinProps != null)
+                        if (selectedTracker.DeviceTwinProps != null)
                         {
-                            if (res.DeviceTwinProps.AlarmArmed == true)
+                            if (selectedTracker.DeviceTwinProps.AlarmArmed == true)
                             {
                                 LockChangeValue(true);
                             }
@@ -357,11 +356,11 @@ namespace EvleVia.ViewModels
                             LockLoading = false;
                         }
                     }
-                    catch (Exception e4)
+                    catch (Exception)
                     { }
                 }
             }
-            catch (Exception e3)
+            catch (Exception)
             {
                 
             }
@@ -377,7 +376,7 @@ namespace EvleVia.ViewModels
                     PinListSyncWithMap();
                 }
             }
-            catch (Exception e1) { }
+            catch (Exception) { }
             
             if (DeviceMap != null)
             {
@@ -407,13 +406,13 @@ namespace EvleVia.ViewModels
                         {
                             DeviceRefreshData();
                         }
-                        catch (Exception e1)
+                        catch (Exception)
                         {}
                     }
                     return !StopTimer && round == TimerRound;
                 }));
             }
-            catch (Exception e3)
+            catch (Exception)
             {
             }
 
@@ -424,7 +423,7 @@ namespace EvleVia.ViewModels
                 // first data.
                 await DeviceRefreshData();
             }
-            catch (Exception e2)
+            catch (Exception)
             {}
             finally
             {
@@ -453,10 +452,10 @@ namespace EvleVia.ViewModels
                         _initZoom = this.MapCameraZoom;
                     }
                 }
-                Device.BeginInvokeOnMainThread(new Action(() =>
+                Device.BeginInvokeOnMainThread(() =>
                 {
                     DeviceMap.InitialCameraUpdate = CameraUpdateFactory.NewCameraPosition(new CameraPosition(_centralMapPos, _initZoom));
-                }));
+                });
             }
         }
 
@@ -510,7 +509,7 @@ namespace EvleVia.ViewModels
                     PinLastSelected = _pin;
                 }
             }
-            catch (Exception e1)
+            catch (Exception)
             {
                 PinLastSelected = null;
             }
@@ -532,7 +531,7 @@ namespace EvleVia.ViewModels
                     return;
                 }
             }
-            catch (Exception e0)
+            catch (Exception)
             { }
 
             try
@@ -542,20 +541,20 @@ namespace EvleVia.ViewModels
                 // AlarmArmed is nullable; a null value counts as not armed, as on the vehicle list.
                 bool newAlarmArmedStatus = Trk.DeviceTwinProps.AlarmArmed != true;
 
-                List <Task> laTask = new List<Task>();
+                List<Task> tasks = new List<Task>();
                 // The periodic refresh is paused while the arm request is in flight so a refresh
                 // cannot overwrite the twin state with the pre-change value; the timer keeps running.
                 PauseTimer = true;
                 Task<BaseApiResponseModel> restTask = apiService.DeviceAlarmArmedSet(Trk.UID, newAlarmArmedStatus);
 
-                var popup = new LockUnlockPopupProgressPage(newAlarmArmedStatus ? EvleVia.Resources.TranslationResources.AlarmActivation : EvleVia.Resources.TranslationResources.AlarmDeactivation);
-                Task nextPopupTask = App.Current.MainPage.Navigation.PushPopupAsync((Rg.Plugins.Popup.Pages.PopupPage)popup, true);
+                var popup = new LockUnlockPopupProgressPage(newAlarmArmedStatus ? TranslationResources.AlarmActivation : TranslationResources.AlarmDeactivation);
+                Task nextPopupTask = App.Current.MainPage.Navigation.PushPopupAsync(popup, true);
                 
-                laTask.Add(restTask);
-                laTask.Add(nextPopupTask);
+                tasks.Add(restTask);
+                tasks.Add(nextPopupTask);
                 // The request and the popup opening run together; the result is read only after
                 // both finish.
-                await Task.WhenAll(laTask);
+                await Task.WhenAll(tasks);
                 BaseApiResponseModel res = await restTask;
 
                 // Waits until the progress popup is closed before resuming refresh and changing
@@ -573,18 +572,18 @@ namespace EvleVia.ViewModels
                         LockChangeValue(Trk.DeviceTwinProps.AlarmArmed.Value);
                     }
                 }
-                catch (Exception e05)
+                catch (Exception)
                 { }
 
                 try
                 {
                     _ = DeviceRefreshData();
                 }
-                catch (Exception e4)
+                catch (Exception)
                 { }
                 LockLoading = false;
             }
-            catch (Exception eLock)
+            catch (Exception)
             { 
                 LockLoading = false;
             }
@@ -608,32 +607,32 @@ namespace EvleVia.ViewModels
                 {
                     IRestService apiService = new RestApiEvo();
 
-                    EvoDeviceModel _trk = await apiService.DeviceInfoGet(Trk.UID);
+                    EvoDeviceModel fetchedTrk = await apiService.DeviceInfoGet(Trk.UID);
 
-                    if (_trk != null)
+                    if (fetchedTrk != null)
                     {
-                        if (!String.IsNullOrWhiteSpace(_trk.UID))
+                        if (!String.IsNullOrWhiteSpace(fetchedTrk.UID))
                         {
                             Int32 telemetriesRequested = 1;
                             // In alarm the last three telemetries are fetched so the map can show
                             // a short trail; otherwise only the latest position.
-                            if (_trk.IsAlarm == true)
+                            if (fetchedTrk.IsAlarm == true)
                             { 
                                 telemetriesRequested = 3;
                             }
                             // All parts are loaded into a new model first and assigned to Trk only
                             // when complete, so bindings never see a half-filled tracker.
-                            _trk.LastTest = await apiService.SelfTestRead(_trk.UID);
-                            _trk.Telemetries = await apiService.DeviceLastTelemetriesGet(_trk.UID, telemetriesRequested);
-                            _trk.DeviceTwinProps = await apiService.DeviceTwinGet(_trk.UID);
-                            _trk.DataParsingAndConversion();
+                            fetchedTrk.LastTest = await apiService.SelfTestRead(fetchedTrk.UID);
+                            fetchedTrk.Telemetries = await apiService.DeviceLastTelemetriesGet(fetchedTrk.UID, telemetriesRequested);
+                            fetchedTrk.DeviceTwinProps = await apiService.DeviceTwinGet(fetchedTrk.UID);
+                            fetchedTrk.DataParsingAndConversion();
                             
-                            Trk = _trk;
+                            Trk = fetchedTrk;
                             await DataChanged();
                         }
                     }
                 }
-                catch (Exception eDeviceRefreshData)
+                catch (Exception)
                 {
                 }
                 finally
@@ -680,7 +679,7 @@ namespace EvleVia.ViewModels
             }
             catch (Exception eMapGoto)
             {
-                AppCenterHelpers.TrackEvent(nameof(MapViewModel) + "." + nameof(MapGotoAsync), new System.Collections.Generic.Dictionary<String, String>() { { "Exception", eMapGoto.ToString() } });
+                AppCenterHelpers.TrackEvent(nameof(MapViewModel) + "." + nameof(MapGotoAsync), new Dictionary<String, String>() { { "Exception", eMapGoto.ToString() } });
             }
         }
 
@@ -694,7 +693,7 @@ namespace EvleVia.ViewModels
                     TranslationResources.Share8hour,
                     TranslationResources.ShareCurrentPositionOnly 
                 };
-                String action = await Acr.UserDialogs.UserDialogs.Instance.ActionSheetAsync(TranslationResources.ShareTitle, TranslationResources.Cancel, null, null, actions);
+                String action = await UserDialogs.Instance.ActionSheetAsync(TranslationResources.ShareTitle, TranslationResources.Cancel, null, null, actions);
                 
                 MapExternalService mapService = new MapExternalService();
 
@@ -739,7 +738,7 @@ namespace EvleVia.ViewModels
 
                 }
             }
-            catch (Exception eMapGoto)
+            catch (Exception)
             {
             }
         }
@@ -760,36 +759,36 @@ namespace EvleVia.ViewModels
                     DeviceMap.MapStyle = MapStyle.FromJson(jsonMapStyle);
                 }
             }
-            catch (Exception eAlarmMapStyle)
+            catch (Exception)
             {
                 DeviceMap.MapStyle = null;
             }
         }
 
-        public async Task OnTrackerUpdatedVm(EvoDeviceModel _trk)
+        public async Task OnTrackerUpdatedVm(EvoDeviceModel updatedTrk)
         {
             // Only updates for the tracker on screen are applied, and only once its last message
             // date is known.
-            if(_trk.UID == Trk.UID)
+            if(updatedTrk.UID == Trk.UID)
             {
                 if (_tracker.DateLastMessage != null)
                 {
                     // A newer message replaces the tracker, an older one is dropped, and one with
                     // the same date is applied only when the transport mode changed, to avoid
                     // redrawing for duplicates.
-                    if (_trk.DateLastMessage > Trk.DateLastMessage)
+                    if (updatedTrk.DateLastMessage > Trk.DateLastMessage)
                     {
-                        Trk = _trk;
+                        Trk = updatedTrk;
                     }
-                    else if (_trk.DateLastMessage < Trk.DateLastMessage)
+                    else if (updatedTrk.DateLastMessage < Trk.DateLastMessage)
                     {
                         return;
                     }
                     else
                     {
-                        if (_trk.DeviceTwinProps?.TransportMode != Trk.DeviceTwinProps?.TransportMode)
+                        if (updatedTrk.DeviceTwinProps?.TransportMode != Trk.DeviceTwinProps?.TransportMode)
                         {
-                            Trk.DeviceTwinProps = _trk.DeviceTwinProps;
+                            Trk.DeviceTwinProps = updatedTrk.DeviceTwinProps;
                         }
                         else
                         {
@@ -797,7 +796,7 @@ namespace EvleVia.ViewModels
                         }
                     }
 
-                    Trk = _trk;
+                    Trk = updatedTrk;
 
                     await DataChanged();
                 }
@@ -823,37 +822,37 @@ namespace EvleVia.ViewModels
                 {
                     LockChangeValue(Trk.DeviceTwinProps.AlarmArmed.Value);
                 }
-                catch (Exception e1)
+                catch (Exception)
                 { }
 
                 if (Trk.PowerSupplyEnabled != true)
                 {
-                    PowerSupplyLabelFormatted = EvleVia.Resources.TranslationResources.PowerSupplyOff;
+                    PowerSupplyLabelFormatted = TranslationResources.PowerSupplyOff;
                     PowerSupplyIcon = "resource://EvleVia.Resources.supply_off.svg";
                 }
                 else
                 {
-                    PowerSupplyLabelFormatted = EvleVia.Resources.TranslationResources.PowerSupplyOn;
+                    PowerSupplyLabelFormatted = TranslationResources.PowerSupplyOn;
                     PowerSupplyIcon = "resource://EvleVia.Resources.supply_on.svg";
                 }
 
                 // Battery levels 3 and 4 count as low; every other level shows as fine.
                 if (Trk.BatteryLevelManaged == 3 || Trk.BatteryLevelManaged == 4)
                 {
-                    BatteryLabelFormatted = EvleVia.Resources.TranslationResources.BatteryEvoLow;
+                    BatteryLabelFormatted = TranslationResources.BatteryEvoLow;
                 }
                 else
                 {
-                    BatteryLabelFormatted = EvleVia.Resources.TranslationResources.BatteryEvoOk;
+                    BatteryLabelFormatted = TranslationResources.BatteryEvoOk;
                 }
 
                 try
                 {
                     // The screen is kept awake only while the tracker is in alarm; leaving the
                     // page turns it off again.
-                    Device.BeginInvokeOnMainThread(new Action(() => DeviceDisplay.KeepScreenOn = Trk.IsAlarm == true));
+                    Device.BeginInvokeOnMainThread(() => DeviceDisplay.KeepScreenOn = Trk.IsAlarm == true);
                 }
-                catch (Exception e2)
+                catch (Exception)
                 { }
                 
                 if (Trk.Telemetries != null)
@@ -887,9 +886,9 @@ namespace EvleVia.ViewModels
                 try
                 {
                     // The map pin collection is touched on the main thread only.
-                    Device.BeginInvokeOnMainThread(new Action(PinListSyncWithMap));
+                    Device.BeginInvokeOnMainThread(PinListSyncWithMap);
                 }
-                catch (Exception e3)
+                catch (Exception)
                 {}
                 AppLoading = false;
                 // Not awaited, so the pin list update finishes without waiting for the camera
@@ -937,7 +936,7 @@ namespace EvleVia.ViewModels
                     TrkImgSrc = "tracker_blue.png";
                     // The battery level indexes the image prefix table directly; a level outside
                     // that table throws and the rest of this method is skipped.
-                    BattImgSrc = "resource://EvleVia.Resources." + EvleVia.Helpers.AppDefines.TrackerBatteryImagePrefixSrc[Trk.BatteryLevelManaged] + ".svg";
+                    BattImgSrc = "resource://EvleVia.Resources." + AppDefines.TrackerBatteryImagePrefixSrc[Trk.BatteryLevelManaged] + ".svg";
                     ShowCallPolice = false;
                 }
                 else
@@ -945,7 +944,7 @@ namespace EvleVia.ViewModels
                     PlateImgSrc = "plateid_white.png";
                     StatusImgSrc = "siren_white.png";
                     TrkImgSrc = "tracker_white.png";
-                    BattImgSrc = "resource://EvleVia.Resources." + EvleVia.Helpers.AppDefines.TrackerBatteryImagePrefixSrc[Trk.BatteryLevelManaged] + ".svg";
+                    BattImgSrc = "resource://EvleVia.Resources." + AppDefines.TrackerBatteryImagePrefixSrc[Trk.BatteryLevelManaged] + ".svg";
                     
                     // Calling the police is offered only in alarm and with a known position.
                     if (Trk.Telemetries != null)
@@ -976,7 +975,7 @@ namespace EvleVia.ViewModels
                                 // positions, and it includes the newest one under the live pin.
                                 if (Trk.IsAlarm == true)
                                 {
-                                    float basePosition = 0.4f;
+                                    float pinTransparency = 0.4f;
                                     // At most five positions are used; each later, older pin is
                                     // 0.1 more transparent, so 0.4 up to 0.8 for the fifth.
                                     for (int i = 0; i < Math.Min(Trk.Telemetries.Count, 5); i++)
@@ -996,7 +995,7 @@ namespace EvleVia.ViewModels
                                             Icon = BitmapDescriptorFactory.FromBundle("alarmPinStill.png"),
                                             IsDraggable = false,
                                             Rotation = 0f,
-                                            Transparency = basePosition,
+                                            Transparency = pinTransparency,
                                             ZIndex = 9,
                                             Anchor = new Point(0.5, 0.5)
                                         };
@@ -1005,19 +1004,19 @@ namespace EvleVia.ViewModels
                                             pinAlarm.Label = Trk.UID;
                                         }
                                         DeviceMap?.Pins?.Add(pinAlarm);
-                                        basePosition = basePosition + 0.1f;
+                                        pinTransparency = pinTransparency + 0.1f;
                                     }
                                 }
                             }
                         }
                     }
                 }
-                catch (Exception ee)
+                catch (Exception)
                 {
                     // do nothing
                 }
             }
-            catch (Exception e1)
+            catch (Exception)
             {
                 // do nothing
             }
@@ -1033,18 +1032,18 @@ namespace EvleVia.ViewModels
             {
                 this.ChangePositionAvailable(false);
                 var _centralMapPos = centralMapPos;
-                Device.BeginInvokeOnMainThread(new Action(() =>
+                Device.BeginInvokeOnMainThread(() =>
                 {
                     DeviceMap.AnimateCamera(CameraUpdateFactory.NewCameraPosition(new CameraPosition(_centralMapPos, 3.0)), TimeSpan.FromMilliseconds(500));
-                }));
+                });
                 return;
             }
             this.ChangePositionAvailable(true);
             var _pos = new Position(Trk.Telemetries[0].Latitude, Trk.Telemetries[0].Longitude);
-            Device.BeginInvokeOnMainThread(new Action(() =>
+            Device.BeginInvokeOnMainThread(() =>
             {
                 DeviceMap.AnimateCamera(CameraUpdateFactory.NewCameraPosition(new CameraPosition(_pos, this.MapCameraZoom)), TimeSpan.FromMilliseconds(500));
-            }));
+            });
         }
 
         private async Task MoveMapToTrkPositionAsync()
@@ -1078,7 +1077,7 @@ namespace EvleVia.ViewModels
                     await Device.InvokeOnMainThreadAsync(async () => await DeviceMap.AnimateCamera(CameraUpdateFactory.NewCameraPosition(new CameraPosition(_pos, this.MapCameraZoom)), TimeSpan.FromMilliseconds(500)));
                 }
             }
-            catch (Exception e1)
+            catch (Exception)
             {
 
             }
