@@ -288,9 +288,9 @@ namespace EvleVia.ViewModels
                 AppLanguageService.SetupLanguage(UserAccountInfo.Language);
 
                 //phone number cleanup only,remove spaces before comparing
-                var tmpAccInfoPhn = UserAccountInfo.PhoneNumber?.Replace(" ", "") ?? "";
+                var accountPhoneNumber = UserAccountInfo.PhoneNumber?.Replace(" ", "") ?? "";
 
-                if ((App.UserInfo.PhoneNumber?.Replace(" ", "") ?? "") != tmpAccInfoPhn)
+                if ((App.UserInfo.PhoneNumber?.Replace(" ", "") ?? "") != accountPhoneNumber)
                 {
                     data_is_modified = true;
                 }
@@ -367,7 +367,7 @@ namespace EvleVia.ViewModels
             IRestService restService = App.RestCreateService();
 
             //check info changed for logout
-            bool dataChangeShoudLogout = false;
+            bool dataChangeShouldLogout = false;
 
             // Applies the new culture before the server call; if the update fails, the reload in
             // PromptDataModified switches it back.
@@ -376,18 +376,18 @@ namespace EvleVia.ViewModels
                 AppLanguageService.SetupLanguage(UserAccountInfo.Language);
             }
 
-            var info_update_req = await restService.UserInfoUpdate(UserAccountInfo);
-            if (info_update_req != null)
+            var infoUpdateResponse = await restService.UserInfoUpdate(UserAccountInfo);
+            if (infoUpdateResponse != null)
             {
                 // Success is only a case-insensitive "OK" substring in the result; a null result
                 // throws here.
-                if (info_update_req.result.ToUpper().Contains("OK"))
+                if (infoUpdateResponse.result.ToUpper().Contains("OK"))
                 {
                     saveOk = true;
 
-                    // dataChangeShoudLogout is never set to true above, so this branch always runs
+                    // dataChangeShouldLogout is never set to true above, so this branch always runs
                     // and the forced logout below is not reached.
-                    if (!dataChangeShoudLogout)
+                    if (!dataChangeShouldLogout)
                     {
                         // Stores the edited copy itself, so App.UserInfo and UserAccountInfo share
                         // one object until OnAppearingVm clones it again.

@@ -73,7 +73,6 @@ namespace EvleVia.ViewModels
                     {
                         success = !res.Content.ToUpper().Contains("ERROR") && !res.Content.ToUpper().Contains("INVALID DEVICE");
                     }
-                    var sres = Newtonsoft.Json.JsonConvert.SerializeObject(res);
 
                     if (success)
                     {

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using EvleVia.Helpers;
 using EvleVia.Resources;
-using EvleVia.ViewModels;
 using EvleVia.Views.Popups;
 using EvleVia.Services;
 using EvleVia.Models;
@@ -219,17 +218,16 @@ namespace EvleVia.ViewModels
                 // refresh succeeds or an alarm action resets it.
                 LockLoading = true;
 
-                List<EvoDeviceModel> trackIdentity = await App.RestCreateService().DeviceListGet(1000, 1);
-                var tCheck = trackIdentity;
+                List<EvoDeviceModel> trackers = await App.RestCreateService().DeviceListGet(1000, 1);
                 // tFleetCheck is never assigned here, so the fleet block below does not run and
                 // FleetDevicesList and AccountHasFleetDevs keep their previous values.
                 List<EvoDeviceModel> tFleetCheck = null;
                 // A null list leaves DevicesList and App.TrackersList at their previous contents
                 // rather than clearing them.
-                if (tCheck != null)
+                if (trackers != null)
                 {
-                    DevicesList = new ObservableCollection<EvoDeviceModel>(tCheck);
-                    App.TrackersList = new List<EvoDeviceModel>(trackIdentity);
+                    DevicesList = new ObservableCollection<EvoDeviceModel>(trackers);
+                    App.TrackersList = new List<EvoDeviceModel>(trackers);
                     // A selected tracker is chosen only when none is set yet: the first device by
                     // default, replaced by the first one with IsAlarm true so an alarming device
                     // is shown first.
@@ -283,9 +281,9 @@ namespace EvleVia.ViewModels
         }
 
         /// <summary>A device counts toward the add-device limit unless its twin type starts with "FLEET".</summary>
-        private static bool IsPersonalDevice(EvoDeviceModel d)
+        private static bool IsPersonalDevice(EvoDeviceModel device)
         {
-            DeviceTwin devTwin = d.DeviceTwinProps;
+            DeviceTwin devTwin = device.DeviceTwinProps;
             if (devTwin != null && (devTwin
                            .DeviceType?
                            .ToUpperInvariant()?
@@ -328,16 +326,16 @@ namespace EvleVia.ViewModels
                     // The API call and the popup push run together so the progress popup appears
                     // while the request is in flight; WhenAll waits for both before the result is
                     // read.
-                    var PopupTasks = new List<Task>();
-                    var task1 = apiClient.DeviceAlarmArmedSet(trk.UID, setValueTo);
+                    var popupTasks = new List<Task>();
+                    var armedSetTask = apiClient.DeviceAlarmArmedSet(trk.UID, setValueTo);
                     var alarmActionTitle = setValueTo ? TranslationResources.AlarmActivation : TranslationResources.AlarmDeactivation;
                     var popup = new LockUnlockPopupProgressPage(alarmActionTitle);
                     var pushAsyncTask = Application.Current.MainPage.Navigation.PushPopupAsync(popup);
-                    PopupTasks.Add(task1);
-                    PopupTasks.Add(pushAsyncTask);
-                    await Task.WhenAll(PopupTasks);
+                    popupTasks.Add(armedSetTask);
+                    popupTasks.Add(pushAsyncTask);
+                    await Task.WhenAll(popupTasks);
 
-                    apiResult = task1.Result;
+                    apiResult = armedSetTask.Result;
                     // The popup closing is awaited before the refresh so the list is reloaded only
                     // after the user has seen the outcome.
                     await popup.PopupClosedTask;
@@ -413,18 +411,18 @@ namespace EvleVia.ViewModels
                 return;
             }
 
-            var PopupTasks = new List<Task>();
+            var popupTasks = new List<Task>();
             var popup = new TransportModePopupPage(trk);
             var pushAsyncTask = Application.Current.MainPage.Navigation.PushPopupAsync(popup);
-            PopupTasks.Add(pushAsyncTask);
-            await Task.WhenAll(PopupTasks);
+            popupTasks.Add(pushAsyncTask);
+            await Task.WhenAll(popupTasks);
 
             // PopupClosedTask yields true only when the popup reports success, and only then is
             // the confirmation toast shown; the list refreshes in either case.
             if (await popup.PopupClosedTask)
             {
                 var myToastConfig = new ToastConfig(TranslationResources.TransportToastMessageOk);
-                myToastConfig.BackgroundColor = (System.Drawing.Color)(Color)ResourcesHelpers.GetResourceValue("OkColor");
+                myToastConfig.BackgroundColor = (Color)ResourcesHelpers.GetResourceValue("OkColor");
                 myToastConfig.Position = ToastPosition.Top;
                 myToastConfig.Duration = TimeSpan.FromSeconds(5);
 

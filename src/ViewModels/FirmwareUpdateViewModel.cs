@@ -82,7 +82,7 @@ namespace EvleVia.ViewModels
             ItemChangedCommand = new Command(() =>
             {
                 // The update label shows only on step 1, where the update can be started.
-                UpdateLabelVisible = CurrentViewSelectedPosition == 1 ? true : false;
+                UpdateLabelVisible = CurrentViewSelectedPosition == 1;
                 // Returning to step 0 restarts the pinging if a successful ping had stopped it.
                 // TimerService is still null while this command is built but is set before the
                 // constructor returns.
@@ -277,7 +277,7 @@ namespace EvleVia.ViewModels
                     var msgError = TranslationResources.FotaUpdateFailWrongVersionDetected;
                     var titleError = $"{TranslationResources.FotaTitle} {TranslationResources.Error}";
 
-                    var WarningConfiguration = new MaterialAlertDialogConfiguration
+                    var warningConfiguration = new MaterialAlertDialogConfiguration
                     {
                         BackgroundColor = Color.White,
                         CornerRadius = 8,
@@ -291,7 +291,7 @@ namespace EvleVia.ViewModels
                     };
                     // Delay before the alert, the same as before the result alert below.
                     await Task.Delay(1500);
-                    await MaterialDialog.Instance.AlertAsync(msgError, titleError, TranslationResources.Ok, WarningConfiguration);
+                    await MaterialDialog.Instance.AlertAsync(msgError, titleError, TranslationResources.Ok, warningConfiguration);
                     return;
                 }
 

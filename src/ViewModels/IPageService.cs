@@ -15,7 +15,7 @@ namespace EvleVia.ViewModels
         /// <summary>
         /// Buttons are optional; destruction may be left null.
         /// </summary>
-        Task<string> DisplayActionSheet(string _title, string _cancel, string _destruction = null, params string[] _buttons);
+        Task<string> DisplayActionSheet(string title, string cancel, string destruction = null, params string[] buttons);
         Task PushAsync(Page page, bool animated = true);
         Task PushModalAsync(Page page);
         Task PushRgPopupAsync(PopupPage popup);

@@ -228,7 +228,7 @@ namespace EvleVia.ViewModels
                                 }
                                 catch (Exception ex)
                                 {
-                                    Services.AppCenterHelpers.TrackError(ex, new System.Collections.Generic.Dictionary<string, string>
+                                    AppCenterHelpers.TrackError(ex, new System.Collections.Generic.Dictionary<string, string>
                                     {
                                         {"method" , "Login - PushRegisterUpdate"},
                                         {"device_uid" , App.TrackerSelectedUid },

@@ -19,7 +19,7 @@ namespace EvleVia.ViewModels
         /// <summary>
         /// Never read.
         /// </summary>
-        bool shouldDelayDueToPopop = false;
+        bool shouldDelayDueToPopup = false;
 
         bool nowOffline;
         public bool NowOffline

@@ -33,9 +33,9 @@ namespace EvleVia.ViewModels
 			await Device.InvokeOnMainThreadAsync(async () => await Application.Current.MainPage.DisplayAlert(title, message, cancel));
 		}
 
-		public async Task<string> DisplayActionSheet(string _title, string _cancel, string _destruction = null, params string[] _buttons)
+		public async Task<string> DisplayActionSheet(string title, string cancel, string destruction = null, params string[] buttons)
 		{
-			return await Device.InvokeOnMainThreadAsync(async () => await Application.Current.MainPage.DisplayActionSheet(_title, _cancel, _destruction, _buttons));
+			return await Device.InvokeOnMainThreadAsync(async () => await Application.Current.MainPage.DisplayActionSheet(title, cancel, destruction, buttons));
 		}
 
 		/// <summary>
@@ -250,7 +250,7 @@ namespace EvleVia.ViewModels
 		/// </summary>
 		public void AppChangeMainPage(Page page)
 		{
-			Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
+			Device.BeginInvokeOnMainThread(() =>
 			{
 				Application.Current.MainPage = page;
 			});

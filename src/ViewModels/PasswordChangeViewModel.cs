@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Input;
-using Newtonsoft.Json;
 using EvleVia.Helpers;
 using EvleVia.Models;
 using EvleVia.Resources;
@@ -107,15 +106,14 @@ namespace EvleVia.ViewModels
 				}
 				try
 				{
-					var _restApi = App.RestCreateService();
+					var restApi = App.RestCreateService();
 					AppLoading = true;
 					// The old password is read synchronously from SecureStorage with .Result,
 					// which blocks the calling thread until the read finishes.
-					var res = await _restApi.PasswordChange(new ChangePasswordRequest() { NewPassword = this.Pass, OldPassword = SecureStorage.GetAsync(StorageConstants.PasswordKey).Result });
+					var res = await restApi.PasswordChange(new ChangePasswordRequest() { NewPassword = this.Pass, OldPassword = SecureStorage.GetAsync(StorageConstants.PasswordKey).Result });
 					AppLoading = false;
 					if (res != null)
 					{
-						var check = JsonConvert.SerializeObject(res);
 						// A case-insensitive substring match, so any result containing "ok" counts
 						// as success.
 						if (res.result.ToUpper().Contains("OK"))
@@ -127,8 +125,8 @@ namespace EvleVia.ViewModels
 							// Steps after Quit still run only if the platform keeps the process
 							// alive after Quit returns; the order is logout, quit, then reset to a
 							// login page.
-							_restApi.LogoutApp(false);
-							Xamarin.Forms.Application.Current.Quit();
+							restApi.LogoutApp(false);
+							Application.Current.Quit();
 							PageServiceVm.AppChangeMainPage(new NavigationPage(new LoginPage()));
 							await PageServiceVm.GoToRootAsync();
 						}

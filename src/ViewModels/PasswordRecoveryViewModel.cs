@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Input;
-using Newtonsoft.Json;
 using EvleVia.Helpers;
 using EvleVia.Models;
 using EvleVia.Resources;
@@ -85,14 +84,13 @@ namespace EvleVia.ViewModels
 			PasswordRequest.Language = AppLanguageService.GetCurrentLanguage();
 			try
 			{
-				var _restApi = App.RestCreateService();
+				var restApi = App.RestCreateService();
 				AppLoading = true;
 				// A null response shows nothing to the user.
-				var res = await _restApi.PasswordRecovery(PasswordRequest);
+				var res = await restApi.PasswordRecovery(PasswordRequest);
 				AppLoading = false;
 				if (res != null)
 				{
-					var check = JsonConvert.SerializeObject(res);
 					// Success is any result containing "ok" in any case; the alert is shown before
 					// the page is popped, so the user sees it on this page.
 					if (res.result.ToUpper().Contains("OK"))

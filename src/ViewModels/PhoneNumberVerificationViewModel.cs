@@ -58,7 +58,7 @@ namespace EvleVia.ViewModels
         /// </summary>
         public PhoneNumberVerificationViewModel()
         {
-            string PhoneNoNumberFromServer = App.UserInfo.PhoneNumber;
+            string phoneNumberFromServer = App.UserInfo.PhoneNumber;
 
             PhonePrefixList = new List<string>();
             var orderedList = AppDefines.PhonePrefixesAvailable.ToList();
@@ -66,23 +66,23 @@ namespace EvleVia.ViewModels
             // can differ between device languages.
             orderedList.Sort((pair1, pair2) => string.Compare(pair1.Value, pair2.Value, StringComparison.CurrentCulture));
 
-            foreach (var tmp in orderedList)
+            foreach (var prefixEntry in orderedList)
             {
                 // Each entry reads "Key (Value)". PromptPhoneVerification matches the selection
                 // against this exact text, so both places must build it the same way.
-                var desc = tmp.Key + " (" + tmp.Value + ")";
+                var desc = prefixEntry.Key + " (" + prefixEntry.Value + ")";
                 PhonePrefixList.Add(desc);
 
-                if (!string.IsNullOrWhiteSpace(PhoneNoNumberFromServer))
+                if (!string.IsNullOrWhiteSpace(phoneNumberFromServer))
                 {
                     // A later prefix that also matches overwrites an earlier one. With stored "+39
                     // 333 1234567", the key "39" gives PhoneNoPrefix "3331234567", with spaces
                     // removed.
-                    if (PhoneNoNumberFromServer.StartsWith("+" + tmp.Key, StringComparison.InvariantCulture))
+                    if (phoneNumberFromServer.StartsWith("+" + prefixEntry.Key, StringComparison.InvariantCulture))
                     {
                         PhonePrefixSelected = desc;
-                        PhonePrefix = tmp.Key ?? "";
-                        PhoneNoPrefix = PhoneNoNumberFromServer.Substring(("+" + tmp.Key).Length).Replace(" ", "");
+                        PhonePrefix = prefixEntry.Key ?? "";
+                        PhoneNoPrefix = phoneNumberFromServer.Substring(("+" + prefixEntry.Key).Length).Replace(" ", "");
                     }
                 }
             }
@@ -166,7 +166,7 @@ namespace EvleVia.ViewModels
             PhonePrefix = first.Key;
 
             // For example, "39" and "333 1234567" become "+393331234567".
-            string PhoneVerified = ("+" + PhonePrefix + PhoneNoPrefix).Replace(" ", "");
+            string newPhoneNumber = ("+" + PhonePrefix + PhoneNoPrefix).Replace(" ", "");
 
             string cloudNumber = string.Empty;
             if (!string.IsNullOrWhiteSpace(App.UserInfo.PhoneNumber))
@@ -177,13 +177,13 @@ namespace EvleVia.ViewModels
             // The profile is changed before the update is sent. On failure it falls back to the
             // spaced-stripped cloud number, or to empty if there was none, and the page stays
             // open with an alert.
-            App.UserInfo.PhoneNumber = PhoneVerified;
+            App.UserInfo.PhoneNumber = newPhoneNumber;
 
-            IRestService _restApi = App.RestCreateService();
+            IRestService restApi = App.RestCreateService();
             BaseApiResponseModel response = null;
             try
             {
-                response = await _restApi.UserInfoUpdate(App.UserInfo);
+                response = await restApi.UserInfoUpdate(App.UserInfo);
             }
             catch (Exception ex)
             {
@@ -203,7 +203,7 @@ namespace EvleVia.ViewModels
                 {
                     // Asks the server to send the SMS code in the current app language. The reply is
                     // not checked before the user is prompted for the code.
-                    await _restApi.PhoneNumberRegister(AppLanguageService.GetCurrentLanguage());
+                    await restApi.PhoneNumberRegister(AppLanguageService.GetCurrentLanguage());
 
                     string verificationCode = await PromptSmsVerifyCode();
 
@@ -211,7 +211,7 @@ namespace EvleVia.ViewModels
                     // but unverified, and the modal still closes.
                     if (!string.IsNullOrEmpty(verificationCode))
                     {
-                        var verifyResponse = await _restApi.PhoneNumberVerify(verificationCode);
+                        var verifyResponse = await restApi.PhoneNumberVerify(verificationCode);
                         if (verifyResponse.result.ToUpper().Contains("OK"))
                         {
                             await PageServiceVm.DisplayAlert(TranslationResources.Success, TranslationResources.PhoneVerificationOK, TranslationResources.Ok);

@@ -16,7 +16,6 @@ using EvleVia.Views;
 using XF.Material.Forms.UI.Dialogs;
 using XF.Material.Forms.UI.Dialogs.Configurations;
 
-using Newtonsoft.Json;
 
 namespace EvleVia.ViewModels
 {
@@ -257,8 +256,6 @@ namespace EvleVia.ViewModels
                     await ServerCommonErrorsAlerts.DisplayCommonErrorAlert("error", "", TranslationResources.Cancel);
                     return;
                 }
-
-                var serializedJson = JsonConvert.SerializeObject(response);
 
                 // A UserId above zero counts as a successful registration. Zero or a negative id
                 // falls through to the generic error.

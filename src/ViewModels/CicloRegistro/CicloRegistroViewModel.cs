@@ -213,18 +213,18 @@ namespace EvleVia.ViewModels.CicloRegistro {
             // The null-conditional operators send a null response to the error branch instead of
             // throwing.
             if (ret?.StatusCode == 204 || ret?.StatusCode == 200) {
-                ToastConfig tMsg = new ToastConfig("Associazione tra CicloID e UID verificata!");
-                tMsg.BackgroundColor = (Color)ResourcesHelpers.GetResourceValue("OkColor");
-                tMsg.Position = ToastPosition.Bottom;
-                UserDialogs.Instance.Toast(tMsg);
+                ToastConfig okToast = new ToastConfig("Associazione tra CicloID e UID verificata!");
+                okToast.BackgroundColor = (Color)ResourcesHelpers.GetResourceValue("OkColor");
+                okToast.Position = ToastPosition.Bottom;
+                UserDialogs.Instance.Toast(okToast);
                 // SetCicloID flags that the CicloID field in this patch must be applied.
                 await App.RestCreateService().DeviceTwinSet(uid, new DeviceTwinPatch { SetCicloID = true, CicloID = cicloId });
                 return true;
             }
-            ToastConfig t = new ToastConfig("Errore: " + @$"{ret?.Message}" + "!");
-            t.BackgroundColor = (Color)ResourcesHelpers.GetResourceValue("TabBarColor");
-            t.Position = ToastPosition.Bottom;
-            UserDialogs.Instance.Toast(t);
+            ToastConfig errorToast = new ToastConfig("Errore: " + @$"{ret?.Message}" + "!");
+            errorToast.BackgroundColor = (Color)ResourcesHelpers.GetResourceValue("TabBarColor");
+            errorToast.Position = ToastPosition.Bottom;
+            UserDialogs.Instance.Toast(errorToast);
             return false;
         }
 
@@ -236,19 +236,19 @@ namespace EvleVia.ViewModels.CicloRegistro {
             CicloRegistroHttpHelpers httpHelper = new CicloRegistroHttpHelpers();
             CicloRegistroResponseModel ret = await httpHelper.CicloRegistroDeletePairing(uid, cicloId);
             if (ret?.StatusCode == 204 || ret?.StatusCode == 200) {
-                ToastConfig tMsg = new ToastConfig("Associazione rimossa correttamente!!");
-                tMsg.BackgroundColor = (Color)ResourcesHelpers.GetResourceValue("OkColor");
-                tMsg.Position = ToastPosition.Bottom;
-                UserDialogs.Instance.Toast(tMsg);
+                ToastConfig okToast = new ToastConfig("Associazione rimossa correttamente!!");
+                okToast.BackgroundColor = (Color)ResourcesHelpers.GetResourceValue("OkColor");
+                okToast.Position = ToastPosition.Bottom;
+                UserDialogs.Instance.Toast(okToast);
                 // An empty CicloID makes OnAppearingVm treat the device as unpaired the next time
                 // the page opens.
                 await App.RestCreateService().DeviceTwinSet(uid, new DeviceTwinPatch { SetCicloID = true, CicloID = "" });
                 return true;
             }
-            ToastConfig t = new ToastConfig("Errore: " + @$"{ret?.Message}" + "!");
-            t.BackgroundColor = (Color)ResourcesHelpers.GetResourceValue("TabBarColor");
-            t.Position = ToastPosition.Bottom;
-            UserDialogs.Instance.Toast(t);
+            ToastConfig errorToast = new ToastConfig("Errore: " + @$"{ret?.Message}" + "!");
+            errorToast.BackgroundColor = (Color)ResourcesHelpers.GetResourceValue("TabBarColor");
+            errorToast.Position = ToastPosition.Bottom;
+            UserDialogs.Instance.Toast(errorToast);
             return false;
         }
     }

@@ -13,7 +13,7 @@ namespace EvleVia.ViewModels.Popups
     /// </summary>
     public class PhoneVerificationAlertPopupVM : BaseViewModel
     {
-        // - Refrence
+        // - Reference
         private Page refPage;
         public Page RefPage
         {

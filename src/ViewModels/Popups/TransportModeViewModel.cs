@@ -83,18 +83,18 @@ namespace EvleVia.ViewModels.Popups
 
         private async Task<bool> ProgressBarIncrease()
         {
-            double internalIndex = 0;
+            double progress = 0;
             // Goes up by 0.05 every 150 ms, which gives about 20 steps; because of floating-point
             // rounding there may be one step more.
-            while (internalIndex < 1.0)
+            while (progress < 1.0)
             {
-                ProgressValue = internalIndex;
+                ProgressValue = progress;
                 await Task.Delay(150);
                 if(ProgressValue >= ProgressMax)
                 {
                     return true;
                 }
-                internalIndex += 0.05;
+                progress += 0.05;
             }
             return false;
         }

@@ -227,14 +227,14 @@ namespace EvleVia.ViewModels.Selftest
 
             try
             {
-                IRestService _restApi = App.RestCreateService();
+                IRestService restApi = App.RestCreateService();
                 
                 // These values are passed straight to SelfTestStart. 300 is the battery threshold
                 // and 30 is the test timeout in seconds.
                 int batLevelThreshold = 300;
                 int timeoutTestSecs = 30;
 
-                var serverResponse = await _restApi.SelfTestStart(Tracker.UID, batLevelThreshold, timeoutTestSecs);
+                var serverResponse = await restApi.SelfTestStart(Tracker.UID, batLevelThreshold, timeoutTestSecs);
                 // An IdTest of zero or less means the server did not start the test.
                 if (serverResponse.IdTest <= 0)
                 {

@@ -122,7 +122,7 @@ namespace EvleVia.ViewModels.Selftest
                             // Not awaited, so a slow refresh can overlap the next tick.
                             DeviceRefreshData();
                         }
-                        catch(Exception ex)
+                        catch (Exception)
                         {
                             // Continue.
                         }
@@ -130,7 +130,7 @@ namespace EvleVia.ViewModels.Selftest
                     return StopTimer == false;
                 });
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // - Continue.
             }
@@ -154,30 +154,30 @@ namespace EvleVia.ViewModels.Selftest
                 AppLoading = true;
                 try
                 {
-                    IRestService RestApiService = new RestApiEvo();
-                    var tracker = await RestApiService.DeviceInfoGet(Tracker.UID);
-                    if (tracker != null && !string.IsNullOrWhiteSpace(tracker.UID))
+                    IRestService restApiService = new RestApiEvo();
+                    var fetchedTracker = await restApiService.DeviceInfoGet(Tracker.UID);
+                    if (fetchedTracker != null && !string.IsNullOrWhiteSpace(fetchedTracker.UID))
                     {
                         // Telemetry window in seconds: 1 normally, 3 when the tracker reports an
                         // alarm.
                         int timeframeSeconds = 1;
                         // IsAlarm is nullable; a null value counts as no alarm.
-                        if (tracker.IsAlarm == true)
+                        if (fetchedTracker.IsAlarm == true)
                             timeframeSeconds = 3;
 
-                        tracker.LastTest = await RestApiService.SelfTestRead(tracker.UID);
-                        tracker.Telemetries = await RestApiService.DeviceLastTelemetriesGet(tracker.UID, timeframeSeconds);
-                        tracker.DeviceTwinProps = await RestApiService.DeviceTwinGet(tracker.UID);
-                        tracker.DataParsingAndConversion();
+                        fetchedTracker.LastTest = await restApiService.SelfTestRead(fetchedTracker.UID);
+                        fetchedTracker.Telemetries = await restApiService.DeviceLastTelemetriesGet(fetchedTracker.UID, timeframeSeconds);
+                        fetchedTracker.DeviceTwinProps = await restApiService.DeviceTwinGet(fetchedTracker.UID);
+                        fetchedTracker.DataParsingAndConversion();
 
                         // - Deep copy device info
-                        Tracker = JsonConvert.DeserializeObject<EvoDeviceModel>(JsonConvert.SerializeObject(tracker));
+                        Tracker = JsonConvert.DeserializeObject<EvoDeviceModel>(JsonConvert.SerializeObject(fetchedTracker));
                         TestTitle = Tracker?.LastTest?.TestInProgress == true
                             ? TranslationResources.SelftestReportInProgressTitle
                             : TranslationResources.SelftestReportTitle;
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     // - Continue
                 }
