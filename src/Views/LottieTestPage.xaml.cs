@@ -16,7 +16,7 @@ namespace EvleVia.Views
         /// <summary>
         /// Wired by name from the XAML SlideCompleted attribute; rename both together.
         /// </summary>
-        void Handle_SlideCompleted(object sender, System.EventArgs e)
+        void Handle_SlideCompleted(object sender, EventArgs e)
         {
             MessageLbl.Text = "Slider completed!";
         }

@@ -21,7 +21,7 @@ namespace EvleVia.Views
 
         private bool ResizeIsRunning = false;
 
-        private uint AnimationSpeed = 150;
+        private uint AnimationLength = 150;
         private double BottomSheetUpHeightValue = 200;
         private double SlideControlsDeltaValue = 15;
         private double MapBottomPaddingRef = 65;
@@ -144,8 +144,8 @@ namespace EvleVia.Views
             {
                 try
                 {
-                    var _pageService = new PageService();
-                    _pageService.GoToShellRouteAsync("//vehicles");
+                    var pageService = new PageService();
+                    pageService.GoToShellRouteAsync("//vehicles");
                 }
                 catch (Exception) { }
             }
@@ -230,9 +230,9 @@ namespace EvleVia.Views
                 parentAnimation.Add(0, 1, ControlsBarAnimation);
             }
                 
-            // Uses a 16-ms tick rate of 10 and a length of 150 ms; a new commit under the same
-            // name replaces a running slide-up.
-            parentAnimation.Commit(this, "SlideUpAnimation", 10, length: AnimationSpeed, easing: null, null);
+            // Ticks every 10 ms (the default rate is 16 ms) for a length of 150 ms; a new commit
+            // under the same name replaces a running slide-up.
+            parentAnimation.Commit(this, "SlideUpAnimation", 10, length: AnimationLength, easing: null, null);
             // The flag is set as soon as the animation is committed, not when it finishes, so a
             // second gesture during the 150 ms run already sees the sheet as up and animates back
             // down from the current values.
@@ -293,7 +293,7 @@ namespace EvleVia.Views
                 parentAnimation.Add(0, 1, ControlsBarAnimation);
             }
 
-            parentAnimation.Commit(this, "SlideDownAnimation", 10, length: AnimationSpeed, easing: null, null);
+            parentAnimation.Commit(this, "SlideDownAnimation", 10, length: AnimationLength, easing: null, null);
             BottomSheetIsUp = false;
         }
 

@@ -24,7 +24,7 @@ using EvleVia.Views;
 namespace EvleVia.Views
 {
     /// <summary>
-    /// Map Viex
+    /// Map view
     /// </summary>
     /// <seealso cref="Xamarin.Forms.ContentPage" />
     [XamlCompilation(XamlCompilationOptions.Compile)]

@@ -8,7 +8,7 @@ using XF.Material.Forms.UI;
 
 namespace EvleVia.Views
 {
-    public partial class PasswordRecoveryPage : Xamarin.Forms.ContentPage
+    public partial class PasswordRecoveryPage : ContentPage
     {
         public PasswordRecoveryPage()
         {

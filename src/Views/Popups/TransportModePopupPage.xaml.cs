@@ -19,12 +19,12 @@ namespace EvleVia.Views.Popups
             InitializeComponent();
         }
 
-        public TransportModePopupPage(EvoDeviceModel _evo)
+        public TransportModePopupPage(EvoDeviceModel tracker)
         {
             InitializeComponent();
             viewModel = new TransportModeViewModel()
             {
-                Tracker = _evo,
+                Tracker = tracker,
                 RefPage = this
             };
             BindingContext = viewModel;
